@@ -1,0 +1,56 @@
+using Microsoft.Extensions.Logging;
+
+namespace FENVINIX.Foundation;
+
+public partial class ResourceMonitor
+{
+    public ResourceMonitor(ILogger logger)
+    {
+        _logger = logger;
+        _logger.Debug()?.Invoke("ResourceMonitor..ctor", Array.Empty<object>());        
+    }
+        
+    public void Initialize()
+    {
+        _logger.Debug()?.Invoke("ResourceMonitor.Initialize", Array.Empty<object>());
+
+        // Initializing again first disposes any running timer, so only one timer exists.
+        Uninitialize();
+            
+        try
+        {
+            // The timer is only started when debug logging is enabled; otherwise nothing is logged
+            // periodically.
+            if (_logger.Debug() is not null)
+            {
+                // Fires at once and then every minute.
+                _timer = new Timer(state => { Log(); }, null, TimeSpan.Zero, TimeSpan.FromMinutes(1));   
+            }
+        }
+        catch (Exception e)
+        {
+            _logger.Error()?.Invoke($"ResourceMonitor.Initialize >> exception = {e.Message}", Array.Empty<object>());
+            // On failure any partly created timer is released.
+            Uninitialize();
+        }
+    }
+
+    public void Uninitialize()
+    {
+        _logger.Debug()?.Invoke("ResourceMonitor.Uninitialize", Array.Empty<object>());
+
+        try
+        {
+            _timer?.Dispose();
+            _timer = null;
+        }
+        catch (Exception e)
+        {
+            _logger.Error()?.Invoke($"ResourceMonitor.Uninitialize >> exception = {e.Message}", Array.Empty<object>());
+        }
+    }
+
+    readonly ILogger _logger;
+    
+    Timer? _timer;
+}
