@@ -108,7 +108,7 @@ public class AssetStorage : IAssetStorage, ISupportParameterInformation, ISuppor
       return null;
 
     // A path the storage cannot read is rejected before any subscription is recorded.
-    if (Storage?.GetParameter(path, format, out JsonElement value) != EStorageError.NoError)
+    if (Storage?.GetParameter(path, format, out JsonElement value) != StorageDefinitions.Result.PathOk)
       return null;
 
     SubscriptionCacheTypes.SubscriptionResult result = _subscriptionCache!.Add(subscriber, asset, path, format, publishNotify, attributeNotify);
@@ -163,7 +163,7 @@ public class AssetStorage : IAssetStorage, ISupportParameterInformation, ISuppor
       if (!_subscriptionCache!.HasEntity(subscriptionEntityName))
         return;
 
-      if (Storage!.GetParameter(path!, pf, out JsonElement value) != EStorageError.NoError)
+      if (Storage!.GetParameter(path!, pf, out JsonElement value) != StorageDefinitions.Result.PathOk)
         return;
 
       _subscriptionCache!.Publish(Asset!, path!, pf, value);

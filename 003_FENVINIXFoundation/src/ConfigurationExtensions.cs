@@ -80,7 +80,7 @@ namespace FENVINIX.Foundation
         /// Returns null when no provider is given or no configuration is registered under the
         /// logging key.
         /// </summary>
-        public static IConfiguration                GetLogging(IServiceProvider? serviceProvider)
+        public static IConfiguration                GetLogging(this IServiceProvider? serviceProvider)
         {
             return serviceProvider?.GetKeyedService<IConfiguration>(ConfigurationLogging);
         }
@@ -94,7 +94,7 @@ namespace FENVINIX.Foundation
         /// Only a configuration root can reload; any other IConfiguration registered under the key
         /// is left as is.
         /// </summary>
-        public static void                          ReloadLogging(IServiceProvider? serviceProvider)
+        public static void                          ReloadLogging(this IServiceProvider? serviceProvider)
         {
             (GetLogging(serviceProvider) as IConfigurationRoot)?.Reload();
         }

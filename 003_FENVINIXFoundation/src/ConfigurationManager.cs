@@ -74,7 +74,7 @@ public class ConfigurationManager
       _logger.Debug()?.Invoke($"client = {client} state = {state} persistent = {persistent}");
       if (_stateClient.TryGetValue(client, out JsonObject? clientObject))
       {
-        if (clientObject.GetPath(state, out JsonNode? jsonNode) == JsonExtensionsError.NoError)
+        if (clientObject.GetPath(state, out JsonNode? jsonNode) == JsonExtensions.GetSetPathResult.Success)
         {
           return jsonNode;
         }
@@ -98,7 +98,7 @@ public class ConfigurationManager
         _stateClient[client] = clientObject = new JsonObject();
       }
       // only call changed if no error and there is a non-null event handler
-      if (clientObject.UpsertPath(state, value) == JsonExtensionsError.NoError && this.ChangedClient != null)
+      if (clientObject.UpsertPath(state, value) == JsonExtensions.GetSetPathResult.Success && this.ChangedClient != null)
       {
         // The captured value is the same node just stored, so a handler that changes it also
         // changes the stored state.
@@ -118,7 +118,7 @@ public class ConfigurationManager
     lock (_syncLock)
     {
       _logger.Debug()?.Invoke($"state = " + state);
-      if (_statePersistent.GetPath(state, out JsonNode? jsonNode) == JsonExtensionsError.NoError)
+      if (_statePersistent.GetPath(state, out JsonNode? jsonNode) == JsonExtensions.GetSetPathResult.Success)
       {
         return jsonNode;
       }
@@ -132,7 +132,7 @@ public class ConfigurationManager
     {
       _logger.Debug()?.Invoke($"state = " + state + " value = " + value?.ToJsonString());
       // only call changed if no error and there is a non-null event handler
-      if (_statePersistent.UpsertPath(state, value) == JsonExtensionsError.NoError && this.ChangedPersistent != null)
+      if (_statePersistent.UpsertPath(state, value) == JsonExtensions.GetSetPathResult.Success && this.ChangedPersistent != null)
       {
         Task.Run(() => { this.ChangedPersistent?.Invoke(state, value); });
       }

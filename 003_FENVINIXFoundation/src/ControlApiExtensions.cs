@@ -379,7 +379,7 @@ namespace FENVINIX.Foundation
         /// Turns an array of { key, value } items into one object; items with a blank or missing
         /// key are skipped.
         /// </summary>
-        public static JsonObject?                   ExtractCommandArguments(JsonElement jsonArguments)
+        public static JsonObject?                   ExtractCommandArguments(this JsonElement jsonArguments)
         {
             if (jsonArguments.ValueKind != JsonValueKind.Array)
             {

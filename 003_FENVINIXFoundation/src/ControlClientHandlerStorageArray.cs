@@ -402,7 +402,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
             // 3, the notification carries .size = 3 and .impacted = "1|2|3": entries are numbered
             // from 1 and every entry counts as changed. If the size is missing or not a number,
             // nothing is published.
-            if (provider.Storage.GetParameter(pathR + "/.size", "number", out var sizeElement) != Storage.Result.Success || sizeElement.ValueKind != JsonValueKind.Number)
+            if (provider.Storage.GetParameter(pathR + "/.size", "number", out var sizeElement) != StorageDefinitions.Result.PathOk || sizeElement.ValueKind != JsonValueKind.Number)
             {
                 return;
             }
@@ -474,7 +474,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
         // get array
 
-        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != Storage.Result.Success)
+        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != StorageDefinitions.Result.PathOk)
         {
             // Reached when the command path itself cannot be read from storage. The array is left
             // unchanged and subscribers are not notified.
@@ -515,7 +515,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
                
         // get array
 
-        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != Storage.Result.Success)
+        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != StorageDefinitions.Result.PathOk)
         {
             return;
         }
@@ -560,7 +560,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
         // get array
 
-        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != Storage.Result.Success)
+        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != StorageDefinitions.Result.PathOk)
         {
             return;
         }
@@ -595,7 +595,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
         // get array
 
-        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != Storage.Result.Success)
+        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != StorageDefinitions.Result.PathOk)
         {
             return;
         }
@@ -629,7 +629,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
         // get array
 
-        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != Storage.Result.Success)
+        if (provider.Storage.GetParameter(parameter.Path, parameter.Format, out var jsonElement) != StorageDefinitions.Result.PathOk)
         {
             return;
         }

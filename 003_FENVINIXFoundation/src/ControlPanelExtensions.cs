@@ -12,7 +12,7 @@ namespace FENVINIX.Foundation;
 public static class ControlPanelExtensions
 {
 	public static JsonObject ExtractBindings(
-		JsonElement jsonPanel,
+		this JsonElement jsonPanel,
 		ParameterInformationCache parameterInformation,
 		ILogger logger
 		)

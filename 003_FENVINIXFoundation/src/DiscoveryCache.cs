@@ -8,8 +8,8 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Microsoft.Extensions.DependencyInjection;
-using static FENVINIX.LoggingExtensions;
-using static FENVINIX.SubscriptionCacheTypes;
+using static FENVINIX.Foundation.LoggingExtensions;
+using static FENVINIX.Foundation.SubscriptionCacheTypes;
 
 namespace FENVINIX.Foundation
 {
@@ -289,7 +289,7 @@ namespace FENVINIX.Foundation
 
       // No connection is attempted while the device is absent, lost or unresponsive. The next
       // state change calls back into CheckConnection.
-      if (handler.NetworkState == DeviceDefinitions.NetworkState.None || handler.NetworkState == DeviceDefinitions.NetworkState.Lost || handler.NetworkState == DeviceDefinitions.NetworkState.Unresponsive) return;
+      if (handler.NetworkState == DeviceDefinitions.NetworkState.Undefined || handler.NetworkState == DeviceDefinitions.NetworkState.Lost || handler.NetworkState == DeviceDefinitions.NetworkState.Unresponsive) return;
       _logger.Debug()?.Invoke($"condition 5 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset}");
 
       handler.PhysicalDevice.Connect();
@@ -322,7 +322,7 @@ namespace FENVINIX.Foundation
       if (handler.NetworkState == DeviceDefinitions.NetworkState.Connecting) return;
       _logger.Debug()?.Invoke($"condition 6 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset}");
 
-      if (handler.NetworkState == DeviceDefinitions.NetworkState.None || handler.NetworkState == DeviceDefinitions.NetworkState.Lost || handler.NetworkState == DeviceDefinitions.NetworkState.Unresponsive) return;
+      if (handler.NetworkState == DeviceDefinitions.NetworkState.Undefined || handler.NetworkState == DeviceDefinitions.NetworkState.Lost || handler.NetworkState == DeviceDefinitions.NetworkState.Unresponsive) return;
       _logger.Debug()?.Invoke($"condition 7 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset}");
 
       handler.PhysicalDevice.Disconnect();
@@ -352,7 +352,7 @@ namespace FENVINIX.Foundation
       }
 
       _logger.Debug()?.Invoke($"condition 3 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset} marked = {marked}");
-      if (handler.NetworkState == DeviceDefinitions.NetworkState.None || handler.NetworkState == DeviceDefinitions.NetworkState.Lost || handler.NetworkState == DeviceDefinitions.NetworkState.Unresponsive) return false;
+      if (handler.NetworkState == DeviceDefinitions.NetworkState.Undefined || handler.NetworkState == DeviceDefinitions.NetworkState.Lost || handler.NetworkState == DeviceDefinitions.NetworkState.Unresponsive) return false;
 
       _logger.Debug()?.Invoke($"condition 4 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset} marked = {marked}");
 

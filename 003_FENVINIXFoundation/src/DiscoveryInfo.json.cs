@@ -44,7 +44,7 @@ public static class DiscoveryInfoJson
 	public const string PropertyReplyPort = "_replyPort";
 	public const string PropertyDeviceListTime = "_deviceListTime";
 
-	public static string? Id(JsonElement json) => json.GetOptionalPropertyString(PropertyId);
+	public static string? Id(this JsonElement json) => json.GetOptionalPropertyString(PropertyId);
 
 	public static string? Mode(JsonElement json) => json.GetOptionalPropertyString(PropertyMode);
 

@@ -81,7 +81,7 @@ public static class EventLogInfoJson
 			json[PropertyEvent] = info.Event;
 		return json;
 	}
-	public static JsonArray ToJsonArray(EventLogInfo[] infos)
+	public static JsonArray ToJsonArray(this EventLogInfo[] infos)
 	{
 		var jsonArray = new JsonArray();
 		foreach (var info in infos)

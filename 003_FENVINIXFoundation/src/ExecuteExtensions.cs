@@ -48,7 +48,7 @@ public static class ExecuteExtensions
     #endregion
 
     #region Raw (Command Arguments)
-    public static bool IsValidRawCommand(string raw, out string? path, out string? command, out JsonNode? arguments)
+    public static bool IsValidRawCommand(this string raw, out string? path, out string? command, out JsonNode? arguments)
     {
         string? result = path = command = null;
         arguments = null;
@@ -187,7 +187,7 @@ public static class ExecuteExtensions
     public static (bool success,string result) PresetExecuteResultToExecuteResult(string command, string type, string group, string preset,
         PresetExecuteResult result)
     {
-        if (result == PresetExecuteResult.OK)
+        if (result == PresetExecuteResult.Success)
             return (true, PresetExecuteResultToString(command, type, group, preset, result));
         if (result == PresetExecuteResult.InternalError)
             return (false, PresetExecuteResultToString(command, type, group, preset, result));

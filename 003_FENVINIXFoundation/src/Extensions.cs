@@ -220,7 +220,19 @@ public static class LocalDeviceExtensions
 
 public static partial class LoggingExtensions
 {
-    public delegate void LogFunc(string message, params object[] args);
+    public delegate void LogFunc(string message = "", params object[] args);
+
+    public static LogFunc? Debug(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Debug);
+    public static LogFunc? Information(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Information);
+    public static LogFunc? Warning(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Warning);
+    public static LogFunc? Error(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Error);
+    public static LogFunc? Critical(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Critical);
+
+    /// <summary>
+    /// Null for a null logger or a disabled level, so the message is not even built.
+    /// </summary>
+    private static LogFunc? At(this ILogger? logger, Microsoft.Extensions.Logging.LogLevel level) =>
+        logger is null || !logger.IsEnabled(level) ? null : (message, args) => logger.Log(level, message, args);
 
     /// <summary>
     /// Passes on only the entries at or above the level fixed at creation, so a later change to
@@ -228,16 +240,16 @@ public static partial class LoggingExtensions
     /// </summary>
     public class LoggerWrap : ILogger
     {
-        private readonly LogLevel _logLevel;
+        private readonly Microsoft.Extensions.Logging.LogLevel _logLevel;
         private readonly ILogger _loggerSink;
 
-        public LoggerWrap(LogLevel logLevel, ILogger loggerSink)
+        public LoggerWrap(Microsoft.Extensions.Logging.LogLevel logLevel, ILogger loggerSink)
         {
             _logLevel = logLevel;
             _loggerSink = loggerSink;
         }
 
-        public bool IsEnabled(LogLevel logLevel)
+        public bool IsEnabled(Microsoft.Extensions.Logging.LogLevel logLevel)
         {
             return logLevel >= _logLevel;
         }
@@ -247,7 +259,7 @@ public static partial class LoggingExtensions
             return _loggerSink.BeginScope(state);
         }
 
-        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception,
+        public void Log<TState>(Microsoft.Extensions.Logging.LogLevel logLevel, EventId eventId, TState state, Exception? exception,
             Func<TState, Exception?, string> formatter)
         {
             if (!IsEnabled(logLevel))
@@ -314,7 +326,7 @@ public static partial class LoggingExtensions
     /// "Debug" both work. A missing path, a value that is not a string, an unknown name or a load
     /// error all yield None, and all but a missing path are logged as errors.
     /// </summary>
-    public static LogLevel GetLogLevel(string file, string path, ILogger logger)
+    public static Microsoft.Extensions.Logging.LogLevel GetLogLevel(string file, string path, ILogger logger)
     {
         try
         {
@@ -324,9 +336,9 @@ public static partial class LoggingExtensions
                          throw new Exception($"Error loading logging configuration >> file = {file}");
 
             var result = JsonExtensions.GetPath(config, path, out var level);
-            if (result is not JsonExtensions.SPathResult.OK)
+            if (result is not JsonExtensions.GetSetPathResult.Success)
             {
-                return LogLevel.None;
+                return Microsoft.Extensions.Logging.LogLevel.None;
             }
 
             if (level is null || level.GetValueKind() is not JsonValueKind.String)
@@ -334,7 +346,7 @@ public static partial class LoggingExtensions
                 throw new Exception($"Unexpected log level >> file = {file} path = {path} value = {level?.ToJsonString()}");
             }
 
-            if (!Enum.TryParse(level.GetValue<string>(), true, out LogLevel logLevel))
+            if (!Enum.TryParse(level.GetValue<string>(), true, out Microsoft.Extensions.Logging.LogLevel logLevel))
             {
                 throw new Exception($"Error parsing log level >> file = {file} path = {path} value = {level?.ToJsonString()}");
             }
@@ -346,7 +358,7 @@ public static partial class LoggingExtensions
             logger?.Error()?.Invoke($"Error getting log level >> file = {file} path = {path} exception = {e.Message}");
         }
 
-        return LogLevel.None;
+        return Microsoft.Extensions.Logging.LogLevel.None;
     }
 
     /// <summary>
@@ -354,7 +366,7 @@ public static partial class LoggingExtensions
     /// when every write succeeds. A missing or unreadable file starts from an empty object. Any
     /// failure is logged and not rethrown.
     /// </summary>
-    public static void SetLogLevel(string file, IEnumerable<(string Path, LogLevel Level)> level, ILogger logger)
+    public static void SetLogLevel(string file, IEnumerable<(string Path, Microsoft.Extensions.Logging.LogLevel Level)> level, ILogger logger)
     {
         try
         {
@@ -367,7 +379,7 @@ public static partial class LoggingExtensions
                 // Each path is written in turn, so when one path fails the earlier ones are
                 // already changed in memory but nothing is saved.
                 var result = JsonExtensions.UpsertPath(config, item.Path, JsonValue.Create(item.Level.ToString()));
-                if (result is not JsonExtensions.SPathResult.OK)
+                if (result is not JsonExtensions.GetSetPathResult.Success)
                 {
                     throw new Exception($"Error setting log level >> file = {file} path = {item.Path} level = {item.Level}");
                 }
@@ -385,11 +397,11 @@ public static partial class LoggingExtensions
     /// Returns the minimum level for a category. With no options, or no matching rule, the result
     /// is Debug rather than a level from the configuration.
     /// </summary>
-    public static LogLevel Select(LoggerFilterOptions? options, string category)
+    public static Microsoft.Extensions.Logging.LogLevel Select(LoggerFilterOptions? options, string category)
     {
         if (options is null)
         {
-            return LogLevel.Debug;
+            return Microsoft.Extensions.Logging.LogLevel.Debug;
         }
 
         LoggerFilterRule? current = null;
@@ -401,7 +413,7 @@ public static partial class LoggingExtensions
             }
         }
 
-        return current?.LogLevel ?? LogLevel.Debug;
+        return current?.LogLevel ?? Microsoft.Extensions.Logging.LogLevel.Debug;
     }
 
     /// <summary>
@@ -493,7 +505,7 @@ public static class NetworkExtensions
         return NetworkExtensions.FindAvailablePort(address, logger);
     }
 
-    public static int? FindAvailablePort(IPAddress address, ILogger? logger)
+    public static int? FindAvailablePort(this IPAddress address, ILogger? logger)
     {
         logger.Debug()?.Invoke("");
 

@@ -10,7 +10,7 @@ using Microsoft.Extensions.Logging;
 /// </summary>
 public static class FileSystemExtensions
 {
-    public static bool CreateNewFile(string file, string data, ILogger logger)
+    public static bool CreateNewFile(this string file, string data, ILogger logger = null)
     {
         try
         {
@@ -37,7 +37,7 @@ public static class FileSystemExtensions
     /// - if the file exists then use File.Replace
     /// - if the file does not exist then use File.Move
     /// </remarks>
-    public static bool ReplaceFile(string file, string data, ILogger logger)
+    public static bool ReplaceFile(this string file, string data, ILogger logger = null)
     {
         try
         {

@@ -32,7 +32,7 @@ public interface IStorage
     /// <summary>
     /// Returns a Result code rather than throwing; PathOk means success.
     /// </summary>
-    StorageDefinitions.Result SetParameter(string path, string format, JsonElement value, bool check);
+    StorageDefinitions.Result SetParameter(string path, string format, JsonElement value, bool check = false);
 
     string GetParameters(string containerJsonIn, bool recurse);
     /// <summary>

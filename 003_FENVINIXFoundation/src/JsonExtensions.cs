@@ -161,7 +161,7 @@ namespace FENVINIX.Foundation
         /// Parses raw bytes without comment removal. It returns null for a missing file and also
         /// for any read or parse failure, after logging the error.
         /// </summary>
-        public static JsonNode LoadNodeFromFile(string file, ILogger logger)
+        public static JsonNode LoadNodeFromFile(this string file, ILogger logger)
         {
             try
             {
@@ -182,7 +182,7 @@ namespace FENVINIX.Foundation
         /// Returns a default JsonElement, whose ValueKind is Undefined, both for a missing file and
         /// on any failure. Callers must check ValueKind rather than null.
         /// </summary>
-        public static JsonElement LoadElementFromFile(string file, ILogger logger)
+        public static JsonElement LoadElementFromFile(this string file, ILogger logger)
         {
             JsonElement result;
             try
@@ -231,7 +231,7 @@ namespace FENVINIX.Foundation
             return null;
         }
 
-        public static JsonNode LoadNodeFromText(string text, bool removeComments, ILogger logger)
+        public static JsonNode LoadNodeFromText(this string text, bool removeComments, ILogger logger = null)
         {
             try
             {
@@ -398,6 +398,15 @@ namespace FENVINIX.Foundation
                 result == null)
                 throw new Exception($"Mandatory property \"{property}\" value error");
             return result.Value;
+        }
+
+        /// <summary>
+        /// Adds the source's number to the target's, in place.
+        /// </summary>
+        public static void SumMandatoryPropertyNumber<T>(JsonObject target, string property, JsonObject source)
+            where T : struct, System.Numerics.INumber<T>
+        {
+            target[property] = JsonValue.Create(GetMandatoryPropertyNumber<T>(target, property) + GetMandatoryPropertyNumber<T>(source, property));
         }
 
         public static bool GetMandatoryPropertyBool(this JsonObject json, string property)
@@ -626,7 +635,7 @@ namespace FENVINIX.Foundation
             return result;
         }
 
-        public static GetSetPathResult CopyPath(JsonNode jsonSource, JsonNode jsonTarget, string path, ILogger logger) 
+        public static GetSetPathResult CopyPath(this JsonNode jsonSource, JsonNode jsonTarget, string path, ILogger logger) 
             => CopyPath(jsonSource, path, jsonTarget, path, logger);
 
         // Creates missing levels along the path and sets the value on the last element

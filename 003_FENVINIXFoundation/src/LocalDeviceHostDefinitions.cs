@@ -8,7 +8,8 @@ public static class LocalDeviceHostDefinitions
     public enum BuildConfiguration
     {
         Release,
-        Debug
+        Debug,
+        Control
     }
     
     /// <summary>
@@ -46,6 +47,8 @@ public static class LocalDeviceHostDefinitions
         Logs,
         Services,
         Device,
+        Panel,
+        Deployment,
         Config,
         System,
         Firmware,

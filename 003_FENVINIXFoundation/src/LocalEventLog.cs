@@ -365,13 +365,13 @@ namespace FENVINIX.Foundation
 
             // Paths are compared ignoring case; only the device name, device location and admin
             // password paths produce audit entries, and other changes are ignored.
-            if (string.Equals(path, "name", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(path, StorageExtensions.PathConfigurationDeviceName, StringComparison.OrdinalIgnoreCase))
             {
                 // The new value is read back from storage at the moment of the callback rather
                 // than passed in by the caller.
                 LogConfigurationDeviceNameChanged(_localStorage.GetConfigurationDeviceName());
             }
-            else if (string.Equals(path, "location", StringComparison.OrdinalIgnoreCase))
+            else if (string.Equals(path, StorageExtensions.PathConfigurationDeviceLocation, StringComparison.OrdinalIgnoreCase))
             {
                 LogConfigurationDeviceLocationChanged(_localStorage.GetConfigurationDeviceLocation());
             }

@@ -106,7 +106,7 @@ namespace FENVINIX.Foundation
                 {
                     // A parameter that cannot be read is skipped instead of failing the whole
                     // recall.
-                    if (Storage.GetParameter(kvp.Key, "variant", out var getVariant) != FenvinixResult.Success)
+                    if (Storage.GetParameter(kvp.Key, "variant", out var getVariant) != StorageDefinitions.Result.PathOk)
                         continue;
 
                     var getNode = JsonSerializer.SerializeToNode(getVariant);
@@ -116,7 +116,7 @@ namespace FENVINIX.Foundation
                         continue;
 
                     var setVariant = JsonSerializer.SerializeToElement(kvp.Value);
-                    if (Storage.SetParameter(kvp.Key, "variant", setVariant, true) != FenvinixResult.Success)
+                    if (Storage.SetParameter(kvp.Key, "variant", setVariant, true) != StorageDefinitions.Result.PathOk)
                         continue;
 
                     changed = true;
@@ -155,7 +155,7 @@ namespace FENVINIX.Foundation
 
                 Parameters = parameters;
 
-                var node = JsonSerializer.SerializeToElement(Parameters);
+                var node = JsonSerializer.SerializeToElement(Parameters.ToJsonString());
                 Storage.SetParameter(AuxiliaryPath + "/.$.presets.aux.parameters", "variant", node, false);
 
                 return PresetExecuteResult.Success;
@@ -177,7 +177,7 @@ namespace FENVINIX.Foundation
                 // parameters are ignored, as in ExecuteRecall.
                 foreach (var kvp in Parameters)
                 {
-                    if (Storage.GetParameter(kvp.Key, "variant", out var getVariant) != FenvinixResult.Success)
+                    if (Storage.GetParameter(kvp.Key, "variant", out var getVariant) != StorageDefinitions.Result.PathOk)
                         continue;
 
                     var getNode = JsonSerializer.SerializeToNode(getVariant);

@@ -78,7 +78,7 @@ namespace FENVINIX.Foundation
 				StoragePath   = storagePath;
 				// Every guard below returns without clearing what was stored above, so a failed
 				// load leaves the paths set and Groups empty.
-				if (Storage.GetParameter($"{AuxiliaryPath}/.$.presets.aux.types", "variant", out var typesValue) != StorageParameterResult.Ok)
+				if (Storage.GetParameter($"{AuxiliaryPath}/.$.presets.aux.types", "variant", out var typesValue) != StorageDefinitions.Result.PathOk)
 				{
 					return;
 				}
@@ -99,7 +99,7 @@ namespace FENVINIX.Foundation
 				// a group list that is not a string ends the whole load early.
 				foreach (var type in types.Split("|", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
 				{
-					if (Storage.GetParameter($"{AuxiliaryPath}/{type}/.$.presets.aux.groups", "variant", out var groupsValue) != StorageParameterResult.Ok)
+					if (Storage.GetParameter($"{AuxiliaryPath}/{type}/.$.presets.aux.groups", "variant", out var groupsValue) != StorageDefinitions.Result.PathOk)
 					{
 						continue;
 					}

@@ -50,6 +50,22 @@ public partial class ResourceMonitor
         }
     }
 
+    /// <summary>
+    /// Logs the process's memory, processor time, threads and handles.
+    /// </summary>
+    void Log()
+    {
+        try
+        {
+            using var process = System.Diagnostics.Process.GetCurrentProcess();
+            _logger.Debug()?.Invoke($"ResourceMonitor >> working set = {process.WorkingSet64} private = {process.PrivateMemorySize64} managed = {GC.GetTotalMemory(false)} processor time = {process.TotalProcessorTime} threads = {process.Threads.Count} handles = {process.HandleCount}", Array.Empty<object>());
+        }
+        catch (Exception e)
+        {
+            _logger.Error()?.Invoke($"ResourceMonitor.Log >> exception = {e.Message}", Array.Empty<object>());
+        }
+    }
+
     readonly ILogger _logger;
     
     Timer? _timer;

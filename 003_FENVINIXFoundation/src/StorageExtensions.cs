@@ -30,11 +30,11 @@ namespace FENVINIX.Foundation
         /// Otherwise it returns size 0 and every position that was removed, for example 1, 2, 3 for
         /// a size of 3.
         /// </summary>
-        public static (int size, int[] positions) ArrayClear(IStorage storage, string arrayPath)
+        public static (int size, int[] positions) ArrayClear(this IStorage storage, string arrayPath)
         {
             // Every array operation reads ".size" first. A missing or non-numeric size is reported
             // as -1, so callers can tell a broken array apart from an empty one.
-            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageErrorCode.NoError || sizeElement.ValueKind != JsonValueKind.Number)
+            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageDefinitions.Result.PathOk || sizeElement.ValueKind != JsonValueKind.Number)
                 return (-1, []);
             if (sizeElement.GetInt32() == 0)
                 return (0, []);
@@ -55,9 +55,9 @@ namespace FENVINIX.Foundation
         /// position of 0 means append. A position below 0 or above size+1 leaves the array
         /// unchanged and returns the current size with no positions.
         /// </summary>
-        public static (int size, int[] positions) ArrayInsert(IStorage storage, string arrayPath, int position, JsonNode jsonElement)
+        public static (int size, int[] positions) ArrayInsert(this IStorage storage, string arrayPath, int position, JsonNode jsonElement)
         {
-            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageErrorCode.NoError || sizeElement.ValueKind != JsonValueKind.Number)
+            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageDefinitions.Result.PathOk || sizeElement.ValueKind != JsonValueKind.Number)
                 return (-1, []);
             // size+1 is accepted so that appending can also be asked for by naming the next free
             // position.
@@ -94,9 +94,9 @@ namespace FENVINIX.Foundation
         /// from the removed position to the old last position, because each of them now holds
         /// different content. For example, with size 5 and position 2 the result is (4, [2,3,4,5]).
         /// </summary>
-        public static (int size, int[] positions) ArrayRemove(IStorage storage, string arrayPath, int position)
+        public static (int size, int[] positions) ArrayRemove(this IStorage storage, string arrayPath, int position)
         {
-            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageErrorCode.NoError || sizeElement.ValueKind != JsonValueKind.Number)
+            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageDefinitions.Result.PathOk || sizeElement.ValueKind != JsonValueKind.Number)
                 return (-1, []);
             // An empty array is reported as size 0 before the position check, so no position is
             // valid on it.
@@ -131,9 +131,9 @@ namespace FENVINIX.Foundation
         /// up. A position above the size, or a missing neighbour on either side, leaves the array
         /// unchanged.
         /// </summary>
-        public static (int size, int[] positions) ArrayMoveUp(IStorage storage, string arrayPath, int position)
+        public static (int size, int[] positions) ArrayMoveUp(this IStorage storage, string arrayPath, int position)
         {
-            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageErrorCode.NoError || sizeElement.ValueKind != JsonValueKind.Number)
+            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageDefinitions.Result.PathOk || sizeElement.ValueKind != JsonValueKind.Number)
                 return (-1, []);
             if (sizeElement.GetInt32() == 0)
                 return (0, []);
@@ -166,9 +166,9 @@ namespace FENVINIX.Foundation
         /// Swaps the element at the given position with the one after it. The last position cannot
         /// move down, so the bound check uses &gt;= size.
         /// </summary>
-        public static (int size, int[] positions) ArrayMoveDown(IStorage storage, string arrayPath, int position)
+        public static (int size, int[] positions) ArrayMoveDown(this IStorage storage, string arrayPath, int position)
         {
-            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageErrorCode.NoError || sizeElement.ValueKind != JsonValueKind.Number)
+            if (storage.GetParameter($"{arrayPath}/.size", "number", out JsonElement sizeElement) != StorageDefinitions.Result.PathOk || sizeElement.ValueKind != JsonValueKind.Number)
                 return (-1, []);
             if (sizeElement.GetInt32() == 0)
                 return (0, []);
@@ -568,7 +568,7 @@ namespace FENVINIX.Foundation
         /// written. Possible results are (false,false) when it already matches, (false,true) when
         /// the value was replaced, and (true,true) when the node was created.
         /// </summary>
-        public static (bool changed, bool modified) UpdateConfigurationNetworkHostName(IStorage storage, string hostName, ILogger logger)
+        public static (bool changed, bool modified) UpdateConfigurationNetworkHostName(this IStorage storage, string hostName, ILogger logger)
         {
             logger.Debug()?.Invoke($"hostName = {hostName}");
 
@@ -627,7 +627,7 @@ namespace FENVINIX.Foundation
         /// Brings the interface array in line with the given interfaces. "changed" means the array
         /// was created or removed, or its size changed. "modified" means storage was written.
         /// </summary>
-        public static (bool changed, bool modified) UpdateConfigurationNetworkInterfaces(IStorage storage, InterfaceInfo[] interfaces, ILogger logger)
+        public static (bool changed, bool modified) UpdateConfigurationNetworkInterfaces(this IStorage storage, InterfaceInfo[] interfaces, ILogger logger)
         {
             logger.Debug()?.Invoke($"interfaces = {interfaces.Length}");
 
@@ -1586,7 +1586,7 @@ namespace FENVINIX.Foundation
             return jsonRoot;
         }
 
-        public static bool IsAuxiliaryPresetsRoot(JsonObject node)
+        public static bool IsAuxiliaryPresetsRoot(this JsonObject node)
         {
             return string.Equals(node.GetOptionalPropertyString(StorageExtensions.PropertyAuxiliaryPresetsTag), StorageExtensions.PropertyAuxiliaryPresetsRoot);
         }
@@ -1937,7 +1937,7 @@ namespace FENVINIX.Foundation
         /// Reads "/Auxiliary/Presets" from storage and converts it back into deployment form.
         /// Returns null when the node is missing or not an object.
         /// </summary>
-        public static JsonObject? GetPresetsSynchronization(IStorage localStorage)
+        public static JsonObject? GetPresetsSynchronization(this IStorage localStorage)
         {
             var jsonRoot = localStorage.GetJson(PathAuxiliaryPresets);
             if ((jsonRoot == null) || (jsonRoot.GetValueKind() != JsonValueKind.Object))
@@ -2040,7 +2040,7 @@ namespace FENVINIX.Foundation
         {
             if (storage == null)
                 return defaultValue;
-            if (storage.GetParameter(path, "variant", out JsonElement element) != StorageErrorCode.NoError)
+            if (storage.GetParameter(path, "variant", out JsonElement element) != StorageDefinitions.Result.PathOk)
                 return defaultValue;
             // A variant that holds JSON null deserializes to null and falls back to the default. A
             // type mismatch makes Deserialize throw instead of falling back.
@@ -2058,7 +2058,7 @@ namespace FENVINIX.Foundation
         {
             if (storage == null)
                 return defaultValue;
-            if (storage.GetParameter(path, "variant", out JsonElement element) != StorageErrorCode.NoError)
+            if (storage.GetParameter(path, "variant", out JsonElement element) != StorageDefinitions.Result.PathOk)
                 return defaultValue;
             if (element.ValueKind == JsonValueKind.True)
                 return true;
@@ -2071,7 +2071,7 @@ namespace FENVINIX.Foundation
         {
             if (storage == null)
                 return defaultValue;
-            if (storage.GetParameter(path, "string", out JsonElement element) != StorageErrorCode.NoError)
+            if (storage.GetParameter(path, "string", out JsonElement element) != StorageDefinitions.Result.PathOk)
                 return defaultValue;
             if (element.ValueKind != JsonValueKind.String)
                 return defaultValue;
@@ -2082,7 +2082,7 @@ namespace FENVINIX.Foundation
         {
             if (storage == null)
                 return defaultValue;
-            if (storage.GetParameter(path, "number", out JsonElement element) != StorageErrorCode.NoError)
+            if (storage.GetParameter(path, "number", out JsonElement element) != StorageDefinitions.Result.PathOk)
                 return defaultValue;
             if (element.ValueKind != JsonValueKind.Number)
                 return defaultValue;
@@ -2112,7 +2112,7 @@ namespace FENVINIX.Foundation
         {
             if (storage == null)
                 return defaultValue;
-            if (storage.GetParameter(path, "norm", out JsonElement element) != StorageErrorCode.NoError)
+            if (storage.GetParameter(path, "norm", out JsonElement element) != StorageDefinitions.Result.PathOk)
                 return defaultValue;
             if (element.ValueKind != JsonValueKind.Number)
                 return defaultValue;

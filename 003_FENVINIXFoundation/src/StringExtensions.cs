@@ -17,7 +17,7 @@ public static partial class StringExtensions
         return ReplaceWhiteSpace().Replace(text, "");
     }
 
-    public static string ToSingleLine(JsonElement element)
+    public static string ToSingleLine(this JsonElement element)
     {
         return RemoveWhiteSpace(element.GetRawText());
     }

@@ -28,7 +28,7 @@ public class SubscriptionCache {
 
 #region Subscription
 
-    public SubscriptionResult Add (string subscriber, string asset, string path, string format, Action<JsonElement> publishNotify, Action<string, JsonElement> attributeNotify) {
+    public SubscriptionResult Add (string subscriber, string asset, string path, string format, Action<JsonElement> publishNotify, Action<string, JsonElement> attributeNotify = null) {
         // The entity map and the relation lists change together under SyncLock. Publish methods
         // take only the lock of each relation list, not SyncLock.
         lock (SyncLock) {

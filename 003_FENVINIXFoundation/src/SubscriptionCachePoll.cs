@@ -1,4 +1,4 @@
-using FENVINIX.Foundation.SubscriptionCacheTypes;
+using static FENVINIX.Foundation.SubscriptionCacheTypes;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;

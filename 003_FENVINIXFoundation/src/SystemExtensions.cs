@@ -2,7 +2,7 @@ namespace FENVINIX.Foundation;
 
 public static class SystemExtensions
 {
-    public static long? DateTimeToEpoch(DateTime? dateTime)
+    public static long? DateTimeToEpoch(this DateTime? dateTime)
     {
         // Rounds to whole milliseconds; the Kind of the value is ignored, so local times are not
         // shifted to UTC.
