@@ -104,11 +104,11 @@ public class ConfigurationManager
         // changes the stored state.
         Task.Run(() => { this.ChangedClient?.Invoke(client, state, value); });
       }
-      // With persistent set, the value is also written to the shared store, which raises
+      // With persistent set, a copy of the value is also written to the shared store, which raises
       // ChangedPersistent as well as ChangedClient.
       if (persistent)
       {
-        this.SetPersistent(state, value);
+        this.SetPersistent(state, value?.DeepClone());
       }
     }
   }

@@ -21,6 +21,7 @@ public class FoundationTests
         var manager = new ConfigurationManager(null);
         manager.SetPersistent("Network/Mode", "Redundant");
         manager.SetClient("view1", "Operation", "Home", false);
+        manager.SetClient("view2", "Zoom", 2, true);
         manager.Save(file);
 
         var loaded = new ConfigurationManager(null);
@@ -29,6 +30,7 @@ public class FoundationTests
         Assert.Equal("Redundant", (string)loaded.GetClient("view1", "Network/Mode", true));
         Assert.Null(loaded.GetClient("view1", "Network/Mode", false));
         Assert.Equal("Home", (string)manager.GetClient("view1", "Operation", false));
+        Assert.Equal(2, (int)loaded.GetPersistent("Zoom"));
     }
 
     [Theory]
