@@ -178,7 +178,17 @@ public class ControlApiConnection
 				// writer is completed and the channel is drained.
 				await foreach (var item in channel.Reader.ReadAllAsync().ConfigureAwait(false))
 				{
-					InternalProcessRequest(item);
+					try
+					{
+						InternalProcessRequest(item);
+					}
+					catch (Exception exception)
+					{
+						// A request missing a mandatory field gets the same 500 response as a
+						// parse failure, and the loop goes on.
+						_logger.Error()?.Invoke($"exception = {exception.Message}");
+						SendErrorResponse(exception.Message);
+					}
 				}
 
 				_logger.Debug()?.Invoke("Finish processing requests");
@@ -256,8 +266,8 @@ public class ControlApiConnection
 
 
 	/// <summary>
-	/// Exceptions thrown here (a missing topic or messages property, for example) are not caught
-	/// and would end the request loop.
+	/// Exceptions thrown here (a missing topic or messages property, for example) are caught by
+	/// the request loop.
 	/// </summary>
 	private void InternalProcessRequest(JsonElement jsonPayload)
 	{

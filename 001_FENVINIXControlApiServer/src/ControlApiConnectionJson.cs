@@ -90,7 +90,7 @@ public static class ControlApiConnectionJson
 		return response;
 	}
 
-	public static JsonObject CreateOkResponse(ControlApiRequest request, bool data = true)
+	public static JsonObject CreateOkResponse(this ControlApiRequest request, bool data = true)
 	{
 		var response = CreateResponse(request, data);
 		return SetOkResponse(response);

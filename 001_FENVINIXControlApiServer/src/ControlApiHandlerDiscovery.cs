@@ -143,7 +143,7 @@ namespace FENVINIX.ControlApi.Server
 
             try
             {
-                // Until the device reaches Done with a discovery service, every command, including
+                // Until the device reaches Initialized with a discovery service, every command, including
                 // unknown ones, is dropped without any response.
                 if (_localDevice?.DiscoveryService is not IDiscoveryService discoveryService)
                 {
@@ -208,10 +208,10 @@ namespace FENVINIX.ControlApi.Server
             {
                 _logger.Debug()?.Invoke($"state = {state}");
 
-                if (state == LocalDeviceHostDefinitions.LifecycleState.Done)
+                if (state == LocalDeviceHostDefinitions.LifecycleState.Initialized)
                 {
-                    // Only the Done state exposes a device; any other state clears it, so listener
-                    // and discovery commands stop until Done is reached again.
+                    // Only the Initialized state exposes a device; any other state clears it, so listener
+                    // and discovery commands stop until Initialized is reached again.
                     _localDevice = _localDeviceHost?.Device;
                 }
                 else
@@ -230,7 +230,7 @@ namespace FENVINIX.ControlApi.Server
             {
                 _logger.Debug()?.Invoke($"state = {state}");
 
-                if (state == LocalDeviceHostDefinitions.LifecycleState.Done)
+                if (state == LocalDeviceHostDefinitions.LifecycleState.Initialized)
                 {
                     // A null Services or an unregistered DiscoveryCache leaves the field null, and
                     // later subscribe requests then do nothing.

@@ -103,7 +103,7 @@ namespace FENVINIX.ControlApi.Server
 
             try
             {
-                // While services are not Done, every command, including unknown ones, is dropped
+                // While services are not Initialized, every command, including unknown ones, is dropped
                 // without any response.
                 if (_localEventLog is null)
                 {
@@ -145,9 +145,9 @@ namespace FENVINIX.ControlApi.Server
             {
                 _logger.Debug()?.Invoke($"state = {state}");
 
-                if (state == LocalDeviceHostDefinitions.LifecycleState.Done)
+                if (state == LocalDeviceHostDefinitions.LifecycleState.Initialized)
                 {
-                    // Resolved only when services reach Done; a null Services or unregistered log
+                    // Resolved only when services reach Initialized; a null Services or unregistered log
                     // leaves the field null.
                     _localEventLog = _localDeviceHost?.Services?.GetService<LocalEventLog>();
                 }

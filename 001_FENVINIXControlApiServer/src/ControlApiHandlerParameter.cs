@@ -199,9 +199,9 @@ namespace FENVINIX.ControlApi.Server
       lock (_syncLock)
       {
         _logger.Debug()?.Invoke($"state = {state}");
-        // The services are taken only while the host is Open; in any other state they are cleared,
+        // The services are taken only while the host is Initialized; in any other state they are cleared,
         // and commands then report that a service is unavailable or do nothing.
-        if (state == LocalDeviceHostDefinitions.LifecycleState.Open)
+        if (state == LocalDeviceHostDefinitions.LifecycleState.Initialized)
         {
           _provideParameterInformation = _localDeviceHost?.Services?.GetService<ISupportParameterInformation>();
           _subscribeParametersNotify = _localDeviceHost?.Services?.GetService<SubscribeParametersNotify>();

@@ -68,7 +68,7 @@ namespace FENVINIX.ControlApi.Server
             _logger.Debug()?.Invoke($"request = {request}");
             try
             {
-                // Until storage reports Started, every command is dropped without any reply to the
+                // Until storage reports Initialized, every command is dropped without any reply to the
                 // client.
                 if (_localStorage is not FENVINIX.Foundation.IStorage localStorage)
                 {
@@ -115,9 +115,9 @@ namespace FENVINIX.ControlApi.Server
             lock (_syncLock)
             {
                 _logger.Debug()?.Invoke($"state = {state}");
-                if (state == FENVINIX.Foundation.LocalDeviceHostDefinitions.LifecycleState.Started)
+                if (state == FENVINIX.Foundation.LocalDeviceHostDefinitions.LifecycleState.Initialized)
                 {
-                    // Any state other than Started, including later states after Started, clears
+                    // Any state other than Initialized, including later states after Initialized, clears
                     // the storage so requests stop touching it.
                     _localStorage = _localDeviceHost?.Storage;
                 }

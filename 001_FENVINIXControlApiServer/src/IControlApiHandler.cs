@@ -45,17 +45,17 @@ public interface IControlApiHandler
 		OnResponse?.Invoke(request, response);
 	}
 
-	void RespondOk(ControlApiRequest request, bool async)
+	void RespondOk(ControlApiRequest request, bool async = false)
 	{
 		Respond(request, ControlApiConnectionJson.CreateOkResponse (request), async);
 	}
 
-	void RespondOk(ControlApiRequest request, JsonNode value, bool async)
+	void RespondOk(ControlApiRequest request, JsonNode value, bool async = false)
 	{
 		Respond(request, ControlApiConnectionJson.CreateOkResponse(request, value), async);
 	}
 
-	void RespondError(ControlApiRequest request, string message, bool async)
+	void RespondError(ControlApiRequest request, string message, bool async = false)
 	{
 		Respond(request, ControlApiConnectionJson.CreateErrorResponse(request, message), async);
 	}

@@ -18,7 +18,7 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
 
     internal nint _ptrNativeDeviceActual;
 
-    private DiscoveryInfo _discoveryInfo;
+    private DiscoveryInfo _discoveryInfo = new();
 
     /// <summary>
     /// This field keeps the publish delegate alive for as long as this object lives. Native code
@@ -148,9 +148,9 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
 
         PreviousIsConnected = IsConnected;
 
-        // DeviceNull means the native side has lost the device. The flags are cleared directly and
+        // Lost means the native side has lost the device. The flags are cleared directly and
         // the native queries are skipped.
-        if (NetworkState == DeviceDefinitions.NetworkState.DeviceNull)
+        if (NetworkState == DeviceDefinitions.NetworkState.Lost)
         {
             _logger.Debug()?.Invoke($"reset callbacks lost >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} Ip = {_discoveryInfo.Ip}:{_discoveryInfo.Port} count = {_managedCallbacks.Count}");
 

@@ -234,7 +234,7 @@ namespace FENVINIX.HControl
                 {
                     _logger?.Debug()?.Invoke($"empty id : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} device = {{{device:x} : {deviceActual:x}}} count = {_discoveredDevices.Count} stateNew = {stateNew}-{newState} stateOld = {stateOld}-{oldState} jsonInfo = {jsonInfo.ToSingleLine()}");
                 }
-                else if (newState == NetworkState.lost || device == IntPtr.Zero || deviceActual == IntPtr.Zero)
+                else if (newState == NetworkState.Lost || device == IntPtr.Zero || deviceActual == IntPtr.Zero)
                 {
                     _logger?.Debug()?.Invoke($"lost : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} device = {{{device:x} : {deviceActual:x}}} count = {_discoveredDevices.Count} stateNew = {stateNew}-{newState} stateOld = {stateOld}-{oldState} jsonInfo = {jsonInfo.ToSingleLine()}");
                     var deviceToProcess = FindById(jsonInfo);
@@ -244,7 +244,7 @@ namespace FENVINIX.HControl
                         // The state is forced to lost here, so the consumer removes the entry even
                         // when the raw new state said otherwise. The old state is passed through
                         // unchanged.
-                        _channelStateCallbacks?.Writer.TryWrite(() => InternalNetworkStateChangedCallbackIn(deviceToProcess, jsonInfo, NetworkState.lost, oldState));
+                        _channelStateCallbacks?.Writer.TryWrite(() => InternalNetworkStateChangedCallbackIn(deviceToProcess, jsonInfo, NetworkState.Lost, oldState));
                     }
                     else
                     {
@@ -301,7 +301,7 @@ namespace FENVINIX.HControl
                 // Removal happens after the public callback. Handlers can still find a lost device
                 // in Devices while they handle the loss. The next event for the same actual
                 // pointer creates a fresh wrapper.
-                if (stateNew == NetworkState.lost)
+                if (stateNew == NetworkState.Lost)
                 {
                     _discoveredDevices.TryRemove(device._ptrNativeDeviceActual, out _);
                     _logger?.Debug()?.Invoke($"removed : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} device = {{{device.DangerousGetHandle():x} : {device._ptrNativeDeviceActual:x}}} count = {_discoveredDevices.Count} id = {device.DiscoveryInfo.Id} name = {device.DiscoveryInfo.Name} ip = {device.DiscoveryInfo.Ip}:{device.DiscoveryInfo.Port} stateNew = {stateNew} stateOld = {stateOld}");
@@ -335,9 +335,9 @@ namespace FENVINIX.HControl
                 // sent as "device".
                 var result = global::FENVINIX.HControl.Interop.discovery_service_set_mode((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value switch
                 {
-                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.device => "device",
-                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.controller => "controller",
-                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.router => "router",
+                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.Device => "device",
+                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.Controller => "controller",
+                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.Router => "router",
                     _ => "device"
                 }, _host._loggerNativeCallback);
                 if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
@@ -499,6 +499,29 @@ namespace FENVINIX.HControl
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
             var result = global::FENVINIX.HControl.Interop.discovery_service_keep_alive_all((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), false, _host._loggerNativeCallback);
             if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+        }
+
+        /// <summary>
+        /// Turns keep-alive on or off for the named devices only, one native call per device.
+        /// </summary>
+        public void EnableTcpDisco(string[] devices)
+        {
+            _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} devices = {string.Join(", ", devices)}");
+            foreach (var device in devices)
+            {
+                var result = global::FENVINIX.HControl.Interop.discovery_service_keep_alive((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), device, true, _host._loggerNativeCallback);
+                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            }
+        }
+
+        public void DisableTcpDisco(string[] devices)
+        {
+            _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} devices = {string.Join(", ", devices)}");
+            foreach (var device in devices)
+            {
+                var result = global::FENVINIX.HControl.Interop.discovery_service_keep_alive((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), device, false, _host._loggerNativeCallback);
+                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            }
         }
 
         /// <summary>

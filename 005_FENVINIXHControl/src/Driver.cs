@@ -381,7 +381,7 @@ internal class Driver : SafeHandle, IDriver
 		}
 	}
 
-	public unsafe (string hostName, InterfaceInfo[] interfaces) ListInterfaces()
+	public unsafe (string hostname, InterfaceInfo[] interfaces) ListInterfaces()
 	{
 		_logger.Debug()?.Invoke($"handle = {handle:x}");
 		string resultHostName = string.Empty;

@@ -13,34 +13,34 @@ public static class HControlExtensions
 {
     /// <summary>
     /// Picks the most verbose level the logger has enabled. For example, with only Warning enabled,
-    /// native output goes at LOG_LEVEL_WARN to logger.Warning(). With no level enabled, forwarding
+    /// native output goes at Warning to logger.Warning(). With no level enabled, forwarding
     /// is off and the sink is null.
     /// </summary>
     public static void SetLogger(ILogger logger)
     {
         if (logger.Debug() != null)
         {
-            Logger.Level = LogLevel.LOG_LEVEL_DEBUG;
+            Logger.Level = LogLevel.Debug;
             Logger.WriteToExternal = data => logger.Debug()?.Invoke(Encoding.UTF8.GetString(data));
         }
         else if (logger.Information() != null)
         {
-            Logger.Level = LogLevel.LOG_LEVEL_INFORMATION;
+            Logger.Level = LogLevel.Info;
             Logger.WriteToExternal = data => logger.Information()?.Invoke(Encoding.UTF8.GetString(data));
         }
         else if (logger.Warning() != null)
         {
-            Logger.Level = LogLevel.LOG_LEVEL_WARN;
+            Logger.Level = LogLevel.Warning;
             Logger.WriteToExternal = data => logger.Warning()?.Invoke(Encoding.UTF8.GetString(data));
         }
         else if (logger.Error() != null)
         {
-            Logger.Level = LogLevel.LOG_LEVEL_ERROR;
+            Logger.Level = LogLevel.Error;
             Logger.WriteToExternal = data => logger.Error()?.Invoke(Encoding.UTF8.GetString(data));
         }
         else
         {
-            Logger.Level = LogLevel.LOG_LEVEL_OFF;
+            Logger.Level = LogLevel.Silent;
             Logger.WriteToExternal = null;
         }
     }
@@ -48,7 +48,7 @@ public static class HControlExtensions
     /// Missing or unparsable values, such as "yes" or an empty entry, give false. Only "true" or
     /// "false", matched case-insensitively by bool.TryParse, are used as given.
     /// </summary>
-    public static bool IsDumpTraffic(IConfiguration configuration)
+    public static bool IsDumpTraffic(this IConfiguration configuration)
     {
         if (configuration == null) return false;
         if (bool.TryParse(configuration["HControl.Flags:DumpTraffic"], out bool value)) return value;

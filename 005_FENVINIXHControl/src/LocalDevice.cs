@@ -179,9 +179,9 @@ namespace FENVINIX.HControl;
             }
         }
 
-        public Func<CommandInfo, (bool isOk, string dataOut)> ExecuteCommandCallback { get; set; }
+        public Func<CommandInfo, (bool, string)> ExecuteCommandCallback { get; set; }
         public Func<SetIpInfo, bool> SetIpCallback { get; set; }
-        public Func<string, (bool isOk, string message)> EnterFirmwareUpdateModeCallback { get; set; }
+        public Func<string, (bool, string)> EnterFirmwareUpdateModeCallback { get; set; }
 
         private Wrappers.Interop.StringInBoolOutStringOutDelegate _executeCommandCallback;
 
