@@ -16,7 +16,7 @@ namespace FENVINIX.HControl.Wrappers
     {
     }
 
-    /// <summary>State of one discovered device handle (the device side is filled by the devices work).</summary>
+    /// <summary>State of one discovered device handle (a stand-in device, StandInDevices.cs).</summary>
     internal sealed partial class DeviceEngine
     {
         public bool IsConnected;

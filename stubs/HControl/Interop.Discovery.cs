@@ -1,6 +1,6 @@
 // Managed stand-in for the native device engine (the HControl native library), which is not here.
-// Discovery service, discovered device and file transfer functions. For now these keep the settings
-// and callbacks as state; no device is announced yet.
+// Discovery service, discovered device and file transfer functions. These keep the settings and
+// callbacks as state; the stand-in devices are announced by driver_run (StandInDevices.cs).
 
 using FENVINIX.Foundation;
 
@@ -165,11 +165,13 @@ namespace FENVINIX.HControl.Wrappers
         public static int discovered_device_poll_callback(nint device, StringInStringInDelegate callback, StringInDelegate logger) =>
             WithDevice(device, state => state.Poll = callback);
 
+        /// <summary>Connects a stand-in device at once and announces the change (StandInDevices.cs).</summary>
         public static int discovered_device_connect(nint device, StringInDelegate logger) =>
-            WithDevice(device, state => state.IsConnected = true);
+            WithDevice(device, state => state.SetConnected(true));
 
+        /// <summary>Disconnects, drops its subscriptions and polls, and announces the change.</summary>
         public static int discovered_device_disconnect(nint device, StringInDelegate logger) =>
-            WithDevice(device, state => state.IsConnected = false);
+            WithDevice(device, state => state.SetConnected(false));
 
         public static int discovered_device_is_static_route(nint device, out bool value, StringInDelegate logger) =>
             IsDevice(device, out value, _ => false);

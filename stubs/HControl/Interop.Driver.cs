@@ -25,17 +25,19 @@ namespace FENVINIX.HControl.Wrappers
             var engine = StateOf<DriverEngine>(driver);
             if (engine == null) return ErrorHandle;
             engine.Delete();
+            engine.ReleaseStandInDevices();
             FreeHandle(driver);
             Log(logger, LogLevel.Debug, $"driver_delete driver = {driver:x}");
             return Ok;
         }
 
-        /// <summary>Blocks until driver_delete.</summary>
+        /// <summary>Announces the stand-in devices, then blocks until driver_delete.</summary>
         public static int driver_run(nint driver, StringInDelegate logger)
         {
             var engine = StateOf<DriverEngine>(driver);
             if (engine == null) return ErrorHandle;
             Log(logger, LogLevel.Debug, $"driver_run start driver = {driver:x}");
+            engine.AnnounceStandInDevices(logger);
             engine.Run(logger);
             Log(logger, LogLevel.Debug, $"driver_run finish driver = {driver:x}");
             return Ok;

@@ -42,6 +42,11 @@ internal sealed class JsonModelEngine
     }
 
     /// <summary>
+    /// A model over a tree held in memory only, written to no file (a stand-in device's storage).
+    /// </summary>
+    internal JsonModelEngine(JsonObject root) => _root = root;
+
+    /// <summary>
     /// The model behind a handle from Create, or null for an unknown or deleted handle.
     /// </summary>
     internal static JsonModelEngine FromHandle(IntPtr handle) => Interop.StateOf<JsonModelEngine>(handle);
@@ -64,6 +69,8 @@ internal sealed class JsonModelEngine
 
     void Save()
     {
+        if (_file == null)
+            return;
         string temporary = _file + ".tmp";
         File.WriteAllText(temporary, _root.ToJsonString());
         File.Move(temporary, _file, true);
