@@ -31,11 +31,28 @@ public class ControlApp :
 {
     private ControlApiWebSocketServer _controlApiWebSocketServer;
 
+    /// <summary>
+    /// The loopback port the Control API WebSocket server listens on, null while it is not running.
+    /// </summary>
+    public int? ControlApiPort => _controlApiWebSocketServer?.ControlApiPort;
+
     void InitializeControlApi()
     {
         lock (_syncLock)
         {
             _logger.Debug()?.Invoke($"count = {_controlApiConnections.Count}");
+
+            // The optional persistent setting fixes the port; without it the server takes a free one.
+            int? port = ConfigurationManager.GetPersistent("ControlApi/Port") is System.Text.Json.Nodes.JsonValue value && value.TryGetValue<int>(out var number) ? number : null;
+
+            _controlApiWebSocketServer = new ControlApiWebSocketServer(_loggerFactory)
+            {
+                OnCreateConnection = CreateControlApiConnection,
+                OnDisposeConnection = DisposeControlApiConnection
+            };
+            _controlApiWebSocketServer.Start(System.Net.IPAddress.Loopback, port);
+
+            _logger.Information()?.Invoke($"Control API : address = {System.Net.IPAddress.Loopback} port = {_controlApiWebSocketServer.ControlApiPort}");
         }
     }
     void UninitializeControlApi()
@@ -247,7 +264,7 @@ public class ControlApp :
     }
     public event Action<string> DisplayNameChanged;
 
-    LocalDeviceHostDefinitions.LifecycleState _lifecycleState = LocalDeviceHostDefinitions.LifecycleState.Destroyed;
+    LocalDeviceHostDefinitions.LifecycleState _lifecycleState = LocalDeviceHostDefinitions.LifecycleState.Uninitialized;
     public LocalDeviceHostDefinitions.LifecycleState LifecycleState
     {
         get => _lifecycleState;
@@ -310,7 +327,10 @@ public class ControlApp :
         logger.LogAppInfo();
         HControlExtensions.LogVersion(logger);
 
-        WindowsSystemEventsExtensions.Initialize(logger);
+        if (OperatingSystem.IsWindows())
+        {
+            WindowsSystemEventsExtensions.Initialize(logger);
+        }
 
         _resourceMonitor?.Uninitialize();
         _resourceMonitor = new ResourceMonitor(logger);
@@ -350,7 +370,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState}");
 
-            if (LifecycleState == LocalDeviceHostDefinitions.LifecycleState.Created)
+            if (LifecycleState == LocalDeviceHostDefinitions.LifecycleState.Initialized)
             {
                 throw new InvalidOperationException();
             }
@@ -372,11 +392,11 @@ public class ControlApp :
 
                 if (!String.IsNullOrEmpty(GetPanelName())) DisplayName = "FENVINIX Control - " + GetPanelName();
 
-                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.Created;
+                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.Initialized;
             }
             catch (Exception e)
             {
-                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.Fault;
+                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToInitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
 
                 SentrySdk.CaptureException(e);
@@ -409,11 +429,11 @@ public class ControlApp :
                 UninitializeDevice();
                 UninitializeStorage();
 
-                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.Destroyed;
+                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.Uninitialized;
             }
             catch (Exception e)
             {
-                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.UninitializeFault;
+                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToUninitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
 
                 SentrySdk.CaptureException(e);
@@ -544,7 +564,7 @@ public class ControlApp :
 
         DeploymentBegin?.Invoke();
 
-        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Begin);
+        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Started);
 
         _localStorage.SetConfigurationDeviceState("Processing");
 
@@ -572,7 +592,7 @@ public class ControlApp :
             Services?.GetService<LocalEventLog>()?.LogDeploymentError(error);
         }
 
-        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Finish);
+        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Complete);
         DeploymentEnd?.Invoke();
     }
 
@@ -636,7 +656,7 @@ public class ControlApp :
 
         DeploymentBegin?.Invoke();
 
-        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Begin);
+        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Started);
 
         _localStorage.SetConfigurationDeviceState("Processing");
 
@@ -664,7 +684,7 @@ public class ControlApp :
             Services?.GetService<LocalEventLog>()?.LogPresetsDeployment();
         }
 
-        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Finish);
+        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Complete);
         DeploymentEnd?.Invoke();
     }
 
@@ -691,7 +711,7 @@ public class ControlApp :
 
         DeploymentBegin?.Invoke();
 
-        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Begin);
+        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Started);
 
         _localStorage.SetConfigurationDeviceState("Processing");
 
@@ -735,7 +755,7 @@ public class ControlApp :
             }
         }
 
-        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Finish);
+        ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Deployment, Foundation.LocalDeviceHostDefinitions.ResetPhase.Complete);
         DeploymentEnd?.Invoke();
 
         ReloadFrontEnd?.Invoke();
@@ -974,7 +994,7 @@ public class ControlApp :
     // ILocalDeviceHostSupport ******
     public ILocalDevice Device => _localDevice;
 
-    LocalDeviceHostDefinitions.LifecycleState _deviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Destroyed;
+    LocalDeviceHostDefinitions.LifecycleState _deviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Uninitialized;
     public LocalDeviceHostDefinitions.LifecycleState DeviceLifecycleState
     {
         get => _deviceLifecycleState;
@@ -1005,7 +1025,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState}");
 
-            if (StorageLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Created)
+            if (StorageLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Initialized)
             {
                 throw new InvalidOperationException();
             }
@@ -1013,7 +1033,7 @@ public class ControlApp :
             {
                 throw new InvalidOperationException();
             }
-            if (DeviceLifecycleState == LocalDeviceHostDefinitions.LifecycleState.Created)
+            if (DeviceLifecycleState == LocalDeviceHostDefinitions.LifecycleState.Initialized)
             {
                 throw new InvalidOperationException();
             }
@@ -1038,11 +1058,11 @@ public class ControlApp :
 
                 InitializeDeployment();
 
-                DeviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Created;
+                DeviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Initialized;
             }
             catch (Exception e)
             {
-                DeviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Fault;
+                DeviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToInitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
                 throw;
             }
@@ -1074,11 +1094,11 @@ public class ControlApp :
                 _localDevice?.Uninitialize();
                 _localDevice = null;
 
-                DeviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Destroyed;
+                DeviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Uninitialized;
             }
             catch (Exception e)
             {
-                DeviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.UninitializeFault;
+                DeviceLifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToUninitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
                 throw;
             }
@@ -1121,7 +1141,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState}");
 
-            if (StorageLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Created)
+            if (StorageLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Initialized)
             {
                 throw new InvalidOperationException();
             }
@@ -1129,7 +1149,7 @@ public class ControlApp :
             {
                 throw new InvalidOperationException();
             }
-            if (DeviceLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Created)
+            if (DeviceLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Initialized)
             {
                 throw new InvalidOperationException();
             }
@@ -1139,7 +1159,7 @@ public class ControlApp :
             }
 
             if (DeviceIoState == LocalDeviceHostDefinitions.DeviceIoState.Starting ||
-                DeviceIoState == LocalDeviceHostDefinitions.DeviceIoState.Started)
+                DeviceIoState == LocalDeviceHostDefinitions.DeviceIoState.Running)
             {
                 return;
             }
@@ -1148,8 +1168,8 @@ public class ControlApp :
             {
                 DeviceIoState = LocalDeviceHostDefinitions.DeviceIoState.Starting;
 
-                _localDevice.Driver.TlsLevel = DeviceDefinitions.TlsLevel.Disabled;
-                _localDevice.DiscoveryService.Mode = DeviceDefinitions.Mode.LockStep;
+                _localDevice.Driver.TlsLevel = DeviceDefinitions.TlsLevel.None;
+                _localDevice.DiscoveryService.Mode = DeviceDefinitions.Mode.Controller;
                 _localDevice.DiscoveryService.LockStepTimeout = ConfigurationManager.LockStepTimeout;
 
                 var (mac, interfaces) = _localDevice.Driver.ListInterfaces();
@@ -1184,7 +1204,7 @@ public class ControlApp :
                 _localDevice.DriverIoContinue = DriverIoContinue;
                 _localDevice.StartIo();
 
-                DeviceIoState = LocalDeviceHostDefinitions.DeviceIoState.Started;
+                DeviceIoState = LocalDeviceHostDefinitions.DeviceIoState.Running;
 
                 Services?.GetService<LocalEventLog>()?.LogDiscoveryStarted();
             }
@@ -1192,7 +1212,7 @@ public class ControlApp :
             {
                 _localStorage.SetConfigurationDeviceState(string.Empty);
 
-                DeviceIoState = LocalDeviceHostDefinitions.DeviceIoState.Fault;
+                DeviceIoState = LocalDeviceHostDefinitions.DeviceIoState.FailedToStart;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
             }
             finally
@@ -1281,7 +1301,7 @@ public class ControlApp :
                 level != Foundation.LocalDeviceHostDefinitions.ResetLevel.Device &&
                 level != Foundation.LocalDeviceHostDefinitions.ResetLevel.Logs &&
                 level != Foundation.LocalDeviceHostDefinitions.ResetLevel.Panel &&
-                level != Foundation.LocalDeviceHostDefinitions.ResetLevel.Full)
+                level != Foundation.LocalDeviceHostDefinitions.ResetLevel.Factory)
                 {
                     return (false, $"Command = {command.Command} at path = {command.Path} with argument = {command.Arguments?.ToJsonString()} cannot be executed at this moment");
                 }
@@ -1332,7 +1352,7 @@ public class ControlApp :
                     var result = cache.ExecuteRecall(collection, set, preset);
                     return ExecuteExtensions.PresetExecuteResultToExecuteResult("recall", collection, set, preset, result);
                 }
-                else if (ExecuteExtensions.IsValidPresetUpdateCommand(command.Command, command.Arguments, ref collection, ref set, ref preset))
+                else if (ExecuteExtensions.IsValidPresetUpdateCommand(command.Command, command.Arguments, out collection, out set, out preset))
                 {
                     var cache = Services?.GetService<PresetCache>();
                     if (cache == null)
@@ -1500,7 +1520,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"level = {level} state = {LifecycleState} local device state = {DeviceLifecycleState} local storage state = {StorageLifecycleState}");
 
-            level ??= Foundation.LocalDeviceHostDefinitions.ResetLevel.Full;
+            level ??= Foundation.LocalDeviceHostDefinitions.ResetLevel.Factory;
 
             switch (level)
             {
@@ -1537,7 +1557,7 @@ public class ControlApp :
                         Services?.GetService<LocalEventLog>()?.LogPanelRemovedInitiatedRemotely();
                     }
                     break;
-                case Foundation.LocalDeviceHostDefinitions.ResetLevel.Full:
+                case Foundation.LocalDeviceHostDefinitions.ResetLevel.Factory:
                     HandleResetLevelFactoryReset();
                     if (initiatedLocally.GetValueOrDefault())
                     {
@@ -1558,12 +1578,12 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke("");
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Logs, Foundation.LocalDeviceHostDefinitions.ResetPhase.Begin);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Logs, Foundation.LocalDeviceHostDefinitions.ResetPhase.Started);
 
             FileSystemExtensions.RemoveLogs(null, _logger);
             FileSystemExtensions.RemoveSupportBundles(null, _logger);
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Logs, Foundation.LocalDeviceHostDefinitions.ResetPhase.Finish);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Logs, Foundation.LocalDeviceHostDefinitions.ResetPhase.Complete);
         }
     }
 
@@ -1573,7 +1593,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke("Start");
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Device, Foundation.LocalDeviceHostDefinitions.ResetPhase.Begin);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Device, Foundation.LocalDeviceHostDefinitions.ResetPhase.Started);
 
             _localStorage.SetConfigurationDeviceState("Rebooting");
 
@@ -1587,7 +1607,7 @@ public class ControlApp :
             InitializeDevice();
             InitializeServices();
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Device, Foundation.LocalDeviceHostDefinitions.ResetPhase.Finish);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Device, Foundation.LocalDeviceHostDefinitions.ResetPhase.Complete);
 
             _logger.Debug()?.Invoke("Finish");
 
@@ -1601,7 +1621,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke("");
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Panel, Foundation.LocalDeviceHostDefinitions.ResetPhase.Begin);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Panel, Foundation.LocalDeviceHostDefinitions.ResetPhase.Started);
 
             _localStorage.SetConfigurationDeviceState("Processing");
 
@@ -1623,7 +1643,7 @@ public class ControlApp :
 
             _localStorage.SetConfigurationDeviceState(IsPanelAvailable() ? "Running" : "Idle");
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Panel, Foundation.LocalDeviceHostDefinitions.ResetPhase.Finish);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Panel, Foundation.LocalDeviceHostDefinitions.ResetPhase.Complete);
 
             Task.Run(() => { ReloadFrontEnd?.Invoke(); });
         }
@@ -1635,7 +1655,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke("");
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Full, Foundation.LocalDeviceHostDefinitions.ResetPhase.Begin);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Factory, Foundation.LocalDeviceHostDefinitions.ResetPhase.Started);
 
             _localStorage.SetConfigurationDeviceState("Rebooting");
 
@@ -1667,7 +1687,7 @@ public class ControlApp :
             InitializeDevice();
             InitializeServices();
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Full, Foundation.LocalDeviceHostDefinitions.ResetPhase.Finish);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Factory, Foundation.LocalDeviceHostDefinitions.ResetPhase.Complete);
 
             Task.Run(() => { ReloadFrontEnd?.Invoke(); });
         }
@@ -1679,7 +1699,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke("");
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Device, Foundation.LocalDeviceHostDefinitions.ResetPhase.Begin);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Device, Foundation.LocalDeviceHostDefinitions.ResetPhase.Started);
 
             _localStorage.SetConfigurationDeviceState("Rebooting");
 
@@ -1689,7 +1709,7 @@ public class ControlApp :
             InitializeDevice();
             InitializeServices();
 
-            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Device, Foundation.LocalDeviceHostDefinitions.ResetPhase.Finish);
+            ResetChanged?.Invoke(Foundation.LocalDeviceHostDefinitions.ResetLevel.Device, Foundation.LocalDeviceHostDefinitions.ResetPhase.Complete);
         }
     }
 
@@ -1758,7 +1778,7 @@ public class ControlApp :
     // ILocalDeviceHostSupport *****
     public IServiceProvider Services { get; private set; }
 
-    LocalDeviceHostDefinitions.LifecycleState _servicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Destroyed;
+    LocalDeviceHostDefinitions.LifecycleState _servicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Uninitialized;
     public LocalDeviceHostDefinitions.LifecycleState ServicesLifecycleState
     {
         get => _servicesLifecycleState;
@@ -1777,7 +1797,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState}");
 
-            if (StorageLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Created)
+            if (StorageLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Initialized)
             {
                 throw new InvalidOperationException();
             }
@@ -1785,7 +1805,7 @@ public class ControlApp :
             {
                 throw new InvalidOperationException();
             }
-            if (DeviceLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Created)
+            if (DeviceLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Initialized)
             {
                 throw new InvalidOperationException();
             }
@@ -1844,11 +1864,11 @@ public class ControlApp :
                 InitializeServiceDependencies();
                 InitializeServicesData();
 
-                ServicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Created;
+                ServicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Initialized;
             }
             catch (Exception e)
             {
-                ServicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Fault;
+                ServicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToInitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
                 throw;
             }
@@ -1884,11 +1904,11 @@ public class ControlApp :
 
                 Services = null;
 
-                ServicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Destroyed;
+                ServicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Uninitialized;
             }
             catch (Exception e)
             {
-                ServicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.UninitializeFault;
+                ServicesLifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToUninitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
                 throw;
             }
@@ -2015,7 +2035,7 @@ public class ControlApp :
     // ILocalDeviceHostSupport ******
     public IStorage Storage => _localStorage;
 
-    LocalDeviceHostDefinitions.LifecycleState _storageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Destroyed;
+    LocalDeviceHostDefinitions.LifecycleState _storageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Uninitialized;
     public LocalDeviceHostDefinitions.LifecycleState StorageLifecycleState
     {
         get => _storageLifecycleState;
@@ -2149,7 +2169,7 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState}");
 
-            if (StorageLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Destroyed)
+            if (StorageLifecycleState != LocalDeviceHostDefinitions.LifecycleState.Uninitialized)
             {
                 throw new InvalidOperationException();
             }
@@ -2181,11 +2201,11 @@ public class ControlApp :
                     throw new Exception("Error creating instance of local storage");
                 }
 
-                StorageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Created;
+                StorageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Initialized;
             }
             catch (Exception e)
             {
-                StorageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Fault;
+                StorageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToInitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
                 throw;
             }
@@ -2209,11 +2229,11 @@ public class ControlApp :
                 (_localStorage as IDisposable)?.Dispose();
                 _localStorage = null;
 
-                StorageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Destroyed;
+                StorageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.Uninitialized;
             }
             catch (Exception e)
             {
-                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.UninitializeFault;
+                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToUninitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
                 throw;
             }
@@ -2322,7 +2342,7 @@ public class ControlApp :
         return LoggingExtensions.GetLogLevel(Path.Combine(Directory.GetCurrentDirectory(), LoggingExtensions.FileConfigLogging), path, _logger);
     }
 
-    public void SetLogLevel(IEnumerable<(string Path, Microsoft.Extensions.Logging.LogLevel Level)> level)
+    public void SetLogLevel(IEnumerable<(string path, Microsoft.Extensions.Logging.LogLevel level)> level)
     {
         lock (_syncLock)
         {

@@ -71,6 +71,7 @@ public static class MauiProgram
         builder.Services.AddMauiBlazorWebView();
         builder.ConfigureLifecycleEvents(events =>
         {
+#if WINDOWS
             events.AddWindows(windowsLifecycleBuilder =>
             {
                 // A single WindowState is shared by every window created through this callback.
@@ -83,6 +84,7 @@ public static class MauiProgram
                     windowState.Attach(window.AppWindow, controlAppApp.ConfigurationManager);
                 });
             });
+#endif
         });
         // One ControlApp is shared by the window callback, the page and the front end.
         builder.Services.AddSingleton<ControlApp>();

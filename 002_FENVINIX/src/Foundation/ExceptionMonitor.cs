@@ -33,11 +33,13 @@ public class ExceptionMonitor {
         // being read. Logging happens late, and only after garbage collection.
         TaskScheduler.UnobservedTaskException += new EventHandler<UnobservedTaskExceptionEventArgs>(LogUnobservedTaskException);
 
+#if WINDOWS
         _logger.Debug()?.Invoke("ExceptionMonitor.Initialize >> Windows specific");
         Microsoft.UI.Xaml.Application.Current.UnhandledException -= new Microsoft.UI.Xaml.UnhandledExceptionEventHandler(LogMicrosoftUnhandledException);
         // Application.Current must already exist, so Initialize can only run after the WinUI
         // application object is created.
         Microsoft.UI.Xaml.Application.Current.UnhandledException += new Microsoft.UI.Xaml.UnhandledExceptionEventHandler(LogMicrosoftUnhandledException);
+#endif
     }
 
     /// <summary>
@@ -49,8 +51,10 @@ public class ExceptionMonitor {
         AppDomain.CurrentDomain.FirstChanceException -= new EventHandler<FirstChanceExceptionEventArgs>(LogFirstChanceException);
         AppDomain.CurrentDomain.UnhandledException -= new System.UnhandledExceptionEventHandler(LogUnhandledException);
         TaskScheduler.UnobservedTaskException -= new EventHandler<UnobservedTaskExceptionEventArgs>(LogUnobservedTaskException);
+#if WINDOWS
         _logger.Debug()?.Invoke("ExceptionMonitor.Uninitialize >> Windows specific");
         Microsoft.UI.Xaml.Application.Current.UnhandledException -= new Microsoft.UI.Xaml.UnhandledExceptionEventHandler(LogMicrosoftUnhandledException);
+#endif
     }
 
     private void LogFirstChanceException(object? sender, FirstChanceExceptionEventArgs args) {
@@ -71,6 +75,7 @@ public class ExceptionMonitor {
         _logger?.Critical()?.Invoke("ExceptionMonitor Unobserved Task Stack = " + args.Exception.StackTrace);
     }
 
+#if WINDOWS
     /// <summary>
     /// This handler only logs and leaves Handled untouched, so the XAML framework's default outcome
     /// for the error still applies.
@@ -79,4 +84,5 @@ public class ExceptionMonitor {
         _logger?.Critical()?.Invoke("ExceptionMonitor Windows Unhandled = " + args.Exception.Message);
         _logger?.Critical()?.Invoke("ExceptionMonitor Windows Unhandled Stack = " + args.Exception.StackTrace);
     }
+#endif
 }

@@ -40,7 +40,7 @@ namespace FENVINIX.Maui
         /// battery property. Each write goes through the Debug() accessor with a null-conditional
         /// call, so nothing is formatted when that accessor returns null.
         /// </summary>
-        public static void LogAppInfo(ILogger logger)
+        public static void LogAppInfo(this ILogger logger)
         {
             logger.Debug()?.Invoke($"TimeZoneInfo >> Id = {TimeZoneInfo.Local.Id} DisplayName = {TimeZoneInfo.Local.DisplayName}");
             logger.Debug()?.Invoke($"AppDomain >> FriendlyName = {AppDomain.CurrentDomain.FriendlyName}");

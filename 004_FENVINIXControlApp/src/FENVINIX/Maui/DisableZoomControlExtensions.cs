@@ -7,6 +7,7 @@ namespace FENVINIX.Maui
     {
         public static void DisableZoomControl(this BlazorWebView blazorWebView)
         {
+#if WINDOWS
             // The native WebView2 exists only after a handler is attached, so this waits for
             // HandlerChanged; a detached, null handler is skipped.
             blazorWebView.HandlerChanged += (sender, args) =>
@@ -24,6 +25,7 @@ namespace FENVINIX.Maui
                     };
                 }
             };
+#endif
         }
     }
 }
