@@ -83,6 +83,12 @@ namespace FENVINIX.HControl.Wrappers
             {
                 engine.AddListener(IPAddress.Loopback, port, logger);
                 if (engine.UseIp6) engine.AddListener(IPAddress.IPv6Loopback, port, logger);
+                // Then this machine's own addresses on every interface that is up.
+                foreach (var address in System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                    .Where(n => n.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up)
+                    .SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(a => a.Address)
+                    .Where(a => !IPAddress.IsLoopback(a) && (a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork || (engine.UseIp6 && !a.IsIPv6LinkLocal))))
+                    engine.AddListener(address, port, logger);
             });
 
         public static int driver_remove_listener1(nint driver, string ip, ushort port, StringInDelegate logger)

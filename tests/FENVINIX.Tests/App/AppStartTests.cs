@@ -1,10 +1,5 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Text;
 
 namespace FENVINIX.Tests.App;
 
@@ -12,13 +7,11 @@ namespace FENVINIX.Tests.App;
 /// The program started the way the README starts it: the MauiHost in a temporary working folder, stopped with
 /// SIGTERM (the host treats it as Ctrl+C).
 /// </summary>
+[Collection("Program")]
 public sealed class AppStartTests : IDisposable
 {
     private readonly string _folder = Directory.CreateTempSubdirectory("fenvinix-app-").FullName;
     private readonly List<Process> _started = [];
-
-    [DllImport("libc", SetLastError = true)]
-    private static extern int kill(int pid, int signal);
 
     public void Dispose()
     {
@@ -33,39 +26,33 @@ public sealed class AppStartTests : IDisposable
     [Fact]
     public async Task Start_ReachesReadyWithControlApi_AndStopSavesConfiguration()
     {
-        var port = FreePort();
+        var port = ProgramFixture.FreePort();
         var config = JsonNode.Parse(ConfigurationExtensions.DefaultsRelease).AsObject();
         config["Application"]["Eula"]["Accepted"] = true;
         config["ControlApi"] = new JsonObject { ["Port"] = port };
         File.WriteAllText(Path.Combine(_folder, ConfigurationExtensions.FileConfigApplication), config.ToJsonString());
 
-        var host = StartHost(_folder);
-        Assert.Equal($"MauiHost: state = Initialized control api = ws://127.0.0.1:{port}/", await ReadLine(host, "MauiHost: state"));
+        var host = Started(ProgramFixture.StartHost(_folder));
+        Assert.Equal($"MauiHost: state = Initialized control api = ws://127.0.0.1:{port}/", await ProgramFixture.ReadLine(host, "MauiHost: state"));
         Assert.All(["MyTemplate.json", "MyStorage.json", "MyDescriptor.json"], file => Assert.True(File.Exists(Path.Combine(_folder, file)), file));
 
-        using (var client = new ClientWebSocket())
+        await using (var client = await ApiClient.Connect(port))
         {
-            await client.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), Timeout());
-            Assert.True((await Receive(client)).TryGetProperty("connectionId", out _));
             foreach (var command in new[] { "GetLifecycleState", "GetStorageLifecycleState", "GetDeviceLifecycleState", "GetServicesLifecycleState" })
             {
-                var request = $$$"""{"connectionId":"c","topic":"LOCAL_DEVICE_HOST","commandId":"{{{command}}}","data":{"command":"{{{command}}}"}}""";
-                await client.SendAsync(Encoding.UTF8.GetBytes(request), WebSocketMessageType.Text, true, Timeout());
-                var reply = await Receive(client);
+                var reply = await client.Request("LOCAL_DEVICE_HOST", new { command });
                 Assert.Equal(200, reply.GetProperty("status").GetInt32());
                 Assert.Equal("Initialized", reply.GetProperty("data").GetProperty("value").GetString());
             }
         }
 
         // A second start while the program runs exits at once, before it touches its working folder.
-        var second = StartHost(Path.Combine(_folder, "second"));
-        await second.WaitForExitAsync(Timeout());
+        var second = Started(ProgramFixture.StartHost(Path.Combine(_folder, "second")));
+        await second.WaitForExitAsync(ProgramFixture.Timeout());
         Assert.Equal(0, second.ExitCode);
         Assert.False(File.Exists(Path.Combine(_folder, "second", ConfigurationExtensions.FileConfigApplication)));
 
-        Assert.Equal(0, kill(host.Id, 15));
-        Assert.Equal("MauiHost: state = Uninitialized", await ReadLine(host, "MauiHost: state"));
-        await host.WaitForExitAsync(Timeout());
+        Assert.Equal("MauiHost: state = Uninitialized", await ProgramFixture.Stop(host));
         Assert.Equal(0, host.ExitCode);
 
         // Saved at Destroying: a first launch of a packaged app withdraws the licence acceptance.
@@ -79,42 +66,9 @@ public sealed class AppStartTests : IDisposable
         Assert.Contains($"Control API : address = 127.0.0.1 port = {port}", reader.ReadToEnd());
     }
 
-    private Process StartHost(string folder)
+    private Process Started(Process process)
     {
-        var info = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            RedirectStandardInput = true,
-            RedirectStandardOutput = true,
-        };
-        info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "MauiHost.dll"));
-        info.ArgumentList.Add(folder);
-        var process = Process.Start(info);
         _started.Add(process);
         return process;
     }
-
-    private static async Task<string> ReadLine(Process process, string prefix)
-    {
-        string line;
-        while ((line = await process.StandardOutput.ReadLineAsync(Timeout())) != null && !line.StartsWith(prefix)) { }
-        return line;
-    }
-
-    private static async Task<JsonElement> Receive(ClientWebSocket client)
-    {
-        var buffer = new byte[65536];
-        var result = await client.ReceiveAsync(buffer, Timeout());
-        return JsonDocument.Parse(buffer.AsMemory(0, result.Count)).RootElement;
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    private static CancellationToken Timeout() => new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token;
 }

@@ -36,10 +36,8 @@ public class LocalDeviceTests : IDisposable
     public void StartIo_listens_on_loopback_and_Uninitialize_reports_a_clean_stop()
     {
         _device.AddListenersNonRedundant();
-        var listeners = _device.Driver.Listeners.ToArray();
-        Assert.NotEmpty(listeners);
-        Assert.All(listeners, listener => Assert.True(IPAddress.IsLoopback(listener.Address)));
-        using (var client = new TcpClient()) client.Connect(listeners[0]);
+        var loopback = _device.Driver.Listeners.First(listener => IPAddress.IsLoopback(listener.Address));
+        using (var client = new TcpClient()) client.Connect(loopback);
 
         Task stopped = null;
         _device.DriverIoContinue = task => stopped = task;
@@ -50,7 +48,7 @@ public class LocalDeviceTests : IDisposable
         Assert.True(stopped.IsCompletedSuccessfully);
         Assert.Equal("", _storage.GetConfigurationDeviceState());
         using var late = new TcpClient();
-        Assert.Throws<SocketException>(() => late.Connect(listeners[0]));
+        Assert.Throws<SocketException>(() => late.Connect(loopback));
     }
 
     [Fact]
