@@ -66,6 +66,9 @@ public class AssetStorage : IAssetStorage, ISupportParameterInformation, ISuppor
       return default;
     }
     JsonObject definition = ControlApiExtensions.DefinitionControlApiFromHControl(asset, path, Storage);
+    if (definition == null) {
+      return default;
+    }
     JsonElement parameterInformation = JsonSerializer.SerializeToElement(definition);
     return parameterInformation;
   }

@@ -353,11 +353,11 @@ public class ControlApp :
             {
                 if (AppInfo.Current.PackagingModel == AppPackagingModel.Unpackaged)
                 {
-                    ConfigurationManager.SetPersistent("Application/Eula/Accepted", JsonExtensions.ValueTrue);
+                    ConfigurationManager.SetPersistent("Application/Eula/Accepted", JsonExtensions.ValueTrue.DeepClone());
                 }
                 else
                 {
-                    ConfigurationManager.SetPersistent("Application/Eula/Accepted", JsonExtensions.ValueFalse);
+                    ConfigurationManager.SetPersistent("Application/Eula/Accepted", JsonExtensions.ValueFalse.DeepClone());
                 }
                 ConfigurationManager.SetPersistent("Application/Eula/Timestamp", null);
             }
@@ -379,14 +379,14 @@ public class ControlApp :
             {
                 LifecycleState = LocalDeviceHostDefinitions.LifecycleState.Initializing;
 
-                Services?.GetService<LocalEventLog>()?.LogApplicationStarted(MauiExtensions.GetVersionString());
-
                 _networkProbe = new NetworkProbe(_logger);
                 _networkProbe.Initialize();
 
                 InitializeStorage();
                 InitializeDevice();
                 InitializeServices();
+
+                Services?.GetService<LocalEventLog>()?.LogApplicationStarted(MauiExtensions.GetVersionString());
 
                 InitializeControlApi();
 

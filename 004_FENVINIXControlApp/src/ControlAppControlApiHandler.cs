@@ -83,10 +83,24 @@ public partial class ControlAppControlApiHandler
     }
 
     /// <summary>
+    /// Formatting the request reads every mandatory field, so a request that lacks one throws here,
+    /// to the connection's request loop, which answers it with an error, and not in the async part
+    /// below, where the throw (its log line and its catch read the same fields) would end the
+    /// process.
+    /// </summary>
+    public void ProcessRequest(
+        ControlApiRequest request)
+    {
+        _ = request.ToString();
+
+        ProcessRequestAsync(request);
+    }
+
+    /// <summary>
     /// Being async void, this returns to the caller at the first await; responses and errors are
     /// sent from inside, never through a returned task.
     /// </summary>
-    public async void ProcessRequest(
+    private async void ProcessRequestAsync(
         ControlApiRequest request)
     {
         _logger.Debug()?.Invoke($"request = {request}");

@@ -42,6 +42,8 @@ public class LocalDeviceTests : IDisposable
         Task stopped = null;
         _device.DriverIoContinue = task => stopped = task;
         _device.StartIo();
+        // The run loop is on a pool thread; a delete before it has begun leaves nothing to run.
+        Assert.True(SpinWait.SpinUntil(() => _device.DriverIo.Status == TaskStatus.Running, 5000));
         _storage.SetConfigurationDeviceState("Running");
         _device.Uninitialize();
 
