@@ -222,17 +222,15 @@ public static partial class LoggingExtensions
 {
     public delegate void LogFunc(string message = "", params object[] args);
 
-    public static LogFunc? Debug(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Debug);
-    public static LogFunc? Information(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Information);
-    public static LogFunc? Warning(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Warning);
-    public static LogFunc? Error(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Error);
-    public static LogFunc? Critical(this ILogger? logger) => logger.At(Microsoft.Extensions.Logging.LogLevel.Critical);
-
     /// <summary>
-    /// Null for a null logger or a disabled level, so the message is not even built.
+    /// Null for a null logger or a disabled level, so the message is not even built. The delegate
+    /// is the logging call itself, so the log's call site is the caller's.
     /// </summary>
-    private static LogFunc? At(this ILogger? logger, Microsoft.Extensions.Logging.LogLevel level) =>
-        logger is null || !logger.IsEnabled(level) ? null : (message, args) => logger.Log(level, message, args);
+    public static LogFunc? Debug(this ILogger? logger) => logger?.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Debug) == true ? logger.LogDebug : null;
+    public static LogFunc? Information(this ILogger? logger) => logger?.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Information) == true ? logger.LogInformation : null;
+    public static LogFunc? Warning(this ILogger? logger) => logger?.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Warning) == true ? logger.LogWarning : null;
+    public static LogFunc? Error(this ILogger? logger) => logger?.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Error) == true ? logger.LogError : null;
+    public static LogFunc? Critical(this ILogger? logger) => logger?.IsEnabled(Microsoft.Extensions.Logging.LogLevel.Critical) == true ? logger.LogCritical : null;
 
     /// <summary>
     /// Passes on only the entries at or above the level fixed at creation, so a later change to
