@@ -267,7 +267,7 @@ public class ControlApiConnection
 
 	/// <summary>
 	/// Exceptions thrown here (a missing topic or messages property, for example) are caught by
-	/// the request loop.
+	/// the request loop; those of a batched message are caught per message.
 	/// </summary>
 	private void InternalProcessRequest(JsonElement jsonPayload)
 	{
@@ -281,7 +281,17 @@ public class ControlApiConnection
 			{
 				// Each message is routed by its own topic, so the same-topic rule is not enforced
 				// here.
-				InternalProcessRequestSingle(messages[i]);
+				try
+				{
+					InternalProcessRequestSingle(messages[i]);
+				}
+				catch (Exception exception)
+				{
+					// A message missing its topic gets the 500 response, and the rest of the
+					// batch is still handled.
+					_logger.Error()?.Invoke($"exception = {exception.Message}");
+					SendErrorResponse(exception.Message);
+				}
 			}
 
 			_logger.Debug()?.Invoke($"bundle end >> start = {jsonPayload.Start} length = {jsonPayload.Length} messages = {messages.GetArrayLength()}");

@@ -69,6 +69,7 @@ public sealed class ControlApiWebSocketServerTests : IAsyncLifetime
     [Theory]
     [InlineData("""{"connectionId":"c","topic":"LOGGER","commandId":"1","data":{"command":""}}""")]
     [InlineData("""{"connectionId":"c","commandId":"1","data":{"command":"GetLogLevel"}}""")]
+    [InlineData("""{"connectionId":"c","type":"batched"}""")]
     public async Task MissingMandatoryField_GetsErrorReply_AndConnectionKeepsServing(string request)
     {
         await Receive();
@@ -77,6 +78,18 @@ public sealed class ControlApiWebSocketServerTests : IAsyncLifetime
         Assert.Equal(500, (await Receive()).GetProperty("status").GetInt32());
 
         await Send("""{"connectionId":"c","topic":"LOGGER","commandId":"2","data":{"command":"GetLogLevel"}}""");
+        var reply = await Receive();
+        Assert.Equal(200, reply.GetProperty("status").GetInt32());
+        Assert.Equal("2", reply.GetProperty("commandId").GetString());
+    }
+
+    [Fact]
+    public async Task BatchedMessageMissingTopic_GetsErrorReply_AndTheRestOfTheBatchIsServed()
+    {
+        await Receive();
+        await Send("""{"connectionId":"c","type":"batched","messages":[{"connectionId":"c","commandId":"1","data":{"command":"GetLogLevel"}},{"connectionId":"c","topic":"LOGGER","commandId":"2","data":{"command":"GetLogLevel"}}]}""");
+
+        Assert.Equal(500, (await Receive()).GetProperty("status").GetInt32());
         var reply = await Receive();
         Assert.Equal(200, reply.GetProperty("status").GetInt32());
         Assert.Equal("2", reply.GetProperty("commandId").GetString());
