@@ -128,11 +128,15 @@ namespace FENVINIX.ControlApi.Server
         private void OnClientDisconnected(DisconnectionEventArgs arguments)
         {
             _logger.Debug()?.Invoke($"client = {arguments.Client}");
-            // Quick check outside the lock; repeated under the lock because another thread may
-            // remove the entry in between.
-            if (!_connections.TryGetValue(arguments.Client.Guid, out var connection))
+            // Quick check under the lock; repeated under the lock again because another thread
+            // may remove the entry in between.
+            ControlApiConnection connection;
+            lock (_syncLock)
             {
-                return;
+                if (!_connections.TryGetValue(arguments.Client.Guid, out connection))
+                {
+                    return;
+                }
             }
 
             lock (_syncLock)
@@ -155,10 +159,15 @@ namespace FENVINIX.ControlApi.Server
 
         private void OnMessageReceived(MessageReceivedEventArgs arguments)
         {
-            // Messages from clients with no registered connection are dropped.
-            if (!_connections.TryGetValue(arguments.Client.Guid, out var connection))
+            // Messages from clients with no registered connection are dropped. The lookup takes
+            // the lock because connects and disconnects change the dictionary on other threads.
+            ControlApiConnection connection;
+            lock (_syncLock)
             {
-                return;
+                if (!_connections.TryGetValue(arguments.Client.Guid, out connection))
+                {
+                    return;
+                }
             }
 
             connection.ProcessRequest(arguments.Data.AsSpan());
