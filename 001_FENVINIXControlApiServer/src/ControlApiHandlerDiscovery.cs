@@ -165,7 +165,7 @@ namespace FENVINIX.ControlApi.Server
 
                     case ControlApiHandlerDiscoveryJson.CommandSetDiscoInterval:
                         // A missing or non-numeric "interval" throws inside the accessor and is
-                        // only logged by the catch below; no error response is sent.
+                        // answered with an error response by the catch below.
                         discoveryService.UdpDiscoInterval = request.Interval;
                         break;
 
@@ -181,7 +181,7 @@ namespace FENVINIX.ControlApi.Server
 
                     case ControlApiHandlerDiscoveryJson.CommandSubscribeDiscovery:
                         _subscribeRequestDiscovery = request;
-                        // Replays current cache entries and then attaches to cache events; with no
+                        // Attaches to cache events and then replays current cache entries; with no
                         // cache resolved yet, the request is stored but nothing is attached.
                         SubscribeDiscoveryCache();
                         break;
@@ -199,6 +199,7 @@ namespace FENVINIX.ControlApi.Server
             catch (Exception exception)
             {
                 _logger.Error()?.Invoke($"exception = {exception.Message} request = {request}");
+                ((IControlApiHandler)this).RespondError(request, exception.Message);
             }
         }
 
@@ -207,6 +208,9 @@ namespace FENVINIX.ControlApi.Server
             lock (_syncLock)
             {
                 _logger.Debug()?.Invoke($"state = {state}");
+
+                // Detached from the old device's listeners before the device is replaced or cleared.
+                ((INotifyCollectionChanged?)_localDevice?.Driver?.Listeners)?.CollectionChanged -= LocalDeviceListenersCollectionChanged;
 
                 if (state == LocalDeviceHostDefinitions.LifecycleState.Initialized)
                 {
@@ -219,7 +223,6 @@ namespace FENVINIX.ControlApi.Server
                     _localDevice = null;
                 }
 
-                ((INotifyCollectionChanged?)_localDevice?.Driver?.Listeners)?.CollectionChanged -= LocalDeviceListenersCollectionChanged;
                 ((INotifyCollectionChanged?)_localDevice?.Driver?.Listeners)?.CollectionChanged += LocalDeviceListenersCollectionChanged;
             }
         }
@@ -235,9 +238,16 @@ namespace FENVINIX.ControlApi.Server
                     // A null Services or an unregistered DiscoveryCache leaves the field null, and
                     // later subscribe requests then do nothing.
                     _discoveryCache = _localDeviceHost?.Services?.GetService<DiscoveryCache>();
+                    // A discovery subscription still held goes on with the new cache.
+                    if (_subscribeRequestDiscovery is not null)
+                    {
+                        SubscribeDiscoveryCache();
+                    }
                 }
                 else
                 {
+                    // The cache events are detached before the cache is dropped.
+                    UnsubscribeDiscoveryCache();
                     _discoveryCache = null;
                 }
             }
@@ -311,17 +321,8 @@ namespace FENVINIX.ControlApi.Server
                 return;
             }
 
-            // Values are copied to an array before the loop so cache changes arriving during the
-            // replay cannot invalidate the enumeration.
-            var deviceHandlers = _discoveryCache.Devices.Values.ToArray();
-
-            for (int i = 0; i < deviceHandlers.Length; ++i)
-            {
-                NotifyDiscoveryCacheHandler(deviceHandlers[i], "current");
-            }
-
-            // The replay runs before the handlers are attached, so an entry added between the copy
-            // and the attach is never reported.
+            // The handlers are attached before the replay, so an entry added meanwhile is reported
+            // as added, as current, or both.
             _discoveryCache.Started -= DiscoveryCacheStarted;
             _discoveryCache.Started += DiscoveryCacheStarted;
             _discoveryCache.Stopping -= DiscoveryCacheStopping;
@@ -332,6 +333,15 @@ namespace FENVINIX.ControlApi.Server
             _discoveryCache.Added += DiscoveryCacheHandlerAdded;
             _discoveryCache.Changed -= DiscoveryCacheHandlerChanged;
             _discoveryCache.Changed += DiscoveryCacheHandlerChanged;
+
+            // Values are copied to an array before the loop so cache changes arriving during the
+            // replay cannot invalidate the enumeration.
+            var deviceHandlers = _discoveryCache.Devices.Values.ToArray();
+
+            for (int i = 0; i < deviceHandlers.Length; ++i)
+            {
+                NotifyDiscoveryCacheHandler(deviceHandlers[i], "current");
+            }
         }
 
         private void UnsubscribeDiscoveryCache()
