@@ -105,7 +105,7 @@ namespace FENVINIX.ControlApi.Server
             {
                 // While services are not Initialized, every command, including unknown ones, is dropped
                 // without any response.
-                if (_localEventLog is null)
+                if (_localEventLog is not LocalEventLog localEventLog)
                 {
                     return;
                 }
@@ -113,13 +113,13 @@ namespace FENVINIX.ControlApi.Server
                 switch (request.Command)
                 {
                     case ControlApiHandlerEventLogJson.CommandLog:
-                        // All three fields are mandatory; a missing one throws and is only logged
-                        // below, so the client gets no reply.
-                        _localEventLog.LogEvent(request.Priority, request.Category, request.Event);
+                        // All three fields are mandatory; a missing one throws and is answered
+                        // with an error response below.
+                        localEventLog.LogEvent(request.Priority, request.Category, request.Event);
                         break;
 
                     case ControlApiHandlerEventLogJson.CommandGet:
-                        var events = _localEventLog.RetrieveEvents(request.Mark, request.Priority);
+                        var events = localEventLog.RetrieveEvents(request.Mark, request.Priority);
                         ((IControlApiHandler)this).RespondOk(request, JsonValue.Create(events.ToJsonArray().ToJsonString()));
                         break;
 
@@ -136,6 +136,7 @@ namespace FENVINIX.ControlApi.Server
             catch (Exception exception)
             {
                 _logger.Error()?.Invoke($"exception = {exception.Message} request = {request}");
+                ((IControlApiHandler)this).RespondError(request, exception.Message);
             }
         }
 

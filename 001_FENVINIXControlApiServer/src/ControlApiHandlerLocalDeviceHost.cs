@@ -195,9 +195,8 @@ namespace FENVINIX.ControlApi.Server
             }
             catch (Exception ex)
             {
-                // Failures are only logged, so the client gets no error response, unlike the
-                // logger handler.
                 _logger.Error()?.Invoke($"exception = {ex.Message} request = {request}");
+                ((IControlApiHandler)this).RespondError(request, ex.Message);
             }
         }
 

@@ -68,8 +68,8 @@ namespace FENVINIX.ControlApi.Server
                 switch (request.Command)
                 {
                     case ControlApiHandlerLocalDeviceHostSupportJson.CommandSetEula:
-                        // Accepted throws if the property is missing, and the catch below only
-                        // logs it, so no error response is sent.
+                        // Accepted throws if the property is missing, and the catch below answers
+                        // it with an error response.
                         dependency.SetEula(request.Accepted);
                         break;
                     case ControlApiHandlerLocalDeviceHostSupportJson.CommandGetBuildConfiguration:
@@ -102,6 +102,7 @@ namespace FENVINIX.ControlApi.Server
             catch (Exception ex)
             {
                 _logger.Error()?.Invoke($"exception = {ex.Message} request = {request}");
+                ((IControlApiHandler)this).RespondError(request, ex.Message);
             }
         }
     }

@@ -68,8 +68,7 @@ namespace FENVINIX.ControlApi.Server
             }
             catch (Exception ex)
             {
-                // Unlike the other handlers, failures here also go back to the client as an error
-                // response.
+                // Failures here also go back to the client as an error response.
                 _logger.Error()?.Invoke($"exception = {ex.Message} request = {request}");
                 ((IControlApiHandler)this).RespondError(request, ex.Message);
             }

@@ -226,12 +226,12 @@ namespace FENVINIX.ControlApi.Server
     {
       string asset = request.InfoAsset;
       string path = request.InfoPath;
-      if (_provideParameterInformation == null)
+      if (_provideParameterInformation is not ISupportParameterInformation provideParameterInformation)
       {
         ((IControlApiHandler)this).RespondError(request, "Parameter information service is not available", false);
         return;
       }
-      JsonElement parameterInformation = _provideParameterInformation.GetParameterInformation(asset, path);
+      JsonElement parameterInformation = provideParameterInformation.GetParameterInformation(asset, path);
       // An Undefined element means the service knows no such parameter, and that is reported as an
       // error instead of an empty answer.
       if (parameterInformation.ValueKind == JsonValueKind.Undefined)
@@ -262,7 +262,7 @@ namespace FENVINIX.ControlApi.Server
     /// <param name="request">The API request.</param>
     private void ProcessSubscribeParameter(ControlApiRequest request)
     {
-      if (_provideParameterInformation == null)
+      if (_provideParameterInformation is not ISupportParameterInformation provideParameterInformation)
       {
         ((IControlApiHandler)this).RespondError(request, "Parameter information service is not available", true);
         return;
@@ -272,7 +272,7 @@ namespace FENVINIX.ControlApi.Server
       string format = request.Format;
       // The "poll" flag of the parameter decides the registry, and unsubscribe checks the same
       // flag, so both must agree or the entry stays behind.
-      if (_provideParameterInformation.HasFlag(asset, path, "poll"))
+      if (provideParameterInformation.HasFlag(asset, path, "poll"))
       {
         // The callbacks hold on to the original request, so every later publish is tied to this
         // subscription's request.
@@ -294,7 +294,7 @@ namespace FENVINIX.ControlApi.Server
     /// <param name="request">The API request.</param>
     private void ProcessUnsubscribeParameter(ControlApiRequest request)
     {
-      if (_provideParameterInformation == null)
+      if (_provideParameterInformation is not ISupportParameterInformation provideParameterInformation)
       {
         ((IControlApiHandler)this).RespondError(request, "Parameter information service is not available", true);
         return;
@@ -304,7 +304,7 @@ namespace FENVINIX.ControlApi.Server
       string format = request.Format;
       // The same flag is asked again here; if it changed since subscribing, the removal goes to
       // the other registry.
-      if (_provideParameterInformation.HasFlag(asset, path, "poll"))
+      if (provideParameterInformation.HasFlag(asset, path, "poll"))
       {
         _subscribeParametersNotify?.UnsubscribeParameterPoll(new UnsubscribeInfo(_subscriberId, asset, path, format));
       }
@@ -320,7 +320,7 @@ namespace FENVINIX.ControlApi.Server
     /// <param name="request">The API request.</param>
     private void ProcessSubscribeParameters(ControlApiRequest request)
     {
-      if (_provideParameterInformation == null)
+      if (_provideParameterInformation is not ISupportParameterInformation provideParameterInformation)
       {
         ((IControlApiHandler)this).RespondError(request, "Parameter information service is not available", true);
         return;
@@ -343,7 +343,7 @@ namespace FENVINIX.ControlApi.Server
         // Format is read from the entry itself, while asset and path come from its "idInfo"
         // object.
         string format = parameter.GetMandatoryPropertyStringNonEmpty("format");
-        if (_provideParameterInformation.HasFlag(asset, path, "poll"))
+        if (provideParameterInformation.HasFlag(asset, path, "poll"))
         {
           parametersPoll.Add(new SubscribeInfo(_subscriberId, asset, path, format,
             (value) => { ProcessValueChanged(request, asset, path, format, value); },
@@ -373,7 +373,7 @@ namespace FENVINIX.ControlApi.Server
     /// <param name="request">The API request.</param>
     private void ProcessUnsubscribeParameters(ControlApiRequest request)
     {
-      if (_provideParameterInformation == null)
+      if (_provideParameterInformation is not ISupportParameterInformation provideParameterInformation)
       {
         ((IControlApiHandler)this).RespondError(request, "Parameter information service is not available", true);
         return;
@@ -392,7 +392,7 @@ namespace FENVINIX.ControlApi.Server
         string asset = parameterInfo.GetMandatoryPropertyStringNonEmpty(ControlApiHandlerParameterJson.PropertyAsset);
         string path = parameterInfo.GetMandatoryPropertyStringNonEmpty("path");
         string format = parameter.GetMandatoryPropertyStringNonEmpty("format");
-        if (_provideParameterInformation.HasFlag(asset, path, "poll"))
+        if (provideParameterInformation.HasFlag(asset, path, "poll"))
         {
           parametersPoll.Add(new UnsubscribeInfo(_subscriberId, asset, path, format));
         }

@@ -105,6 +105,7 @@ namespace FENVINIX.ControlApi.Server
             catch (Exception exception)
             {
                 _logger.Error()?.Invoke($"exception = {exception.Message} request = {request}");
+                ((IControlApiHandler)this).RespondError(request, exception.Message);
             }
         }
 
