@@ -244,9 +244,10 @@ namespace FENVINIX.ControlApi.Server
                         SubscribeDiscoveryCache();
                     }
                 }
-                else
+                else if (state != LocalDeviceHostDefinitions.LifecycleState.Uninitializing)
                 {
-                    // The cache events are detached before the cache is dropped.
+                    // The cache events are detached before the cache is dropped, once the cache has
+                    // stopped, so a discovery subscription still gets "stopping" and "stopped".
                     UnsubscribeDiscoveryCache();
                     _discoveryCache = null;
                 }

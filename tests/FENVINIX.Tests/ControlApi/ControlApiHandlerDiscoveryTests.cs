@@ -23,6 +23,7 @@ public sealed class ControlApiHandlerDiscoveryTests(ProgramFixture fixture)
         await ResetDevice(client);
         await client.Send("DEVICE_DISCOVERY", new { command = "SUBSCRIBE_DISCOVERY" });
         await ResetDevice(client);
+        await client.Push("publish", d => d.GetProperty("publishType").GetString() == "DISCOVERY" && d.GetProperty("change").GetString() == "stopped");
 
         await client.Send("LOCAL_DEVICE_HOST", new { command = "StartDeviceIo" });
         await client.Push("publish", d => d.GetProperty("publishType").GetString() == "DISCOVERY" && d.GetProperty("change").GetString() == "added" &&
