@@ -94,13 +94,16 @@ namespace FENVINIX.Maui
         /// </summary>
         public Window CreateNoOpen(string view)
         {
-            _logger.Debug()?.Invoke($"view = {view} windows = {Microsoft.Maui.Controls.Application.Current.Windows.Count} : {_windows.Count}");
-            // The null-conditional call means an unset factory throws here the same way a null
-            // result does.
-            Window createdWindow = (CreateWindowCore?.Invoke(view)) ?? throw new Exception("Failed to create window, view = " + view);
-            _windows.Add(view, createdWindow);
-            Subscribe(createdWindow);
-            return createdWindow;
+            lock (_syncLock)
+            {
+                _logger.Debug()?.Invoke($"view = {view} windows = {Microsoft.Maui.Controls.Application.Current.Windows.Count} : {_windows.Count}");
+                // The null-conditional call means an unset factory throws here the same way a null
+                // result does.
+                Window createdWindow = (CreateWindowCore?.Invoke(view)) ?? throw new Exception("Failed to create window, view = " + view);
+                _windows.Add(view, createdWindow);
+                Subscribe(createdWindow);
+                return createdWindow;
+            }
         }
 
         public void Create(string view)
@@ -108,11 +111,19 @@ namespace FENVINIX.Maui
             lock (_syncLock)
             {
                 _logger.Debug()?.Invoke($"view = {view} windows = {Microsoft.Maui.Controls.Application.Current.Windows.Count} : {_windows.Count}");
-                // The lock covers only the scheduling of the work. Window creation, registration
-                // and opening run later on the main thread, outside the lock.
+                // Window creation, registration and opening run later on the main thread, which
+                // takes the lock again for them. A view name that already has a live window is
+                // silently ignored, as Close and Activate ignore an unknown one.
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
-                    Microsoft.Maui.Controls.Application.Current.OpenWindow(CreateNoOpen(view));
+                    lock (_syncLock)
+                    {
+                        if (_windows.ContainsKey(view))
+                        {
+                            return;
+                        }
+                        Microsoft.Maui.Controls.Application.Current.OpenWindow(CreateNoOpen(view));
+                    }
                 });
             }
         }
