@@ -93,9 +93,9 @@ namespace FENVINIX.HControl;
         {
             lock (_syncLock)
             {
-                // Teardown only runs once I/O has been started; a driver that was never started is
-                // left as it is.
-                if (this.Driver is not Driver driver || DriverIo == null) return;
+                // Teardown runs for every driver that Initialize made, whether or not I/O was
+                // started.
+                if (this.Driver is not Driver driver) return;
 
                 var driverHandle = driver.DangerousGetHandle();
                 _logger.Debug()?.Invoke($"step 1 : driver = {driverHandle:x}");
@@ -124,12 +124,15 @@ namespace FENVINIX.HControl;
                 // state is kept rather than freed under a driver still using it.
                 var deleted = Task.Run(driver.Delete).Wait(TimeSpan.FromSeconds(1));
 
-                _logger.Debug()?.Invoke($"step 3 : driver = {driverHandle:x} deleted = {deleted} IoCompleted = {DriverIo.IsCompleted} IoCompletedSuccessfully = {DriverIo.IsCompletedSuccessfully} " +
-                                        $"IoCanceled = {DriverIo.IsCanceled} IoFaulted = {DriverIo.IsFaulted} IoException = {DriverIo.Exception}");
+                _logger.Debug()?.Invoke($"step 3 : driver = {driverHandle:x} deleted = {deleted} IoCompleted = {DriverIo?.IsCompleted} IoCompletedSuccessfully = {DriverIo?.IsCompletedSuccessfully} " +
+                                        $"IoCanceled = {DriverIo?.IsCanceled} IoFaulted = {DriverIo?.IsFaulted} IoException = {DriverIo?.Exception}");
 
                 // Called after deletion, when the I/O loop has had its chance to return, so the
-                // continuation sees its final status.
-                DriverIoContinue?.Invoke(DriverIo);
+                // continuation sees its final status; without started I/O there is none to pass on.
+                if (DriverIo != null)
+                {
+                    DriverIoContinue?.Invoke(DriverIo);
+                }
 
                 _logger.Debug()?.Invoke($"step 4 : driver = {driverHandle:x}");
 

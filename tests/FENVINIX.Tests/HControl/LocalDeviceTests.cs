@@ -54,6 +54,22 @@ public class LocalDeviceTests : IDisposable
     }
 
     [Fact]
+    public void Uninitialize_without_StartIo_releases_the_driver_so_a_new_Initialize_takes_the_new_storage()
+    {
+        _device.AddListenersNonRedundant();
+        var loopback = _device.Driver.Listeners.First(listener => IPAddress.IsLoopback(listener.Address));
+        _device.Uninitialize();
+
+        using (var late = new TcpClient()) Assert.Throws<SocketException>(() => late.Connect(loopback));
+        var file = Path.Combine(_folder, "Other.json");
+        File.Copy(Path.Combine(_folder, "MyStorage.json"), file);
+        using var storage = new JsonModel(file, null);
+        _device.Initialize(storage);
+        Assert.Same(storage, _device.Storage);
+        _device.Uninitialize();
+    }
+
+    [Fact]
     public void AddListenersNonRedundant_moves_off_a_port_taken_on_this_machine()
     {
         var taken = new TcpListener(IPAddress.Loopback, DeviceDefinitions.HControlPort);
