@@ -69,8 +69,16 @@ public class ControlAppFrontEnd : ComponentBase, IDisposable
         }
 
         // The script receives both the .NET reference and the connection id, which it uses to call
-        // back into this connection.
-        await _javaScriptRuntime.InvokeVoidAsync("dotNetInterop.setControlApiConnection", apiConnectionJavaScript, apiConnectionJavaScript.Value.Connection.Id);
+        // back into this connection. A failed call is handled here, since nothing observes this
+        // method: the script has no connection, so the page's one is released.
+        try
+        {
+            await _javaScriptRuntime.InvokeVoidAsync("dotNetInterop.setControlApiConnection", apiConnectionJavaScript, apiConnectionJavaScript.Value.Connection.Id);
+        }
+        catch (Exception)
+        {
+            Page.DisposeControlApiConnection();
+        }
     }
 
     /// <inheritdoc />

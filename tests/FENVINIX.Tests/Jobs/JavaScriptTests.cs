@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Reflection;
 using FENVINIX.ControlApi.Server;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -29,17 +30,43 @@ public class JavaScriptTests
         public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object[] args) => InvokeAsync<TValue>(identifier, args);
     }
 
-    private static JsonElement Request(string topic, string command, string commandId) =>
-        JsonSerializer.SerializeToElement(new { connectionId = "page", topic, commandId, data = new { command } });
+    /// <summary>A page whose script is not loaded: every call fails.</summary>
+    private sealed class FailingJSRuntime : IJSRuntime
+    {
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object[] args) =>
+            ValueTask.FromException<TValue>(new JSException($"Could not find '{identifier}'"));
 
-    [Fact]
-    public void PageConnection_RepliesThroughFromDotNet_UntilClosedAndDisposed()
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object[] args) => InvokeAsync<TValue>(identifier, args);
+    }
+
+    /// <summary>Keeps what is posted to it, as a renderer's context would get an async void method's exception.</summary>
+    private sealed class RecordingContext : SynchronizationContext
+    {
+        public readonly List<Exception> Exceptions = [];
+
+        public override void Post(SendOrPostCallback callback, object state)
+        {
+            try { callback(state); } catch (Exception e) { Exceptions.Add(e); }
+        }
+    }
+
+    private static ControlApp.ControlApp NewApp()
     {
         // The Essentials' preferences are only written while the constructor reads VersionTracking.
         var folder = Directory.CreateTempSubdirectory("fenvinix-js-").FullName;
         MauiHost.Essentials.Install(folder, new MauiHost.MainThreadDispatcher(), TextReader.Null, TextWriter.Null);
         var app = new ControlApp.ControlApp(new ServiceCollection().AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance).BuildServiceProvider());
         Directory.Delete(folder, true);
+        return app;
+    }
+
+    private static JsonElement Request(string topic, string command, string commandId) =>
+        JsonSerializer.SerializeToElement(new { connectionId = "page", topic, commandId, data = new { command } });
+
+    [Fact]
+    public void PageConnection_RepliesThroughFromDotNet_UntilClosedAndDisposed()
+    {
+        var app = NewApp();
 
         var javaScript = new RecordingJSRuntime();
         var connection = app.CreateControlApiConnectionForJavaScript(javaScript);
@@ -70,5 +97,39 @@ public class JavaScriptTests
         };
         connection.Connection.ProcessRequest(Request("LOCAL_DEVICE_HOST", "GetDisplayName", "4"));
         Assert.False(javaScript.Calls.TryTake(out _, TimeSpan.FromMilliseconds(500)));
+    }
+
+    /// <summary>
+    /// The front end's first render hands the page's connection to the script; a page whose script fails that call
+    /// keeps running, and its connection is released.
+    /// </summary>
+    [Fact]
+    public void FrontEnd_FirstRender_WhenTheScriptCallFails_ReleasesTheConnection_AndThrowsNothing()
+    {
+        var app = NewApp();
+        var services = new ServiceCollection().AddSingleton<ILoggerFactory>(NullLoggerFactory.Instance).AddSingleton(app).BuildServiceProvider();
+        var page = new ControlApp.MainPage(services, "front-end");
+        var frontEnd = new ControlApp.ControlAppFrontEnd();
+        // What the renderer sets, injects and calls.
+        void Set(string name, object value) => typeof(ControlApp.ControlAppFrontEnd).GetProperty(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).SetValue(frontEnd, value);
+        Set("Page", page);
+        Set("View", "front-end");
+        Set("_controlApp", app);
+        Set("_javaScriptRuntime", new FailingJSRuntime());
+
+        var context = new RecordingContext();
+        var previous = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(context);
+        try
+        {
+            typeof(ControlApp.ControlAppFrontEnd).GetMethod("OnAfterRender", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(frontEnd, [true]);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(previous);
+        }
+
+        Assert.Empty(context.Exceptions);
+        Assert.Null(typeof(ControlApp.MainPage).GetField("_controlApiConnection", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page));
     }
 }
