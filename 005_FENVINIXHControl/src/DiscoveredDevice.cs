@@ -74,10 +74,12 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
         // A handle that was never set up is released without a native call.
         if (_ptrNativeDeviceActual != 0)
         {
+            // A failed delete is reported by returning false; an exception here would escape on
+            // the finalizer thread.
             var code = Interop.utils_delete_device(handle, _host._loggerNativeCallback);
             if (code != 0)
             {
-                throw new System.Exception($"HControl interoperability error : Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} handle = {handle:x} code = {code}");
+                return false;
             }
 
             // Both fields are cleared so that IsInvalid reports true and a second release skips
@@ -454,13 +456,11 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
 
         _logger.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} Ip = {_discoveryInfo.Ip}:{_discoveryInfo.Port} callbackId = {callbackId} count = {_managedCallbacks.Count}");
 
-        // Unlike the other reply callbacks, this one does not remove its registry entry, so its
-        // delegate stays reachable after it is invoked.
         Interop.StringInDelegate callback2 = (byte* containerJson, nuint containerJsonLength) =>
         {
             try
             {
-                var removed = false;
+                var removed = _managedCallbacks.TryRemove(callbackId, out var _);
 
                 _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} containerJson = {containerJson != (void*)0} containerJsonLength = {containerJsonLength}");
 
