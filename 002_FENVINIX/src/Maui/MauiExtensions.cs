@@ -212,10 +212,12 @@ namespace FENVINIX.Maui
         /// <summary>
         /// Recursively mirrors the source tree into the destination, creating folders as needed. A
         /// missing source does nothing, and files that already exist are left untouched because
-        /// overwrite defaults to false.
+        /// overwrite defaults to false. A relative source is resolved against
+        /// AppContext.BaseDirectory, as CopyWindowsAsset resolves its asset.
         /// </summary>
         public static void CopyWindowsAssetsDirectory(string source, string destination)
         {
+            source = Path.Combine(AppContext.BaseDirectory, source);
             if (!Directory.Exists(source))
             {
                 return;
@@ -230,8 +232,8 @@ namespace FENVINIX.Maui
             }
             foreach (var file in Directory.GetFiles(source))
             {
-                // Files come from Directory.GetFiles, so they keep the source's path form; if
-                // source is rooted, Path.Combine uses them as-is.
+                // Files come from Directory.GetFiles, so they keep the source's rooted form and
+                // Path.Combine uses them as-is.
                 CopyWindowsAsset(file, Path.Combine(destination, Path.GetFileName(file)));
             }
         }
