@@ -1337,7 +1337,7 @@ public class ControlApp :
                     {
                         return (false, $"Command = {command.Command} at path = {command.Path} with argument = {command.Arguments?.ToJsonString()} cannot be executed at this moment");
                     }
-                    Task.Delay(50).ContinueWith(_ => ProcessDeploymentPresets(file, false));
+                    Task.Delay(50).ContinueWith(_ => { lock (_syncLock) { ProcessDeploymentPresets(file, false); } });
 
                     return (true, "Success");
                 }
@@ -2233,7 +2233,7 @@ public class ControlApp :
             }
             catch (Exception e)
             {
-                LifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToUninitialize;
+                StorageLifecycleState = LocalDeviceHostDefinitions.LifecycleState.FailedToUninitialize;
                 _logger?.Error()?.Invoke($"exception >> state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState} exception = {e}");
                 throw;
             }
@@ -2469,10 +2469,12 @@ public class ControlApp :
             Title = DisplayName,
         };
 
-        DisplayNameChanged += (string displayName) =>
+        Action<string> displayNameChanged = (string displayName) =>
         {
             MainThread.BeginInvokeOnMainThread(() => { window.Title = DisplayName; });
         };
+        DisplayNameChanged += displayNameChanged;
+        window.Destroying += (sender, args) => { DisplayNameChanged -= displayNameChanged; };
 
         return window;
     }
