@@ -94,16 +94,16 @@ namespace FENVINIX.Maui
         /// </summary>
         public Window CreateNoOpen(string view)
         {
+            _logger.Debug()?.Invoke($"view = {view} windows = {Microsoft.Maui.Controls.Application.Current.Windows.Count} : {_windows.Count}");
+            // The null-conditional call means an unset factory throws here the same way a null
+            // result does.
+            Window createdWindow = (CreateWindowCore?.Invoke(view)) ?? throw new Exception("Failed to create window, view = " + view);
             lock (_syncLock)
             {
-                _logger.Debug()?.Invoke($"view = {view} windows = {Microsoft.Maui.Controls.Application.Current.Windows.Count} : {_windows.Count}");
-                // The null-conditional call means an unset factory throws here the same way a null
-                // result does.
-                Window createdWindow = (CreateWindowCore?.Invoke(view)) ?? throw new Exception("Failed to create window, view = " + view);
                 _windows.Add(view, createdWindow);
-                Subscribe(createdWindow);
-                return createdWindow;
             }
+            Subscribe(createdWindow);
+            return createdWindow;
         }
 
         public void Create(string view)
