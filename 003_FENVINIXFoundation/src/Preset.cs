@@ -142,9 +142,13 @@ namespace FENVINIX.Foundation
                 var parameters = new JsonObject();
                 foreach (var kvp in Parameters)
                 {
-                    // The read result is not checked here, so whatever ends up in getVariant is
-                    // stored as the new preset value.
-                    Storage.GetParameter(kvp.Key, "variant", out var getVariant);
+                    // A parameter that cannot be read keeps its stored preset value, as in
+                    // ExecuteRecall and IsDirty.
+                    if (Storage.GetParameter(kvp.Key, "variant", out var getVariant) != StorageDefinitions.Result.PathOk)
+                    {
+                        parameters[kvp.Key] = kvp.Value?.DeepClone();
+                        continue;
+                    }
                     var getNode = JsonSerializer.SerializeToNode(getVariant);
                     parameters[kvp.Key] = getNode;
                 }
@@ -153,10 +157,12 @@ namespace FENVINIX.Foundation
                 if (JsonNode.DeepEquals(parameters, Parameters))
                     return PresetExecuteResult.NoChanges;
 
-                Parameters = parameters;
+                // The preset in memory is replaced only once storage holds the new values.
+                var node = JsonSerializer.SerializeToElement(parameters.ToJsonString());
+                if (Storage.SetParameter(AuxiliaryPath + "/.$.presets.aux.parameters", "variant", node, false) != StorageDefinitions.Result.PathOk)
+                    return PresetExecuteResult.InternalError;
 
-                var node = JsonSerializer.SerializeToElement(Parameters.ToJsonString());
-                Storage.SetParameter(AuxiliaryPath + "/.$.presets.aux.parameters", "variant", node, false);
+                Parameters = parameters;
 
                 return PresetExecuteResult.Success;
             }

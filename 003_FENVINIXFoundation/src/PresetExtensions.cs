@@ -1,3 +1,4 @@
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace FENVINIX.Foundation;
@@ -358,11 +359,11 @@ public static class PresetExtensions
 
     static JsonObject CreateViewActionGroupUpdate(string path, string asset, string type, string group, string preset)
     {
-        // Values are placed into the JSON text without escaping, so a quote or backslash in a
-        // type, group or preset name alters the command text.
+        // Values are escaped as JSON string content, so a quote or backslash in a type, group or
+        // preset name stays part of that name.
         return CreateViewActionGroupExec(path, asset,
             $"exec {{\"path\" : \"/Presets\", \"command\" : \"update\"," +
-            $"\"arguments\" : {{\"preset type\" : \"{type}\", \"group name\" : \"{group}\", \"preset name\" : \"{preset}\"}}}}"
+            $"\"arguments\" : {{\"preset type\" : \"{JsonEncodedText.Encode(type)}\", \"group name\" : \"{JsonEncodedText.Encode(group)}\", \"preset name\" : \"{JsonEncodedText.Encode(preset)}\"}}}}"
         );
     }
 
@@ -376,7 +377,7 @@ public static class PresetExtensions
     {
         return CreateViewActionGroupExec(path, asset,
             $"exec {{\"path\" : \"/Presets\", \"command\" : \"recall\"," +
-            $"\"arguments\" : {{\"preset type\" : \"{type}\", \"group name\" : \"{group}\", \"preset name\" : \"{preset}\"}}}}"
+            $"\"arguments\" : {{\"preset type\" : \"{JsonEncodedText.Encode(type)}\", \"group name\" : \"{JsonEncodedText.Encode(group)}\", \"preset name\" : \"{JsonEncodedText.Encode(preset)}\"}}}}"
         );
     }
 

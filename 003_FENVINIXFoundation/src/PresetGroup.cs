@@ -50,6 +50,10 @@ namespace FENVINIX.Foundation
 				AuxiliaryPath = auxiliaryPath;
 				StoragePath   = storagePath;
 
+				// Presets of an earlier load are released, so loading again gives no duplicates.
+				_presets.ForEach(elem => elem.UninitializeData());
+				_presets.Clear();
+
 				var presetsValue = Storage.GetString($"{AuxiliaryPath}/.$.presets.aux.presets", "");
 				var presets      = presetsValue.Split("|", StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
 				foreach (var preset in presets)

@@ -1857,7 +1857,7 @@ namespace FENVINIX.Foundation
             {
                 { StorageExtensions.PropertyAuxiliaryPresetsTag, PropertyAuxiliaryPresetsGroups },
                 { ".kind", "param" },
-                { ".name", "Types" },
+                { ".name", "Groups" },
                 { ".type", "dstring" },
                 { ".access", "ro" },
                 { ".default", value }
@@ -2009,7 +2009,8 @@ namespace FENVINIX.Foundation
 
         /// <summary>
         /// Builds one deployment entry. The preset name is written under the "name" key through the
-        /// device name constant. "parameters" is left out when there are none.
+        /// device name constant. The path-keyed parameters are written as {path, value} entries,
+        /// the form CreateAuxiliaryPresetsStorage reads; "parameters" is left out when there are none.
         /// </summary>
         public static JsonObject CreatePresetsDeploymentNode(string type, string group, string preset, string[] assets, JsonObject? parameters)
         {
@@ -2022,7 +2023,7 @@ namespace FENVINIX.Foundation
             };
             jsonPreset["text"]["devices"] = new JsonArray(assets.Select(elem => JsonValue.Create(elem)).ToArray());
             if ((parameters != null) && (parameters.Count != 0))
-                jsonPreset["text"]["parameters"] = new JsonArray(parameters);
+                jsonPreset["text"]["parameters"] = new JsonArray(parameters.Select(elem => (JsonNode)new JsonObject { ["path"] = elem.Key, ["value"] = elem.Value?.DeepClone() }).ToArray());
             return jsonPreset;
         }
 

@@ -177,7 +177,8 @@ public class JsonModelTests : IDisposable
         File.WriteAllText(presetsFile, """
         { "version": "1", "presets": [
           { "type": "Scene", "group": "Main", "name": "Bright", "text": { "devices": [ "$" ],
-            "parameters": [ { "path": "/Control/Settings/Zoom", "value": 150 }, { "path": "/Control/Settings/Lock Panel", "value": true } ] } } ] }
+            "parameters": [ { "path": "/Control/Settings/Zoom", "value": 150 }, { "path": "/Control/Settings/Lock Panel", "value": true },
+              { "path": "/Control/Nothing", "value": 1 } ] } } ] }
         """);
         var auxiliary = StorageExtensions.CreateAuxiliaryPresetsStorage(presetsFile);
         storage.EnsureAuxiliary();
@@ -204,5 +205,11 @@ public class JsonModelTests : IDisposable
         reloaded.InitializeData(storage, StorageExtensions.PathAuxiliaryPresets, StorageExtensions.PathPresets);
         Assert.Equal(PresetExecuteResult.Success, reloaded.ExecuteRecall("Scene", "Main", "Bright"));
         Assert.Equal(120, storage.GetNumber(Zoom, 0));
+
+        // The export (presets "get") imports again with its parameters.
+        File.WriteAllText(presetsFile, storage.GetPresetsSynchronization()!.ToJsonString());
+        var imported = StorageExtensions.CreateAuxiliaryPresetsStorage(presetsFile);
+        Assert.True(JsonNode.DeepEquals(JsonNode.Parse("""{"/Control/Settings/Zoom":120,"/Control/Settings/Lock Panel":true,"/Control/Nothing":1}"""),
+            JsonNode.Parse(StorageExtensions.GetOptionalPathValue<string>(imported, "Scene/Main/Bright/.$.presets.aux.parameters") ?? "null")));
     }
 }
