@@ -50,7 +50,7 @@ public class ConfigurationManager
       _logger.Debug()?.Invoke("");
       // A missing or unreadable file, or one that is not a JSON object at its root, leaves an
       // empty persistent state.
-      _statePersistent = JsonExtensions.LoadNodeFromFile(file, _logger)?.AsObject() ?? new JsonObject();
+      _statePersistent = JsonExtensions.LoadNodeFromFile(file, _logger) as JsonObject ?? new JsonObject();
     }
   }
 

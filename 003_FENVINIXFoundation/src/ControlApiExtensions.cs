@@ -431,9 +431,9 @@ namespace FENVINIX.Foundation
                 return jsonArguments;
             }
 
-            // Parsing uses the current culture, so "1,5" and "1.5" may parse differently depending
-            // on system settings.
-            if (!float.TryParse(jsonMultNode, out var floatMult))
+            // Parsing uses the invariant culture, so "1.5" is read the same under any system
+            // settings.
+            if (!float.TryParse(jsonMultNode, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var floatMult))
             {
                 return jsonArguments;
             }

@@ -166,13 +166,14 @@ public static class LocalDeviceExtensions
 
     /// <summary>
     /// Adds a listener on one port and returns that port, or null. A port that is already listening
-    /// counts as success, so calling this again for the same port has no further effect.
+    /// on this ip (on any address for a null ip) counts as success, so calling this again for the
+    /// same ip and port has no further effect.
     /// </summary>
     public static int? TryAddListener(this IDriver driver, IPAddress? ip, int port, ILogger? logger = null)
     {
         logger.Debug()?.Invoke($"ip = {ip} port = {port}");
 
-        if (driver.Listeners.Any(elem => elem.Port == port))
+        if (driver.Listeners.Any(elem => elem.Port == port && (ip is null || ip.Equals(elem.Address))))
         {
             // Note. Available.
             return port;
@@ -196,8 +197,8 @@ public static class LocalDeviceExtensions
         }
 
         // The driver calls return nothing, so success is judged only by whether a listener with
-        // this port now appears in the list.
-        if (driver.Listeners.Any(elem => elem.Port == port))
+        // this ip and port now appears in the list.
+        if (driver.Listeners.Any(elem => elem.Port == port && (ip is null || ip.Equals(elem.Address))))
         {
             // Note. Available.
             return port;

@@ -34,6 +34,18 @@ public class FoundationTests
     }
 
     [Theory]
+    [InlineData("[1,2]")]
+    [InlineData("3")]
+    public void ConfigurationManager_load_of_a_root_that_is_no_object_leaves_an_empty_state(string text)
+    {
+        var file = TempFile(ConfigurationExtensions.FileConfigApplication);
+        File.WriteAllText(file, text);
+        var manager = new ConfigurationManager(null);
+        manager.Load(file);
+        Assert.Null(manager.GetPersistent("Network/Mode"));
+    }
+
+    [Theory]
     [InlineData(null, 0u)]
     [InlineData(0, 0u)]
     [InlineData(2000, 5000u)]
@@ -111,6 +123,48 @@ public class FoundationTests
         Assert.True("exec{\"path\":\"/a\",\"command\":\"bump\"}".IsValidRawCommand(out var path, out var command, out _));
         Assert.Equal(("/a", "bump"), (path, command));
         Assert.False("{\"path\":\"/a\",\"command\":\"bump\"}".IsValidRawCommand(out _, out _, out _));
+    }
+
+    [Fact]
+    public void Bump_mult_is_read_the_same_under_a_comma_culture()
+    {
+        var culture = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        culture.NumberFormat.NumberDecimalSeparator = ",";
+        culture.NumberFormat.NumberGroupSeparator = ".";
+        var current = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = culture;
+        try
+        {
+            var arguments = ControlApiExtensions.SanitizeCommandArguments("bump", new JsonObject { ["mult"] = "1.5" });
+            Assert.Equal(1.5f, (float)arguments!["mult"]!);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = current;
+        }
+    }
+
+    [Fact]
+    public void AddListenersRedundant_listens_on_the_secondary_address_on_a_port_the_primary_has()
+    {
+        var file = TempFile("MyStorage.json");
+        File.WriteAllText(file, """
+            { "configuration": { ".kind": "obj", "device": { ".kind": "obj",
+                "devicestate": { ".kind": "param", ".type": "string", ".access": "ro", ".default": "" } } } }
+            """);
+        using var storage = new FENVINIX.HControl.JsonModel(file, null);
+        var device = new FENVINIX.HControl.LocalDevice(null);
+        device.Initialize(storage);
+        try
+        {
+            device.AddListenersRedundant("127.0.0.1", "127.0.0.2", [new InterfaceInfo { Ip4 = "127.0.0.1" }, new InterfaceInfo { Ip4 = "127.0.0.2" }]);
+            Assert.Contains(device.Driver.Listeners, listener => listener.Address.ToString() == "127.0.0.1");
+            Assert.Contains(device.Driver.Listeners, listener => listener.Address.ToString() == "127.0.0.2");
+        }
+        finally
+        {
+            device.Uninitialize();
+        }
     }
 
     [Fact]
