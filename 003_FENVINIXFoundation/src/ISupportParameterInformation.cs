@@ -46,11 +46,10 @@ public interface ISupportParameterInformation
     // Every check below returns false rather than throwing when the JSON has an unexpected shape,
     // so malformed info just reads as "flag absent".
     if (info.ValueKind != JsonValueKind.Object) return false;
-    // A non-object "data" member causes a false result even though the flag search below only
-    // looks at hcontrolInfo.
+    // The flags are listed in data.hcontrolInfo, so a non-object "data" member gives false.
     if (info.GetOptionalProperty("data").ValueKind != JsonValueKind.Object) return false;
 
-    var hcontrol = info.GetOptionalProperty("hcontrolInfo");
+    var hcontrol = info.GetOptionalProperty("data").GetOptionalProperty("hcontrolInfo");
     if (hcontrol.ValueKind != JsonValueKind.Object) return false;
 
     var flags = hcontrol.GetOptionalProperty("_flags");

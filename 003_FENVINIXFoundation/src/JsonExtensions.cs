@@ -144,16 +144,18 @@ namespace FENVINIX.Foundation
         #endregion
 
         #region JsonElement extensions load & save
-        [GeneratedRegex("//.*?$", RegexOptions.Multiline)]
+        // A string literal is matched first and kept through $1, so comment marks inside string
+        // values, such as the slashes of a URL, are left alone.
+        [GeneratedRegex(@"(""(?:\\.|[^""\\\n])*"")|//.*?$", RegexOptions.Multiline)]
         private static partial Regex ReplaceCommentsSL();
 
-        [GeneratedRegex(@"/\*.*?\*/", RegexOptions.Singleline)]
+        [GeneratedRegex(@"(""(?:\\.|[^""\\\n])*"")|/\*.*?\*/", RegexOptions.Singleline)]
         private static partial Regex ReplaceCommentsML();
 
         public static string RemoveComments(string json)
         {
-            json = ReplaceCommentsSL().Replace(json, "");
-            json = ReplaceCommentsML().Replace(json, "");
+            json = ReplaceCommentsSL().Replace(json, "$1");
+            json = ReplaceCommentsML().Replace(json, "$1");
             return json;
         }
 
@@ -288,7 +290,7 @@ namespace FENVINIX.Foundation
         {
             JsonObject result = null;
             foreach (string file in files)
-                result = MergeJsonObjects(result, LoadNodeFromFile(file, null)?.AsObject());
+                result = MergeJsonObjects(result, LoadNodeFromFile(file, null) as JsonObject);
             return result;
         }
 
@@ -343,7 +345,7 @@ namespace FENVINIX.Foundation
                     // and attaching json2's node directly would fail or move it out of json2.
                     if (!json1.TryGetPropertyValue(keyValuePair.Key, out node) || node == null)
                         json1[keyValuePair.Key] = keyValuePair.Value.DeepClone();
-                    else
+                    else if (node is JsonObject)
                         MergeJsonObjects(node.AsObject(), keyValuePair.Value.AsObject());
                 }
                 else if ((keyValuePair.Value is JsonValue || keyValuePair.Value is JsonArray) &&

@@ -68,8 +68,8 @@ public static class SetIpInfoJson
     }
 
     /// <summary>
-    /// Only the request fields are read. Success and Error are never taken from JSON, so a parsed
-    /// reply always shows them as null.
+    /// Success and Error are read as well, so a parsed reply shows whether the change failed; a
+    /// request without them leaves both null.
     /// </summary>
     public static SetIpInfo FromJson(JsonObject json)
     {
@@ -79,7 +79,9 @@ public static class SetIpInfoJson
             Mac = Mac(json),
             Dhcp = Dhcp(json),
             Gateway = Gateway(json),
-            SubnetMask = SubnetMask(json)
+            SubnetMask = SubnetMask(json),
+            Success = Success(json),
+            Error = Error(json)
         };
     }
 

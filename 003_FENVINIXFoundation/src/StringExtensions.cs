@@ -7,14 +7,15 @@ namespace FENVINIX.Foundation;
 public static partial class StringExtensions
 {
 #pragma warning disable SYSLIB1045
-    [GeneratedRegex("\\s+")]
+    [GeneratedRegex(@"(""(?:\\.|[^""\\])*"")|\s+")]
 #pragma warning restore SYSLIB1045
     public static partial Regex ReplaceWhiteSpace();
 
     public static string RemoveWhiteSpace(string text)
     {
-        // Removes every whitespace run, including whitespace inside JSON string values.
-        return ReplaceWhiteSpace().Replace(text, "");
+        // Removes every whitespace run outside JSON string values; a string value is matched
+        // first and kept through $1.
+        return ReplaceWhiteSpace().Replace(text, "$1");
     }
 
     public static string ToSingleLine(this JsonElement element)
