@@ -14,8 +14,6 @@ public static class FileSystemExtensions
     {
         try
         {
-            // The debug call tolerates a null logger but the error path does not, so a null logger
-            // turns a caught failure into a NullReferenceException.
             logger?.Debug()?.Invoke("file = " + file);
             // Never overwrites; an existing file returns false without an error log.
             if(File.Exists(file))
@@ -44,8 +42,8 @@ public static class FileSystemExtensions
             logger?.Debug()?.Invoke("file = " + file);
 
             // The temp file sits beside the target with its extension swapped, so "a.json" uses
-            // "a.tmp"; any existing file of that name is deleted first.
-            string temp = Path.ChangeExtension(file, ".tmp");
+            // "a.tmp" and "a.tmp" uses "a.tmp.tmp"; any existing file of that name is deleted first.
+            string temp = Path.ChangeExtension(file, Path.GetExtension(file) == ".tmp" ? ".tmp.tmp" : ".tmp");
             File.Delete(temp);
             File.WriteAllText(temp, data);
 

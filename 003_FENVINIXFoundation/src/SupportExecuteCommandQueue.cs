@@ -57,7 +57,7 @@ public class SupportExecuteCommandQueue : ISupportExecuteCommand
   /// </summary>
   public void RemoveHandlers()
   {
-    _logger.Debug()?.Invoke("handlers = {handlers.Length}");
+    _logger.Debug()?.Invoke($"handlers = {_handlers.Length}");
     // After this call every command returns false until handlers are set again.
     _handlers = [];
   }

@@ -9,8 +9,8 @@ using System.IO.Compression;
 public static class ZipArchiveExtensions
 {
   /// <summary>
-  /// FileMode.Create truncates an existing file. Any failure is logged and swallowed, so the caller
-  /// gets no signal that the archive is incomplete.
+  /// FileMode.Create truncates an existing file. Any failure is logged and the incomplete archive
+  /// deleted, so the caller finds no file.
   /// </summary>
   public static void Create(string fileName, IEnumerable<DirectoryInfo> directories, IEnumerable<FileInfo> files, ILogger logger)
   {
@@ -24,6 +24,7 @@ public static class ZipArchiveExtensions
     catch (Exception exception)
     {
       logger.Error()?.Invoke($"fileName = {fileName} exception = {exception.Message}");
+      FileSystemExtensions.DeleteFile(fileName, logger);
     }
   }
 
