@@ -23,6 +23,11 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
 
     private List<SubscriptionCacheTypes.AssetPath> _assetPath = [];
     private Dictionary<string, JsonElement> _assetPathFormatValue = [];
+    /// <summary>
+    /// The subscriber id each format's sources were subscribed under, so the last subscriber of
+    /// that format releases them under the same id.
+    /// </summary>
+    private Dictionary<string, string> _formatSubscriber = [];
 
     /// <summary>
     /// Action Group Rule Aggregate
@@ -165,11 +170,11 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
                     string.Equals(elem.Subscription.Asset, "$", StringComparison.Ordinal) &&
                     string.Equals(elem.Subscription.Path, Path, StringComparison.OrdinalIgnoreCase))
                 {
-                    // SubscriberAndAsset on the virtual "$" path means the last subscriber left,
-                    // so every cached source value for every format is dropped, and the next
-                    // subscription starts from empty.
-                    _assetPathFormatValue.Clear();
-                    break;
+                    // SubscriberAndAsset on the virtual "$" path means the last subscriber of this
+                    // format left, so the cached source values of this format are dropped, and its
+                    // next subscription starts from empty. Other formats keep theirs.
+                    foreach (var elem2 in _assetPath)
+                        _assetPathFormatValue.Remove(elem2.Asset + "|" + elem2.Path + "|" + elem.Subscription.Format);
                 }
             }
 
@@ -223,6 +228,7 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
             }
             else if (accessResult.Result == SubscriptionCacheTypes.Result.SubscriberAndAsset)
             {
+                _formatSubscriber[format] = id;
                 foreach (var elem in _assetPath)
                 {
                     var format2 = elem.Asset + "|" + elem.Path + "|" + format;
@@ -270,11 +276,14 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
 
             // Source subscriptions are released only when the last subscriber for this format has
             // gone.
+            // They are released under the id they were subscribed with, which is the first
+            // subscriber's, not necessarily this one's.
             if (accessResult.Result == SubscriptionCacheTypes.Result.SubscriberAndAsset)
             {
+                var sourceSubscriber = _formatSubscriber.Remove(format, out var subscribedId) ? subscribedId : id;
                 foreach (var elem in _assetPath)
                 {
-                    var assetResult = _supportSubscribeParameters!.UnsubscribeParameterNonPoll(id, elem.Asset, elem.Path, format);
+                    var assetResult = _supportSubscribeParameters!.UnsubscribeParameterNonPoll(sourceSubscriber, elem.Asset, elem.Path, format);
 
                     var format2 = elem.Asset + "|" + elem.Path + "|" + format;
                     _assetPathFormatValue.Remove(format2);

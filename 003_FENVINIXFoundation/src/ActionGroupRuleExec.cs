@@ -22,6 +22,11 @@ public class ActionGroupRuleExec : IActionGroupRule, ISupportSetParameters, ISup
   /// rather than connected.
   /// </summary>
   private Dictionary<string, bool> _assetDisconnectedValue = new();
+  /// <summary>
+  /// The subscriber id each format's per-asset subscriptions were made under, so the last
+  /// subscriber of that format removes them under the same id.
+  /// </summary>
+  private Dictionary<string, string> _formatSubscriber = new();
 
   public ActionGroupRuleExec(ILoggerFactory loggerFactory) {
     _logger = loggerFactory?.CreateLogger<ActionGroupRuleExec>();
@@ -162,6 +167,7 @@ public class ActionGroupRuleExec : IActionGroupRule, ISupportSetParameters, ISup
 
       } else if (result.Result == SubscriptionCacheTypes.Result.SubscriberAndAsset) {
         // At the beginning, if all assets are disconnected, publish true, otherwise publish false.
+        _formatSubscriber[format] = actionGroupSubscriber;
         foreach (var assetCommand in Assets!) {
           // Each asset is assumed disconnected until its own Disconnected attribute reports
           // otherwise.
@@ -176,6 +182,8 @@ public class ActionGroupRuleExec : IActionGroupRule, ISupportSetParameters, ISup
           if (assetResult is not null)
             finalResult.AddRange(assetResult);
         }
+        // Later changes publish only when the aggregate flips, so the starting state is published here.
+        PublishAttributeFormat(format, _assetDisconnectedValue.Any(elem => !elem.Value) ? JsonExtensions.False : JsonExtensions.True);
       }
       return finalResult;
     }
@@ -203,10 +211,11 @@ public class ActionGroupRuleExec : IActionGroupRule, ISupportSetParameters, ISup
       List<SubscriptionCacheTypes.SubscriptionResult> finalResult = [result];
 
       // Per-asset subscriptions are dropped only when the last group subscriber leaves, mirroring
-      // the first-subscriber setup.
+      // the first-subscriber setup, under the id the first subscriber made them with.
       if (result.Result == SubscriptionCacheTypes.Result.SubscriberAndAsset) {
+        string assetSubscriber = _formatSubscriber.Remove(format, out var subscribedId) ? subscribedId : actionGroupSubscriber;
         foreach (var assetCommand in Assets!) {
-          List<SubscriptionCacheTypes.SubscriptionResult>? assetResult = _supportSubscribeParameters!.UnsubscribeParameterNonPoll(actionGroupSubscriber, assetCommand, "/version", "string");
+          List<SubscriptionCacheTypes.SubscriptionResult>? assetResult = _supportSubscribeParameters!.UnsubscribeParameterNonPoll(assetSubscriber, assetCommand, "/version", "string");
           _assetDisconnectedValue[assetCommand] = true;
           _logger?.Debug()?.Invoke($"{_id} | {Path} subscriber = {actionGroupSubscriber} assetCommand = {assetCommand} assetResult = {assetResult?.Count} : {string.Join(", ", (assetResult??[]))}");
           if (assetResult is not null)

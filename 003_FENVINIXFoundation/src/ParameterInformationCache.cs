@@ -77,10 +77,13 @@ namespace FENVINIX.Foundation
 
             // An entry for the specific asset wins; otherwise the asset-less entry for the same
             // path is used, e.g. "A1|/gain" before "/gain".
-            if (_parameterInformation.TryGetValue(asset + "|" + path, out var parameterInformation))
-                return parameterInformation;
-            if (_parameterInformation.TryGetValue(path, out parameterInformation))
-                return parameterInformation;
+            lock (_syncLock)
+            {
+                if (_parameterInformation.TryGetValue(asset + "|" + path, out var parameterInformation))
+                    return parameterInformation;
+                if (_parameterInformation.TryGetValue(path, out parameterInformation))
+                    return parameterInformation;
+            }
 
             // A default JsonElement has ValueKind Undefined, which callers can test to tell that
             // nothing was found.
@@ -91,7 +94,10 @@ namespace FENVINIX.Foundation
         {
             // Flags have no path-only fallback: a flag loaded without an asset is stored under a
             // key beginning with "|", e.g. "|/gain|hidden".
-            return _parameterFlags.Contains(asset + "|" + path + "|" + flag);
+            lock (_syncLock)
+            {
+                return _parameterFlags.Contains(asset + "|" + path + "|" + flag);
+            }
         }
 
         // Internal Methods
