@@ -140,7 +140,9 @@ namespace FENVINIX.Foundation
       _subscribeParametersNotifyPollKey = null;
 
       // Removes one entry at a time instead of iterating, because each handler is taken out of
-      // both dictionaries while the loop runs.
+      // both dictionaries while the loop runs. The notifier's lock keeps device and subscription
+      // callbacks out of the dictionaries meanwhile.
+      lock (_subscribeParametersNotify?.SyncLock ?? _syncLock)
       while (_devices.Count != 0) {
       var (id, elem) = _devices.First();
 
@@ -159,7 +161,9 @@ namespace FENVINIX.Foundation
 
     public bool SetParameter(string asset, ParameterInfo parameter)
     {
-      lock (_syncLock) {
+      // The device dictionaries change under the notifier's lock (see AddOrUpdateHandler), so they
+      // are read under it too.
+      lock (_syncLock) lock (_subscribeParametersNotify?.SyncLock ?? _syncLock) {
       _logger.Debug()?.Invoke($"asset = {asset} parameter = {parameter}");
 
       // An asset of the form "$.<id>" is matched against the device id, ignoring case. Any other
@@ -174,7 +178,7 @@ namespace FENVINIX.Foundation
 
     public bool ExecuteCommand(string asset, CommandInfo command)
     {
-      lock (_syncLock) {
+      lock (_syncLock) lock (_subscribeParametersNotify?.SyncLock ?? _syncLock) {
       _logger.Debug()?.Invoke($"asset = {asset} command = {command}");
 
       // Resolution works the same way as in SetParameter: "$.<id>" matches the id ignoring case,
@@ -512,10 +516,12 @@ namespace FENVINIX.Foundation
       UnsubscribeParametersNonPoll(handler, byId, byName);
       UnsubscribeParametersPoll(handler, byId, byName);
 
-      // Both kinds are cleared together, even when only one was requested. A partial stop
-      // therefore ends all processing on this handler.
-      handler.IsProcessingSubscriptionsById = false;
-      handler.ProcessingSubscriptionsAsset = default;
+      // Only the requested kinds are cleared. A handler that keeps its by-id processing gets its
+      // configuration parameters back, without the device name that only by-name processing
+      // watches.
+      if (byId) handler.IsProcessingSubscriptionsById = false;
+      if (byName) handler.ProcessingSubscriptionsAsset = default;
+      if (handler.IsProcessingSubscriptionsById) SubscribeConfigurationParameters(handler);
       byId = byName = false;
       }
 
@@ -804,7 +810,7 @@ namespace FENVINIX.Foundation
 
     public void SetLazyTcpDisco(bool on)
     {
-      lock (_syncLock) {
+      lock (_syncLock) lock (_subscribeParametersNotify?.SyncLock ?? _syncLock) {
       _logger.Debug()?.Invoke($"_lazyTcpDisco = {_lazyTcpDisco} on = {on}");
 
       // Turning lazy mode off re-enables TCP discovery at once. Turning it on only disables

@@ -21,6 +21,8 @@ public class DiscoveryCacheDevicesTests : IDisposable
 {
     const string Id = "standin-1";
     const string Name = "Amp";
+    const string ControllerId = "standin-2";
+    const string ControllerName = "Desk";
 
     readonly string _folder = Directory.CreateTempSubdirectory("fenvinix-devices-").FullName;
     readonly JsonModel _storage;
@@ -41,6 +43,13 @@ public class DiscoveryCacheDevicesTests : IDisposable
               "version": { ".kind": "param", ".type": "string", ".access": "ro", ".default": "1.0" },
               "configuration": { ".kind": "obj", "device": { ".kind": "obj",
                 "name": { ".kind": "param", ".type": "string", ".access": "rw", ".default": "{{Name}}" } } },
+              "Gain": { ".kind": "param", ".type": "integer", ".access": "rw", ".min": 0, ".max": 10, ".default": 3 },
+              "Mute": { ".kind": "param", ".type": "boolean", ".access": "rw", ".default": false } } },
+          { "discovery": { "_id": "{{ControllerId}}", "_name": "{{ControllerName}}", "_ip": "127.0.0.1", "_port": 4198, "_className": "Desk", "_model": "D1", "_mode": "controller" },
+            "storage": {
+              "version": { ".kind": "param", ".type": "string", ".access": "ro", ".default": "1.0" },
+              "configuration": { ".kind": "obj", "device": { ".kind": "obj",
+                "name": { ".kind": "param", ".type": "string", ".access": "rw", ".default": "{{ControllerName}}" } } },
               "Gain": { ".kind": "param", ".type": "integer", ".access": "rw", ".min": 0, ".max": 10, ".default": 3 },
               "Mute": { ".kind": "param", ".type": "boolean", ".access": "rw", ".default": false } } } ]
         """);
@@ -179,6 +188,22 @@ public class DiscoveryCacheDevicesTests : IDisposable
         _services.GetService<ISupportSetParameters>().SetParameter("$." + Id, new ParameterInfo("/Mute", "variant", J(true)));
         WaitFor(() => mute.Any(value => value.GetDouble() == 1));
         Assert.All(gain, value => Assert.Equal(3, value.GetDouble()));
+    }
+
+    [Fact]
+    public void A_controller_that_changes_its_name_keeps_serving_its_subscriptions_by_id()
+    {
+        WaitFor(() => Cache.Devices.ContainsKey(ControllerId));
+        var mute = Subscribe(ControllerName, "/Mute", "number");
+        var gain = Subscribe("$." + ControllerId, "/Gain", "number");
+        WaitFor(() => mute.Any(value => value.GetDouble() == 0) && gain.Any(value => value.GetDouble() == 3));
+        var setQueue = _services.GetService<ISupportSetParameters>();
+
+        Assert.True(setQueue.SetParameter("$." + ControllerId, new ParameterInfo("/configuration/device/name", "string", J("Console"))));
+        WaitFor(() => !Cache.Devices[ControllerId].IsProcessingSubscriptionsByName);
+
+        Assert.True(setQueue.SetParameter("$." + ControllerId, new ParameterInfo("/Gain", "number", J(7))));
+        WaitFor(() => gain.Any(value => value.GetDouble() == 7));
     }
 
     /// <summary>The host parts DiscoveryCache and its handlers read: the device, the storage, the services.</summary>
