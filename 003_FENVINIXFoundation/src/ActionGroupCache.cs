@@ -126,7 +126,12 @@ public class ActionGroupCache : ISupportSetParameters, ISupportSubscribeParamete
           ActionGroup actionGroup = new (_loggerFactory);
           actionGroup.InitializeDependencies(_serviceProvider);
           actionGroup.InitializeData(jsonActionGroup);
-          // A replaced group with the same path is dropped without being uninitialised.
+          // A replaced group with the same path is uninitialised before it is dropped.
+          if (_actionGroups.TryGetValue(actionGroup.Path, out ActionGroup? replaced))
+          {
+            replaced.UninitializeData();
+            replaced.UninitializeDependencies();
+          }
           _actionGroups[actionGroup.Path] = actionGroup;
         }
         catch (Exception exception)

@@ -149,8 +149,10 @@ public class AssetStorage : IAssetStorage, ISupportParameterInformation, ISuppor
   private void PublishParameterCallbackNonPoll(string? path, string format) {
     _logger?.Debug()?.Invoke($"{Asset} | {path} | {format}");
     
-    // Changes raised after UninitializeDependencies are dropped.
-    if (_subscriptionCache == null)
+    // Changes raised after UninitializeDependencies are dropped. The field is read once, since
+    // UninitializeDependencies may clear it on another thread.
+    var subscriptionCache = _subscriptionCache;
+    if (subscriptionCache == null)
       return;
 
     PublishFormat("number");
@@ -163,13 +165,13 @@ public class AssetStorage : IAssetStorage, ISupportParameterInformation, ISuppor
       // Only formats that have a subscription entity for this asset and path are read from storage
       // and published.
       string subscriptionEntityName = Asset + "|" + path + "|" + pf;
-      if (!_subscriptionCache!.HasEntity(subscriptionEntityName))
+      if (!subscriptionCache.HasEntity(subscriptionEntityName))
         return;
 
       if (Storage!.GetParameter(path!, pf, out JsonElement value) != StorageDefinitions.Result.PathOk)
         return;
 
-      _subscriptionCache!.Publish(Asset!, path!, pf, value);
+      subscriptionCache.Publish(Asset!, path!, pf, value);
     }
   }
 }

@@ -356,7 +356,9 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
     {
         _logger.Debug()?.Invoke($"subscriber = {subscriber} asset = {asset} path = {path} format = {format}");
 
-        if (_subscriptionCache == null)
+        // The field is read once, since UninitializeDependencies may clear it on another thread.
+        var subscriptionCache = _subscriptionCache;
+        if (subscriptionCache == null)
         {
             // Without a subscription cache there is nowhere to register the callbacks, so the
             // request is dropped.
@@ -365,7 +367,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
         
         // add to subscription cache
 
-        var subscriptionResult = _subscriptionCache.Add(subscriber, asset, path, format, publishNotify, attributeNotify);
+        var subscriptionResult = subscriptionCache.Add(subscriber, asset, path, format, publishNotify, attributeNotify);
 
         // The result tells a subscriber joining an existing subscription apart from the first
         // subscription for this asset, path and format.
@@ -377,11 +379,11 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
         {
             // publish the cache values to subscriber
 
-            _subscriptionCache.PublishFromCache(subscriptionResult.Subscription);
+            subscriptionCache.PublishFromCache(subscriptionResult.Subscription);
             
             // initialize "Disconnected" attribute
             
-            _subscriptionCache.PublishAttribute(asset, path, format, "Disconnected", JsonExtensions.False);
+            subscriptionCache.PublishAttribute(asset, path, format, "Disconnected", JsonExtensions.False);
 
             // A Subscriber result is only replayed from the cache and told "Disconnected" is
             // false. Only a SubscriberAndAsset result reads the current array size and publishes
@@ -417,7 +419,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
             // serialize json object to string to make protocol agnostic
                     
-            _subscriptionCache.Publish(asset, path, format, JsonSerializer.SerializeToElement(jsonV.ToJsonString()));
+            subscriptionCache.Publish(asset, path, format, JsonSerializer.SerializeToElement(jsonV.ToJsonString()));
         }
 
     }

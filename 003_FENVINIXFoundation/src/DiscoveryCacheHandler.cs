@@ -153,8 +153,8 @@ namespace FENVINIX.Foundation
 
         /// <summary>
         /// Takes a snapshot of the device's state and publishes it. On a Lost state the device
-        /// reference is dropped after the final publish, so the "#." entries still receive the Lost
-        /// state with -1 connection flags on the next update.
+        /// reference is dropped before the publish, so the "#." entries receive the Lost state with
+        /// -1 connection flags.
         /// </summary>
         internal void UpdateData()
         {
@@ -171,13 +171,6 @@ namespace FENVINIX.Foundation
                 DiscoveryInfoMask = PhysicalDevice.DiscoveryInfoMask;
                 DiscoveryInfo = PhysicalDevice.DiscoveryInfo;
 
-                // The stub is created before the first publish, so the "#." entries exist with
-                // their types when UpdateDisco writes to them. The stub call is repeated on every
-                // update because its preconditions, such as a non-empty id, may only be met on a
-                // later update.
-                CreateDiscoSubscriptionCacheStub();
-                UpdateDisco();
-
                 if (NetworkState == DeviceDefinitions.NetworkState.Lost)
                 {
                     // DiscoveryInfo is dereferenced without a null check here. A Lost state is
@@ -185,6 +178,13 @@ namespace FENVINIX.Foundation
                     _logger.Debug()?.Invoke($"lost : id = {DiscoveryInfo.Id} name = {DiscoveryInfo.Name} ip = {DiscoveryInfo.Ip}:{DiscoveryInfo.Port}");
                     PhysicalDevice = null;
                 }
+
+                // The stub is created before the first publish, so the "#." entries exist with
+                // their types when UpdateDisco writes to them. The stub call is repeated on every
+                // update because its preconditions, such as a non-empty id, may only be met on a
+                // later update.
+                CreateDiscoSubscriptionCacheStub();
+                UpdateDisco();
 
                 // Pending sets and commands are dropped when the device is gone or its connection
                 // flag has just changed. This stops queued work from going to a device whose

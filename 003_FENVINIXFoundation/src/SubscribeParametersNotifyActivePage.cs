@@ -49,6 +49,11 @@ namespace FENVINIX.Foundation
         private string? _activePagePath = null;
         private string? _activePage = null;
         private readonly Timer _unsubscribeTimer = null;
+        /// <summary>
+        /// The subscribers the last release pass was refused for. The retry pass takes them again,
+        /// so pages refused at teardown, whose bindings are cleared by then, are still released.
+        /// </summary>
+        private List<string> _refusedSubscribers = [];
         private UInt64 _unsubscribeVersion = 0;
 
         public void InitializeDependencies(IServiceProvider serviceProvider)
@@ -83,16 +88,16 @@ namespace FENVINIX.Foundation
 
                 LoadBindings(fileBindings);
 
+                // Removing the handler from the earlier storage before adding it keeps one
+                // registration. Calling InitializeData again on the same storage would otherwise
+                // raise StorageParameterChanged twice for each change.
+                if (_storage != null)
+                    _storage.ParameterChangedCallback -= StorageParameterChanged;
                 _storage = storage;
                 _activePagePath = pathActivePage;
                 // Reset so the next SubscribeNotify treats the page it reads as new and subscribes
                 // it, even when the name matches the old one.
                 _activePage = null;
-                // Removing the handler before adding it keeps one registration per storage.
-                // Calling InitializeData again on the same storage would otherwise raise
-                // StorageParameterChanged twice for each change.
-                if (_storage != null)
-                    _storage.ParameterChangedCallback -= StorageParameterChanged;
                 if (_storage != null)
                     _storage.ParameterChangedCallback += StorageParameterChanged;
             }
@@ -291,8 +296,8 @@ namespace FENVINIX.Foundation
 
                 // Release every bound page except the active one, by its subscriber key
                 // "<_subscriberId>|<page>". That is the same form LoadBindings gives each
-                // SubscribeInfo.
-                UnsubscribeNotify(_subscribesNonPoll.Keys.Where(elem => string.Equals(_activePage, elem, StringComparison.Ordinal) == false).Select(elem => $"{_subscriberId}|{elem}").ToList());
+                // SubscribeInfo. The pages the last pass was refused for are taken again too.
+                UnsubscribeNotify(_subscribesNonPoll.Keys.Select(elem => $"{_subscriberId}|{elem}").Union(_refusedSubscribers).Where(elem => string.Equals($"{_subscriberId}|{_activePage}", elem, StringComparison.Ordinal) == false).ToList());
             }
         }
 
@@ -304,6 +309,7 @@ namespace FENVINIX.Foundation
             _logger.Debug()?.Invoke($"Start >> _subscriberId = {_subscriberId} _activePagePath = {_activePagePath} _activePage = {_activePage} _versionUnsubscribe = {_unsubscribeVersion} subscribers = {subscribers.Count} : {string.Join(", ", subscribers)}");
 
             var recheck = false;
+            var refused = new List<string>();
             foreach (var subscriber in subscribers)
             {
                 _logger.Debug()?.Invoke($"Subscriber >> _subscriberId = {_subscriberId} _activePagePath = {_activePagePath} _activePage = {_activePage} _versionUnsubscribe = {_unsubscribeVersion} cache = {_subscriptionCache?.EntityCount} : {_subscriptionCache?.RelationCount} cache poll = {_subscriptionCachePoll?.EntityCount} : {_subscriptionCachePoll?.RelationCount} subscriber = {subscriber}");
@@ -320,6 +326,7 @@ namespace FENVINIX.Foundation
                 else if (canRelease == false)
                 {
                     recheck = true;
+                    refused.Add(subscriber);
                 }
 
                 canRelease = _subscriptionCachePoll?.CanReleasePage(subscriber, _subscriberId);
@@ -331,8 +338,10 @@ namespace FENVINIX.Foundation
                 else if (canRelease == false)
                 {
                     recheck = true;
+                    refused.Add(subscriber);
                 }
             }
+            _refusedSubscribers = refused;
 
             // When either cache reports a page still in use, retry the whole pass in 3 seconds. A
             // null answer, because the cache is not set, counts as neither release nor retry.
