@@ -367,7 +367,9 @@ namespace FENVINIX.Foundation
       var hasSubscriptionsById = hasSubscriptionsByName || HasSubscriptionsById(handler);
       _logger.Debug()?.Invoke($"condition 5 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset} marked = {marked} byId = {hasSubscriptionsById} byName = {hasSubscriptionsByName}");
 
-      if (marked && (hasSubscriptionsById || hasSubscriptionsByName)) {
+      // A processing handler whose kinds already match its subscriptions needs no change. One that
+      // gained or lost a kind goes on below, where that kind is started or stopped.
+      if (marked && hasSubscriptionsById == handler.IsProcessingSubscriptionsById && hasSubscriptionsByName == handler.IsProcessingSubscriptionsByName) {
       _logger.Debug()?.Invoke($"condition 6 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset} marked = {marked} byId = {hasSubscriptionsById} byName = {hasSubscriptionsByName}");
       return true;
       }
@@ -620,6 +622,8 @@ namespace FENVINIX.Foundation
       if (_processingDevices.TryGetValue(handler, out var handlerProcessing)) {
       if (change == NotifyChange.Add) handlerProcessing.SubscribeParameters(pfs);
       else if (change == NotifyChange.Remove) handlerProcessing.UnsubscribeParameters(pfs);
+      // A first subscription by name on a handler processing only by id starts its by-name kind.
+      if (change == NotifyChange.Add && !handlerProcessing.IsProcessingSubscriptionsByName) CheckConnection(handler);
       }
       else if (change == NotifyChange.Add) {
       CheckConnection(handler);
@@ -646,6 +650,7 @@ namespace FENVINIX.Foundation
       // after being added.
       if (removedFiltered.Count != 0) handlerProcessing.UnsubscribePolls(removedFiltered);
       if (addedFiltered.Count != 0) handlerProcessing.SubscribePolls(addedFiltered);
+      if (change == NotifyChange.Add && !handlerProcessing.IsProcessingSubscriptionsByName) CheckConnection(handler);
       }
       else if (change == NotifyChange.Add) {
       CheckConnection(handler);

@@ -191,6 +191,18 @@ public class DiscoveryCacheDevicesTests : IDisposable
     }
 
     [Fact]
+    public void A_subscription_by_name_after_one_by_id_on_the_same_device_gets_its_value()
+    {
+        WaitFor(() => Cache.Devices.ContainsKey(Id));
+        var gain = Subscribe("$." + Id, "/Gain", "number");
+        WaitFor(() => gain.Any(value => value.GetDouble() == 3));
+
+        var mute = Subscribe(Name, "/Mute", "number");
+
+        WaitFor(() => mute.Any(value => value.GetDouble() == 0));
+    }
+
+    [Fact]
     public void A_controller_that_changes_its_name_keeps_serving_its_subscriptions_by_id()
     {
         WaitFor(() => Cache.Devices.ContainsKey(ControllerId));

@@ -34,8 +34,7 @@ public sealed class DevicesParametersTests(ProgramFixture fixture)
         client.Push("AT_SubscribeResetChanged", d => d.GetProperty("level").GetString() == level && d.GetProperty("phase").GetString() == "Complete");
 
     /// <summary>
-    /// A Device reset: a new discovery cache, no device connected yet, the device IO stopped. (A device that another
-    /// client's subscriptions by id have connected publishes nothing to later subscriptions by its name.)
+    /// A Device reset: a new discovery cache, no device connected yet, the device IO stopped.
     /// </summary>
     private static async Task ResetDevice(ApiClient client)
     {
