@@ -140,7 +140,9 @@ namespace FENVINIX.Foundation
       _subscribeParametersNotifyPollKey = null;
 
       // Removes one entry at a time instead of iterating, because each handler is taken out of
-      // both dictionaries while the loop runs.
+      // both dictionaries while the loop runs. The notifier's lock keeps device and subscription
+      // callbacks out of the dictionaries meanwhile.
+      lock (_subscribeParametersNotify?.SyncLock ?? _syncLock)
       while (_devices.Count != 0) {
       var (id, elem) = _devices.First();
 
@@ -159,7 +161,9 @@ namespace FENVINIX.Foundation
 
     public bool SetParameter(string asset, ParameterInfo parameter)
     {
-      lock (_syncLock) {
+      // The device dictionaries change under the notifier's lock (see AddOrUpdateHandler), so they
+      // are read under it too.
+      lock (_syncLock) lock (_subscribeParametersNotify?.SyncLock ?? _syncLock) {
       _logger.Debug()?.Invoke($"asset = {asset} parameter = {parameter}");
 
       // An asset of the form "$.<id>" is matched against the device id, ignoring case. Any other
@@ -174,7 +178,7 @@ namespace FENVINIX.Foundation
 
     public bool ExecuteCommand(string asset, CommandInfo command)
     {
-      lock (_syncLock) {
+      lock (_syncLock) lock (_subscribeParametersNotify?.SyncLock ?? _syncLock) {
       _logger.Debug()?.Invoke($"asset = {asset} command = {command}");
 
       // Resolution works the same way as in SetParameter: "$.<id>" matches the id ignoring case,
@@ -363,7 +367,9 @@ namespace FENVINIX.Foundation
       var hasSubscriptionsById = hasSubscriptionsByName || HasSubscriptionsById(handler);
       _logger.Debug()?.Invoke($"condition 5 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset} marked = {marked} byId = {hasSubscriptionsById} byName = {hasSubscriptionsByName}");
 
-      if (marked && (hasSubscriptionsById || hasSubscriptionsByName)) {
+      // A processing handler whose kinds already match its subscriptions needs no change. One that
+      // gained or lost a kind goes on below, where that kind is started or stopped.
+      if (marked && hasSubscriptionsById == handler.IsProcessingSubscriptionsById && hasSubscriptionsByName == handler.IsProcessingSubscriptionsByName) {
       _logger.Debug()?.Invoke($"condition 6 : id = {handler.DiscoveryInfo?.Id} name = {handler.DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {handler.IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {handler.IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {handler.ProcessingSubscriptionsAsset} marked = {marked} byId = {hasSubscriptionsById} byName = {hasSubscriptionsByName}");
       return true;
       }
@@ -512,10 +518,12 @@ namespace FENVINIX.Foundation
       UnsubscribeParametersNonPoll(handler, byId, byName);
       UnsubscribeParametersPoll(handler, byId, byName);
 
-      // Both kinds are cleared together, even when only one was requested. A partial stop
-      // therefore ends all processing on this handler.
-      handler.IsProcessingSubscriptionsById = false;
-      handler.ProcessingSubscriptionsAsset = default;
+      // Only the requested kinds are cleared. A handler that keeps its by-id processing gets its
+      // configuration parameters back, without the device name that only by-name processing
+      // watches.
+      if (byId) handler.IsProcessingSubscriptionsById = false;
+      if (byName) handler.ProcessingSubscriptionsAsset = default;
+      if (handler.IsProcessingSubscriptionsById) SubscribeConfigurationParameters(handler);
       byId = byName = false;
       }
 
@@ -614,6 +622,8 @@ namespace FENVINIX.Foundation
       if (_processingDevices.TryGetValue(handler, out var handlerProcessing)) {
       if (change == NotifyChange.Add) handlerProcessing.SubscribeParameters(pfs);
       else if (change == NotifyChange.Remove) handlerProcessing.UnsubscribeParameters(pfs);
+      // A first subscription by name on a handler processing only by id starts its by-name kind.
+      if (change == NotifyChange.Add && !handlerProcessing.IsProcessingSubscriptionsByName) CheckConnection(handler);
       }
       else if (change == NotifyChange.Add) {
       CheckConnection(handler);
@@ -640,6 +650,7 @@ namespace FENVINIX.Foundation
       // after being added.
       if (removedFiltered.Count != 0) handlerProcessing.UnsubscribePolls(removedFiltered);
       if (addedFiltered.Count != 0) handlerProcessing.SubscribePolls(addedFiltered);
+      if (change == NotifyChange.Add && !handlerProcessing.IsProcessingSubscriptionsByName) CheckConnection(handler);
       }
       else if (change == NotifyChange.Add) {
       CheckConnection(handler);
@@ -804,7 +815,7 @@ namespace FENVINIX.Foundation
 
     public void SetLazyTcpDisco(bool on)
     {
-      lock (_syncLock) {
+      lock (_syncLock) lock (_subscribeParametersNotify?.SyncLock ?? _syncLock) {
       _logger.Debug()?.Invoke($"_lazyTcpDisco = {_lazyTcpDisco} on = {on}");
 
       // Turning lazy mode off re-enables TCP discovery at once. Turning it on only disables
