@@ -128,17 +128,9 @@ namespace FENVINIX.ControlApi.Server
         private void OnClientDisconnected(DisconnectionEventArgs arguments)
         {
             _logger.Debug()?.Invoke($"client = {arguments.Client}");
-            // Quick check under the lock; repeated under the lock again because another thread
-            // may remove the entry in between.
+            // The lookup and the removal take the lock, because connects and disconnects change
+            // the dictionary on other threads.
             ControlApiConnection connection;
-            lock (_syncLock)
-            {
-                if (!_connections.TryGetValue(arguments.Client.Guid, out connection))
-                {
-                    return;
-                }
-            }
-
             lock (_syncLock)
             {
                 if (!_connections.TryGetValue(arguments.Client.Guid, out connection))
