@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
+using static FENVINIX.Tests.Devices.DiscoveryCacheDevicesTests;
 
 namespace FENVINIX.Tests.Devices;
 
@@ -26,18 +27,6 @@ public class ActionGroupTests
         _cache = _services.GetService<SubscriptionCache>();
     }
 
-    static JsonElement J<T>(T value) => JsonSerializer.SerializeToElement(value);
-
-    static void WaitFor(Func<bool> condition)
-    {
-        var until = DateTime.UtcNow.AddSeconds(10);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < until, "timed out");
-            Thread.Sleep(20);
-        }
-    }
-
     T Rule<T>(T rule, string json) where T : IActionGroupRule
     {
         rule.InitializeDependencies(_services);
@@ -54,10 +43,8 @@ public class ActionGroupTests
     static void Subscribe(ISupportSubscribeParameters rule, string subscriber, string format, Action<JsonElement> values = null, Action<string, JsonElement> attributes = null) =>
         rule.SubscribeParameterNonPoll(subscriber, "$", "/Group", format, values ?? (_ => { }), attributes ?? ((_, _) => { }));
 
-    [Fact]
-    public void The_last_of_two_aggregate_subscribers_to_leave_releases_the_device_subscriptions()
+    void TheLastOfTwoSubscribersToLeaveReleasesTheDeviceSubscriptions(ISupportSubscribeParameters rule)
     {
-        var rule = Maximum();
         Subscribe(rule, "first", "number");
         Subscribe(rule, "second", "number");
 
@@ -66,6 +53,10 @@ public class ActionGroupTests
 
         Assert.Empty(_cache.GetAssetsNoLock());
     }
+
+    [Fact]
+    public void The_last_of_two_aggregate_subscribers_to_leave_releases_the_device_subscriptions() =>
+        TheLastOfTwoSubscribersToLeaveReleasesTheDeviceSubscriptions(Maximum());
 
     [Fact]
     public void Removing_the_last_subscriber_of_one_format_keeps_the_other_formats_aggregate_whole()
@@ -86,17 +77,8 @@ public class ActionGroupTests
     }
 
     [Fact]
-    public void The_last_of_two_exec_subscribers_to_leave_releases_the_device_subscriptions()
-    {
-        var rule = Exec();
-        Subscribe(rule, "first", "number");
-        Subscribe(rule, "second", "number");
-
-        rule.UnsubscribeParameterNonPoll("first", "$", "/Group", "number");
-        rule.UnsubscribeParameterNonPoll("second", "$", "/Group", "number");
-
-        Assert.Empty(_cache.GetAssetsNoLock());
-    }
+    public void The_last_of_two_exec_subscribers_to_leave_releases_the_device_subscriptions() =>
+        TheLastOfTwoSubscribersToLeaveReleasesTheDeviceSubscriptions(Exec());
 
     [Fact]
     public void The_first_exec_subscriber_is_told_when_no_device_is_connected()

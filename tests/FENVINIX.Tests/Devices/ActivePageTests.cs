@@ -48,11 +48,7 @@ public class ActivePageTests : IDisposable
 
         var cache = services.GetService<SubscriptionCache>();
         Assert.False(cache.IsEmpty());
-        var until = DateTime.UtcNow.AddSeconds(10);
-        while (!cache.IsEmpty())
-        {
-            Assert.True(DateTime.UtcNow < until, "the page's subscription was not released");
-            Thread.Sleep(50);
-        }
+        // The retry pass, 3 s later, releases the page's subscription.
+        DiscoveryCacheDevicesTests.WaitFor(cache.IsEmpty);
     }
 }

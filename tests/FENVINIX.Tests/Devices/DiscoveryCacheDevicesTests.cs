@@ -115,9 +115,9 @@ public class DiscoveryCacheDevicesTests : IDisposable
 
     SubscribeParametersNotify Notify => _services.GetService<SubscribeParametersNotify>();
 
-    static JsonElement J<T>(T value) => JsonSerializer.SerializeToElement(value);
+    internal static JsonElement J<T>(T value) => JsonSerializer.SerializeToElement(value);
 
-    static void WaitFor(Func<bool> condition)
+    internal static void WaitFor(Func<bool> condition)
     {
         var until = DateTime.UtcNow.AddSeconds(10);
         while (!condition())
