@@ -73,7 +73,7 @@ public class ActionGroupTests
         _cache.Publish("$.a", "/Gain", "number", J(2));
 
         Thread.Sleep(300);
-        Assert.Equal(5, numbers.Last().GetDouble());
+        Assert.DoesNotContain(numbers, value => value.GetDouble() == 2);
     }
 
     [Fact]

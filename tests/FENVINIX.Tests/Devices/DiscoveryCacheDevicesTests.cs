@@ -172,7 +172,7 @@ public class DiscoveryCacheDevicesTests : IDisposable
         Assert.True(setQueue.SetParameter(Name, new ParameterInfo("/Gain", "number", J(42))));
         Assert.True(setQueue.SetParameter("$." + Id, new ParameterInfo("/Gain", "norm", J(0.5))));
 
-        WaitFor(() => gain.Any(value => value.GetDouble() == 5));
+        WaitFor(() => gain.Any(value => value.GetDouble() == 5) && gain.Any(value => value.GetDouble() == 7));
         Assert.Equal([3, 5, 7], gain.Select(value => value.GetDouble()).Distinct().Order());
     }
 
