@@ -21,24 +21,24 @@ public class ExceptionMonitor {
         _logger.Debug()?.Invoke("ExceptionMonitor.Initialize");
 
         // Capture all the unhandled exceptions
-        AppDomain.CurrentDomain.UnhandledException -= new System.UnhandledExceptionEventHandler(LogUnhandledException);
+        AppDomain.CurrentDomain.UnhandledException -= LogUnhandledException;
         // The removal uses a new delegate for the same method on this instance. Delegate equality
         // matches it to any earlier subscription, so repeated Initialize calls do not log each
         // error twice.
-        AppDomain.CurrentDomain.UnhandledException += new System.UnhandledExceptionEventHandler(LogUnhandledException);
+        AppDomain.CurrentDomain.UnhandledException += LogUnhandledException;
 
         // Capture all the unhandled exceptions for tasks that never materialize
-        TaskScheduler.UnobservedTaskException -= new EventHandler<UnobservedTaskExceptionEventArgs>(LogUnobservedTaskException);
+        TaskScheduler.UnobservedTaskException -= LogUnobservedTaskException;
         // The event is raised only when a faulted task is collected without its exception ever
         // being read. Logging happens late, and only after garbage collection.
-        TaskScheduler.UnobservedTaskException += new EventHandler<UnobservedTaskExceptionEventArgs>(LogUnobservedTaskException);
+        TaskScheduler.UnobservedTaskException += LogUnobservedTaskException;
 
 #if WINDOWS
         _logger.Debug()?.Invoke("ExceptionMonitor.Initialize >> Windows specific");
-        Microsoft.UI.Xaml.Application.Current.UnhandledException -= new Microsoft.UI.Xaml.UnhandledExceptionEventHandler(LogMicrosoftUnhandledException);
+        Microsoft.UI.Xaml.Application.Current.UnhandledException -= LogMicrosoftUnhandledException;
         // Application.Current must already exist, so Initialize can only run after the WinUI
         // application object is created.
-        Microsoft.UI.Xaml.Application.Current.UnhandledException += new Microsoft.UI.Xaml.UnhandledExceptionEventHandler(LogMicrosoftUnhandledException);
+        Microsoft.UI.Xaml.Application.Current.UnhandledException += LogMicrosoftUnhandledException;
 #endif
     }
 
@@ -48,12 +48,12 @@ public class ExceptionMonitor {
     /// </summary>
     public void Uninitialize() {
         _logger.Debug()?.Invoke("ExceptionMonitor.Uninitialize");
-        AppDomain.CurrentDomain.FirstChanceException -= new EventHandler<FirstChanceExceptionEventArgs>(LogFirstChanceException);
-        AppDomain.CurrentDomain.UnhandledException -= new System.UnhandledExceptionEventHandler(LogUnhandledException);
-        TaskScheduler.UnobservedTaskException -= new EventHandler<UnobservedTaskExceptionEventArgs>(LogUnobservedTaskException);
+        AppDomain.CurrentDomain.FirstChanceException -= LogFirstChanceException;
+        AppDomain.CurrentDomain.UnhandledException -= LogUnhandledException;
+        TaskScheduler.UnobservedTaskException -= LogUnobservedTaskException;
 #if WINDOWS
         _logger.Debug()?.Invoke("ExceptionMonitor.Uninitialize >> Windows specific");
-        Microsoft.UI.Xaml.Application.Current.UnhandledException -= new Microsoft.UI.Xaml.UnhandledExceptionEventHandler(LogMicrosoftUnhandledException);
+        Microsoft.UI.Xaml.Application.Current.UnhandledException -= LogMicrosoftUnhandledException;
 #endif
     }
 

@@ -1,5 +1,4 @@
 using FENVINIX.Foundation;
-using FENVINIX.Maui;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
@@ -97,7 +96,7 @@ namespace FENVINIX.Maui
             _logger.Debug()?.Invoke($"view = {view} windows = {Microsoft.Maui.Controls.Application.Current.Windows.Count} : {_windows.Count}");
             // The null-conditional call means an unset factory throws here the same way a null
             // result does.
-            Window createdWindow = (CreateWindowCore?.Invoke(view)) ?? throw new Exception("Failed to create window, view = " + view);
+            Window createdWindow = CreateWindowCore?.Invoke(view) ?? throw new Exception("Failed to create window, view = " + view);
             lock (_syncLock)
             {
                 _windows.Add(view, createdWindow);

@@ -126,12 +126,11 @@ public class WindowState() {
         // Each field falls back on its own when not saved. For example, on a 1920 by 1080 main
         // display with nothing stored, the result is X 100, Y 100, width 1536, height 864. The int
         // cast truncates, so 1366 times 0.8, which is 1092.8, becomes 1092.
-        Windows.Graphics.RectInt32 rectInt32 = new() {
+        return new() {
             X = _configurationManager?.GetPersistent(PathApplicationWindowX).GetVariant(100) ?? 100,
             Y = _configurationManager?.GetPersistent(PathApplicationWindowY).GetVariant(100) ?? 100,
             Width = _configurationManager?.GetPersistent(PathApplicationWindowWidth).GetVariant((int)(displayInfo.Width * 0.8)) ?? (int)(displayInfo.Width * 0.8),
             Height = _configurationManager?.GetPersistent(PathApplicationWindowHeight).GetVariant((int)(displayInfo.Height * 0.8)) ?? (int)(displayInfo.Height * 0.8)
         };
-        return rectInt32;
     }
 }
