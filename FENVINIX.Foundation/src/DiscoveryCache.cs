@@ -37,7 +37,7 @@ namespace FENVINIX.Foundation
     /// </summary>
     private readonly string _configurationParametersSubscriberId = Guid.NewGuid().ToString();
     protected readonly ConcurrentDictionary<string, JsonElement> _configurationParametersValues = new ConcurrentDictionary<string, JsonElement>();
-    internal readonly DiscoveryCacheHandlerPollCallbackFix _pollCallbackFix;
+    internal readonly DiscoveryCachePollRouter _pollRouter;
 
     public DiscoveryCache(ILoggerFactory loggerFactory)
     {
@@ -45,7 +45,7 @@ namespace FENVINIX.Foundation
 
       _logger = _loggerFactory?.CreateLogger<DiscoveryCache>();
       _logger.Debug()?.Invoke("");
-      _pollCallbackFix = new DiscoveryCacheHandlerPollCallbackFix(loggerFactory);
+      _pollRouter = new DiscoveryCachePollRouter(loggerFactory);
     }
 
     public IReadOnlyDictionary<string, DiscoveryCacheHandler> Devices

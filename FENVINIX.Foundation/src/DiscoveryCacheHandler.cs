@@ -115,7 +115,7 @@ namespace FENVINIX.Foundation
 
                 PhysicalDevice = device;
                 PhysicalDevice.PublishParametersCallback = PublishParametersCallback;
-                PhysicalDevice.PollCallback = PollCallbackFix;
+                PhysicalDevice.PollCallback = RoutePollCallback;
 
                 UpdateData();
             }
@@ -687,8 +687,8 @@ namespace FENVINIX.Foundation
         }
 
         /// <summary>
-        /// Each poll is registered with the shared _pollCallbackFix before the device is asked to
-        /// subscribe it. Poll results arrive through PollCallbackFix, so the registration must be
+        /// Each poll is registered with the shared _pollRouter before the device is asked to
+        /// subscribe it. Poll results arrive through RoutePollCallback, so the registration must be
         /// in place before any result can come back.
         /// </summary>
         internal void SubscribePolls(List<SubscriptionCacheTypes.Poll> polls)
@@ -706,7 +706,7 @@ namespace FENVINIX.Foundation
 
             foreach (var poll in polls)
             {
-                _discoveryCache._pollCallbackFix.SubscribePoll(poll.Key, this);
+                _discoveryCache._pollRouter.SubscribePoll(poll.Key, this);
                 physicalDevice.SubscribePoll(poll.Key, poll.AssetFormatPaths.Format, poll.AssetFormatPaths.Paths.Select(elem => elem.Path), SubscribePollCallback);
             }
         }
@@ -734,7 +734,7 @@ namespace FENVINIX.Foundation
 
             foreach (var poll in polls)
             {
-                _discoveryCache._pollCallbackFix.UnsubscribePoll(poll);
+                _discoveryCache._pollRouter.UnsubscribePoll(poll);
                 physicalDevice.UnsubscribePoll(poll, UnsubscribePollCallback);
             }
         }
@@ -903,15 +903,15 @@ namespace FENVINIX.Foundation
         }
 
         /// <summary>
-        /// Device poll results are routed through the shared _pollCallbackFix. It is given each
+        /// Device poll results are routed through the shared _pollRouter. It is given each
         /// poll key together with this handler on subscribe, and it is expected to call
         /// PollCallback on the handler registered for that key.
         /// </summary>
-        private void PollCallbackFix(string poll, JsonElement values)
+        private void RoutePollCallback(string poll, JsonElement values)
         {
             _logger.Debug()?.Invoke($"id = {DiscoveryInfo?.Id} name = {DiscoveryInfo?.Name} IsProcessingSubscriptionsById = {IsProcessingSubscriptionsById} IsProcessingSubscriptionsByName = {IsProcessingSubscriptionsByName} ProcessingSubscriptionsAsset = {ProcessingSubscriptionsAsset} poll = {poll} values = {values}");
 
-            _discoveryCache._pollCallbackFix.PollCallback(poll, values);
+            _discoveryCache._pollRouter.PollCallback(poll, values);
         }
 
         /// <summary>

@@ -7,15 +7,15 @@ namespace FENVINIX.Foundation
     /// <summary>
     /// Routes each poll's callback to the single handler that subscribed to it, keyed by poll name.
     /// </summary>
-    internal class DiscoveryCacheHandlerPollCallbackFix
+    internal class DiscoveryCachePollRouter
     {
         private readonly ILogger? _logger;
 
         protected readonly ConcurrentDictionary<string, DiscoveryCacheHandler> _polls = [];
 
-        public DiscoveryCacheHandlerPollCallbackFix(ILoggerFactory loggerFactory) // loggerFactory can be null
+        public DiscoveryCachePollRouter(ILoggerFactory loggerFactory) // loggerFactory can be null
         {
-            _logger = loggerFactory?.CreateLogger<DiscoveryCacheHandlerPollCallbackFix>();
+            _logger = loggerFactory?.CreateLogger<DiscoveryCachePollRouter>();
             _logger.Debug()?.Invoke("");
         }
 
