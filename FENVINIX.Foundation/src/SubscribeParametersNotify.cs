@@ -98,12 +98,12 @@ namespace FENVINIX.Foundation
 
         // This call reads Count without a null check, so the store must return a list here, even
         // if it is empty.
-        var subscriyionResults = _supportSubscribeParameters.RemoveSubscriberNonPoll( subscriber);
+        var subscriptionResults = _supportSubscribeParameters.RemoveSubscriberNonPoll( subscriber);
 
-        _logger.Debug()?.Invoke($"{subscriber} results = {subscriyionResults.Count} : {string.Join(", ", subscriyionResults)}");
+        _logger.Debug()?.Invoke($"{subscriber} results = {subscriptionResults.Count} : {string.Join(", ", subscriptionResults)}");
 
-        if (subscriyionResults.Count != 0)
-          NotifyNonPoll( NotifyChange.Remove, subscriyionResults);
+        if (subscriptionResults.Count != 0)
+          NotifyNonPoll( NotifyChange.Remove, subscriptionResults);
       }
     }
 
@@ -116,20 +116,20 @@ namespace FENVINIX.Foundation
 
         // Results from every subscriber are gathered first, so listeners get one Remove call for
         // the whole batch rather than one call per subscriber.
-        var subscriyionResults = new List<SubscriptionResult>();
+        var subscriptionResults = new List<SubscriptionResult>();
         for (int index = 0; index < subscribers.Count; index++)
         {
           var results = _supportSubscribeParameters.RemoveSubscriberNonPoll( subscribers[index]);
           // A null result from the store is skipped here, whereas the single-subscriber version
           // reads Count directly.
           if (results != null)
-            subscriyionResults.AddRange(results);
+            subscriptionResults.AddRange(results);
         }
 
-        _logger.Debug()?.Invoke($"{subscribers.Count} : {string.Join(", ", subscribers)} results = {subscriyionResults.Count} : {string.Join(", ", subscriyionResults)}");
+        _logger.Debug()?.Invoke($"{subscribers.Count} : {string.Join(", ", subscribers)} results = {subscriptionResults.Count} : {string.Join(", ", subscriptionResults)}");
 
-        if (subscriyionResults.Count != 0)
-          NotifyNonPoll( NotifyChange.Remove, subscriyionResults);
+        if (subscriptionResults.Count != 0)
+          NotifyNonPoll( NotifyChange.Remove, subscriptionResults);
       }
     }
 
@@ -141,12 +141,12 @@ namespace FENVINIX.Foundation
         _logger.Debug()?.Invoke($"{subscriber}");
 
         // This call reads Count without a null check, so the store must return a list here.
-        var subscriyionResults = _supportSubscribeParameters.RemoveSubscriberPoll(subscriber);
+        var subscriptionResults = _supportSubscribeParameters.RemoveSubscriberPoll(subscriber);
 
-        _logger.Debug()?.Invoke($"{subscriber} results = {subscriyionResults.Count} : {string.Join(", ", subscriyionResults)}");
+        _logger.Debug()?.Invoke($"{subscriber} results = {subscriptionResults.Count} : {string.Join(", ", subscriptionResults)}");
 
-        if (subscriyionResults.Count != 0)
-          NotifyPoll( NotifyChange.Remove, subscriyionResults);
+        if (subscriptionResults.Count != 0)
+          NotifyPoll( NotifyChange.Remove, subscriptionResults);
       }
     }
 
@@ -157,18 +157,18 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke($"{subscribers.Count} : {string.Join(", ", subscribers)}");
 
-        var subscriyionResults = new List<SubscriptionResultPoll>();
+        var subscriptionResults = new List<SubscriptionResultPoll>();
         for (int index = 0; index < subscribers.Count; index++)
         {
           var results = _supportSubscribeParameters.RemoveSubscriberPoll(subscribers[index]);
           if (results != null)
-            subscriyionResults.AddRange(results);
+            subscriptionResults.AddRange(results);
         }
 
-        _logger.Debug()?.Invoke($"{subscribers.Count} : {string.Join(", ", subscribers)} results = {subscriyionResults.Count} : {string.Join(", ", subscriyionResults)}");
+        _logger.Debug()?.Invoke($"{subscribers.Count} : {string.Join(", ", subscribers)} results = {subscriptionResults.Count} : {string.Join(", ", subscriptionResults)}");
 
-        if (subscriyionResults.Count != 0)
-          NotifyPoll( NotifyChange.Remove, subscriyionResults);
+        if (subscriptionResults.Count != 0)
+          NotifyPoll( NotifyChange.Remove, subscriptionResults);
       }
     }
 
@@ -179,16 +179,16 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke($"{info}");
 
-        var subscriyionResults = _supportSubscribeParameters.SubscribeParameterNonPoll(info.Subscriber, info.Asset, info.Path, info.Format, info.PublishNotify, info.AttributeNotify);
+        var subscriptionResults = _supportSubscribeParameters.SubscribeParameterNonPoll(info.Subscriber, info.Asset, info.Path, info.Format, info.PublishNotify, info.AttributeNotify);
 
         // The log substitutes an empty list for null so that string.Join does not receive a null
         // sequence.
-        _logger.Debug()?.Invoke($"{info} results = {subscriyionResults?.Count} : {string.Join(", ", subscriyionResults ?? new List<SubscriptionResult>())}");
+        _logger.Debug()?.Invoke($"{info} results = {subscriptionResults?.Count} : {string.Join(", ", subscriptionResults ?? new List<SubscriptionResult>())}");
 
         // The store may return null for a single subscribe, and that is treated the same as an
         // empty result: no notification is sent.
-        if (subscriyionResults != null && subscriyionResults.Count != 0)
-          NotifyNonPoll( NotifyChange.Add, subscriyionResults);
+        if (subscriptionResults != null && subscriptionResults.Count != 0)
+          NotifyNonPoll( NotifyChange.Add, subscriptionResults);
       }
     }
 
@@ -200,20 +200,20 @@ namespace FENVINIX.Foundation
         _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)}");
 
         // The capacity is only a sizing hint. One info can produce zero or several results.
-        var subscriyionResults = new List<SubscriptionResult>(infos.Count);
+        var subscriptionResults = new List<SubscriptionResult>(infos.Count);
         for (int index = 0; index < infos.Count; index++)
         {
           var results = _supportSubscribeParameters.SubscribeParameterNonPoll(infos[index].Subscriber, infos[index].Asset, infos[index].Path, infos[index].Format, infos[index].PublishNotify, infos[index].AttributeNotify);
           // Null results are skipped, so the batch still continues past an info that the store
           // returned nothing for.
           if (results != null)
-            subscriyionResults.AddRange(results);
+            subscriptionResults.AddRange(results);
         }
 
-        _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)} results = {subscriyionResults.Count} : {string.Join(", ", subscriyionResults)}");
+        _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)} results = {subscriptionResults.Count} : {string.Join(", ", subscriptionResults)}");
 
-        if (subscriyionResults.Count != 0)
-          NotifyNonPoll( NotifyChange.Add, subscriyionResults);
+        if (subscriptionResults.Count != 0)
+          NotifyNonPoll( NotifyChange.Add, subscriptionResults);
       }
     }
 
@@ -224,13 +224,13 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke($"{info}");
 
-        var subscriyionResults = _supportSubscribeParameters.UnsubscribeParameterNonPoll(info.Subscriber, info.Asset, info.Path, info.Format);
+        var subscriptionResults = _supportSubscribeParameters.UnsubscribeParameterNonPoll(info.Subscriber, info.Asset, info.Path, info.Format);
 
-        _logger.Debug()?.Invoke($"{info} results = {subscriyionResults?.Count} : {string.Join(", ", subscriyionResults ?? new List<SubscriptionResult>())}");
+        _logger.Debug()?.Invoke($"{info} results = {subscriptionResults?.Count} : {string.Join(", ", subscriptionResults ?? new List<SubscriptionResult>())}");
 
         // A null or empty result from unsubscribing sends no Remove notification.
-        if (subscriyionResults != null && subscriyionResults.Count != 0)
-          NotifyNonPoll( NotifyChange.Remove, subscriyionResults);
+        if (subscriptionResults != null && subscriptionResults.Count != 0)
+          NotifyNonPoll( NotifyChange.Remove, subscriptionResults);
       }
     }
 
@@ -241,18 +241,18 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)}");
 
-        var subscriyionResults = new List<SubscriptionResult>(infos.Count);
+        var subscriptionResults = new List<SubscriptionResult>(infos.Count);
         for (int index = 0; index < infos.Count; index++)
         {
           var results = _supportSubscribeParameters.UnsubscribeParameterNonPoll(infos[index].Subscriber, infos[index].Asset, infos[index].Path, infos[index].Format);
           if (results != null)
-            subscriyionResults.AddRange(results);
+            subscriptionResults.AddRange(results);
         }
 
-        _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)} results = {subscriyionResults.Count} : {string.Join(", ", subscriyionResults)}");
+        _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)} results = {subscriptionResults.Count} : {string.Join(", ", subscriptionResults)}");
 
-        if (subscriyionResults.Count != 0)
-          NotifyNonPoll( NotifyChange.Remove, subscriyionResults);
+        if (subscriptionResults.Count != 0)
+          NotifyNonPoll( NotifyChange.Remove, subscriptionResults);
       }
     }
 
@@ -263,12 +263,12 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke($"{info}");
 
-        var subscriyionResults = _supportSubscribeParameters.SubscribeParameterPoll(info.Subscriber, info.Asset, info.Path, info.Format, info.PublishNotify, info.AttributeNotify);
+        var subscriptionResults = _supportSubscribeParameters.SubscribeParameterPoll(info.Subscriber, info.Asset, info.Path, info.Format, info.PublishNotify, info.AttributeNotify);
 
-        _logger.Debug()?.Invoke($"{info} results = {subscriyionResults?.Count} : {string.Join(", ", subscriyionResults ?? new List<SubscriptionResultPoll>())}");
+        _logger.Debug()?.Invoke($"{info} results = {subscriptionResults?.Count} : {string.Join(", ", subscriptionResults ?? new List<SubscriptionResultPoll>())}");
 
-        if (subscriyionResults != null && subscriyionResults.Count != 0)
-          NotifyPoll( NotifyChange.Add, subscriyionResults);
+        if (subscriptionResults != null && subscriptionResults.Count != 0)
+          NotifyPoll( NotifyChange.Add, subscriptionResults);
       }
     }
 
@@ -279,18 +279,18 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)}");
 
-        var subscriyionResults = new List<SubscriptionResultPoll>(infos.Count);
+        var subscriptionResults = new List<SubscriptionResultPoll>(infos.Count);
         for (int index = 0; index < infos.Count; index++)
         {
           var results = _supportSubscribeParameters.SubscribeParameterPoll(infos[index].Subscriber, infos[index].Asset, infos[index].Path, infos[index].Format, infos[index].PublishNotify, infos[index].AttributeNotify);
           if (results != null)
-            subscriyionResults.AddRange(results);
+            subscriptionResults.AddRange(results);
         }
 
-        _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)} results = {subscriyionResults.Count} : {string.Join(", ", subscriyionResults)}");
+        _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)} results = {subscriptionResults.Count} : {string.Join(", ", subscriptionResults)}");
 
-        if (subscriyionResults.Count != 0)
-          NotifyPoll( NotifyChange.Add, subscriyionResults);
+        if (subscriptionResults.Count != 0)
+          NotifyPoll( NotifyChange.Add, subscriptionResults);
       }
     }
 
@@ -301,12 +301,12 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke($"{info}");
 
-        var subscriyionResults = _supportSubscribeParameters.UnsubscribeParameterPoll(info.Subscriber, info.Asset, info.Path, info.Format);
+        var subscriptionResults = _supportSubscribeParameters.UnsubscribeParameterPoll(info.Subscriber, info.Asset, info.Path, info.Format);
 
-        _logger.Debug()?.Invoke($"{info} results = {subscriyionResults?.Count} : {string.Join(", ", subscriyionResults ?? new List<SubscriptionResultPoll>())}");
+        _logger.Debug()?.Invoke($"{info} results = {subscriptionResults?.Count} : {string.Join(", ", subscriptionResults ?? new List<SubscriptionResultPoll>())}");
 
-        if (subscriyionResults != null && subscriyionResults.Count != 0)
-          NotifyPoll( NotifyChange.Remove, subscriyionResults);
+        if (subscriptionResults != null && subscriptionResults.Count != 0)
+          NotifyPoll( NotifyChange.Remove, subscriptionResults);
       }
     }
 
@@ -317,18 +317,18 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)}");
 
-        var subscriyionResults = new List<SubscriptionResultPoll>(infos.Count);
+        var subscriptionResults = new List<SubscriptionResultPoll>(infos.Count);
         for (int index = 0; index < infos.Count; index++)
         {
           var results = _supportSubscribeParameters.UnsubscribeParameterPoll(infos[index].Subscriber, infos[index].Asset, infos[index].Path, infos[index].Format);
           if (results != null)
-            subscriyionResults.AddRange(results);
+            subscriptionResults.AddRange(results);
         }
 
-        _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)} results = {subscriyionResults.Count} : {string.Join(", ", subscriyionResults)}");
+        _logger.Debug()?.Invoke($"{infos.Count} : {string.Join(", ", infos)} results = {subscriptionResults.Count} : {string.Join(", ", subscriptionResults)}");
 
-        if (subscriyionResults.Count != 0)
-          NotifyPoll( NotifyChange.Remove, subscriyionResults);
+        if (subscriptionResults.Count != 0)
+          NotifyPoll( NotifyChange.Remove, subscriptionResults);
       }
     }
 
@@ -356,9 +356,8 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke("key = " + key);
 
-        Action<NotifyChange, List<SubscribeNotifyInfo>> action;
         // An unknown or already removed key is ignored without error.
-        _notificationsCacheNonPoll.TryRemove( key, out action);
+        _notificationsCacheNonPoll.TryRemove( key, out _);
       }
     }
 
@@ -386,9 +385,8 @@ namespace FENVINIX.Foundation
       {
         _logger.Debug()?.Invoke("key = " + key);
 
-        Action<NotifyChange, List<SubscribeNotifyPollInfo>> action;
         // An unknown or already removed key is ignored without error.
-        _notificationsCachePoll.TryRemove( key, out action);
+        _notificationsCachePoll.TryRemove( key, out _);
       }
     }
 

@@ -193,9 +193,9 @@ public class SubscriptionCachePoll
         if (polls.Count == 0) yield break;
         // An asset's relations can hold other entity types, so only the format groupings are
         // considered.
-        foreach (AssetFormatPaths aft in polls.OfType<AssetFormatPaths>())
+        foreach (AssetFormatPaths assetFormatPaths in polls.OfType<AssetFormatPaths>())
         {
-            if (_polls.TryGetValue(aft, out EntityBase? poll)) yield return (Poll)poll;
+            if (_polls.TryGetValue(assetFormatPaths, out EntityBase? poll)) yield return (Poll)poll;
         }
     }
 
