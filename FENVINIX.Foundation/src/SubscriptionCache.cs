@@ -48,18 +48,18 @@ public class SubscriptionCache {
                 // AssetPathFormat and links it under the asset. Later subscribers only link to it.
                 if (!TryGetEntity(id, out var assetPathFormat)) {
                     assetPathFormat = new AssetPathFormat(id, asset, path, format);
-                    AddEntity(id, (AssetPathFormat)assetPathFormat);
+                    AddEntity(id, assetPathFormat);
                     entity = new Subscription(key, subscriber, (AssetPathFormat)assetPathFormat, publishNotify, attributeNotify);
-                    AddEntity(key, (Subscription)entity);
-                    AddRelation(subscriber, (Subscription)entity);
-                    AddRelation(id, (Subscription)entity);
-                    AddRelation(asset, (AssetPathFormat)assetPathFormat);
+                    AddEntity(key, entity);
+                    AddRelation(subscriber, entity);
+                    AddRelation(id, entity);
+                    AddRelation(asset, assetPathFormat);
                     return new SubscriptionResult((Subscription)entity, Result.SubscriberAndAsset);
                 } else {
                     entity = new Subscription(key, subscriber, (AssetPathFormat)assetPathFormat, publishNotify, attributeNotify);
-                    AddEntity(key, (Subscription)entity);
-                    AddRelation(subscriber, (Subscription)entity);
-                    AddRelation(id, (Subscription)entity);
+                    AddEntity(key, entity);
+                    AddRelation(subscriber, entity);
+                    AddRelation(id, entity);
                     return new SubscriptionResult((Subscription)entity, Result.Subscriber);
                 }
             }
@@ -224,15 +224,15 @@ public class SubscriptionCache {
                     return null;
                 }
                 foreach (var relation in relations.Cast<Subscription>()) {
-                    if (relation.Asset != "$" && TryGetRelations(relation.AssetPathFormat.Key, out var relations2)) {
-                        if (relations2 == null) {
+                    if (relation.Asset != "$" && TryGetRelations(relation.AssetPathFormat.Key, out var subscriptions)) {
+                        if (subscriptions == null) {
                             continue;
                         }
                         bool active = false;
                         bool inactive = false;
-                        foreach (var relation2 in relations2.Cast<Subscription>()) {
-                            if (relation2.Subscriber.StartsWith(prefix, StringComparison.Ordinal)) {
-                                if (!string.Equals(relation2.Subscriber, subscriber, StringComparison.Ordinal)) {
+                        foreach (var subscription in subscriptions.Cast<Subscription>()) {
+                            if (subscription.Subscriber.StartsWith(prefix, StringComparison.Ordinal)) {
+                                if (!string.Equals(subscription.Subscriber, subscriber, StringComparison.Ordinal)) {
                                     active = true;
                                     break;
                                 }
