@@ -117,7 +117,7 @@ namespace FENVINIX.Foundation
         {
             // Same versioning as in SubscribeNotify. Any pending delayed release is cancelled
             // before the lock is taken and the feeds are torn down here.
-            System.Threading.Interlocked.Increment(ref _unsubscribeVersion);
+            Interlocked.Increment(ref _unsubscribeVersion);
             lock (_syncLock)
             {
                 _logger.Debug()?.Invoke($"_subscriberId = {_subscriberId} _activePagePath = {_activePagePath} _activePage = {_activePage} _versionUnsubscribe = {_unsubscribeVersion}");
@@ -228,7 +228,7 @@ namespace FENVINIX.Foundation
             // Bump the version before taking the lock so a timer tick already waiting on the lock
             // sees the change and drops its release pass. Otherwise it could release pages picked
             // by a state that is already out of date.
-            System.Threading.Interlocked.Increment(ref _unsubscribeVersion);
+            Interlocked.Increment(ref _unsubscribeVersion);
             lock (_syncLock)
             {
                 _logger.Debug()?.Invoke($"Lock >> _subscriberId = {_subscriberId} _activePagePath = {_activePagePath} _activePage = {_activePage} unsubscribe = {unsubscribe} _versionUnsubscribe = {_unsubscribeVersion}");
@@ -282,7 +282,7 @@ namespace FENVINIX.Foundation
         {
             _logger.Debug()?.Invoke($"_subscriberId = {_subscriberId} _activePagePath = {_activePagePath} _activePage = {_activePage} _versionUnsubscribe = {_unsubscribeVersion}");
 
-            var versionUnsubscribe = System.Threading.Interlocked.Read(ref _unsubscribeVersion);
+            var versionUnsubscribe = Interlocked.Read(ref _unsubscribeVersion);
 
             lock (_syncLock)
             {
@@ -291,7 +291,7 @@ namespace FENVINIX.Foundation
                 // Bail out if a page switch or UninitializeData bumped the version after this tick
                 // read it. A newer switch owns the cleanup and has rearmed the timer or cleared
                 // the bindings.
-                if (versionUnsubscribe != System.Threading.Interlocked.Read(ref _unsubscribeVersion))
+                if (versionUnsubscribe != Interlocked.Read(ref _unsubscribeVersion))
                     return;
 
                 // Release every bound page except the active one, by its subscriber key

@@ -248,7 +248,7 @@ public class SupportSubscribeParametersOnSubscriptionCache : ISupportSubscribePa
     if (subscription is null) return;
 
     // Indicating this subscription is disconnected/disconnecting
-    if (subscriptionResult.Result == SubscriptionCacheTypes.Result.Subscriber!)
+    if (subscriptionResult.Result == SubscriptionCacheTypes.Result.Subscriber)
     {
       _subscriptionCache?.PublishAttributeFromCache(subscription, "Disconnected");
       _subscriptionCache?.PublishFromCache(subscription);
@@ -256,7 +256,7 @@ public class SupportSubscribeParametersOnSubscriptionCache : ISupportSubscribePa
     }
 
     // Indicating this asset is disconnected/disconnecting
-    if (subscriptionResult.Result == SubscriptionCacheTypes.Result.SubscriberAndAsset!)
+    if (subscriptionResult.Result == SubscriptionCacheTypes.Result.SubscriberAndAsset)
     {
       _subscriptionCache?.PublishAttributeByKey(subscription.AssetPathFormat.Key, "Disconnected", JsonExtensions.True);
       return;
@@ -277,7 +277,7 @@ public class SupportSubscribeParametersOnSubscriptionCache : ISupportSubscribePa
     if (subscription is null) return;
 
     // Indicating this subscription is disconnected/disconnecting
-    if (subscriptionResult.Result == SubscriptionCacheTypes.Result.Subscriber!)
+    if (subscriptionResult.Result == SubscriptionCacheTypes.Result.Subscriber)
     {
       _subscriptionCachePoll?.PublishAttributeFromCache(subscription, "Disconnected");
       _subscriptionCachePoll?.PublishFromCache(subscription);
@@ -285,7 +285,7 @@ public class SupportSubscribeParametersOnSubscriptionCache : ISupportSubscribePa
     }
 
     // Indicating this asset is disconnected/disconnecting
-    if (subscriptionResult.Result == SubscriptionCacheTypes.Result.SubscriberAndAsset!)
+    if (subscriptionResult.Result == SubscriptionCacheTypes.Result.SubscriberAndAsset)
     {
       _subscriptionCachePoll?.PublishAttributeByKey(subscription.AssetPathFormat.Key, "Disconnected", JsonExtensions.True);
       return;
