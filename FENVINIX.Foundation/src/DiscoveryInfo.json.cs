@@ -146,7 +146,7 @@ public static class DiscoveryInfoJson
 		SetIfChanged<string?>(info.Ip, Ip(json), value => { info.Ip = value; mask |= DiscoveryInfoMask.Ip; });
 		// A missing port falls back to 4197; the cast keeps both sides of ?? as ushort. ReplyPort
 		// has no such default and stays null.
-		SetIfChanged<ushort?>(info.Port, Port(json) ?? (ushort)4197, value => { info.Port = value; mask |= DiscoveryInfoMask.Port; });
+		SetIfChanged<ushort?>(info.Port, Port(json) ?? (ushort)DeviceDefinitions.HControlPort, value => { info.Port = value; mask |= DiscoveryInfoMask.Port; });
 		SetIfChanged<string?>(info.SubnetMask, SubnetMask(json), value => { info.SubnetMask = value; mask |= DiscoveryInfoMask.SubnetMask; });
 		// Missing booleans get fixed defaults: Dhcp true, and IsRedundant, ParentReported and
 		// Locating false, so these fields are never null after a merge.
