@@ -19,7 +19,7 @@ namespace FENVINIX.Foundation
     private readonly ILogger _logger;
     private readonly object	_syncLock = new object();
     private bool _lazyTcpDisco;
-    private System.IServiceProvider _serviceProvider;
+    private IServiceProvider _serviceProvider;
     private ConfigurationManager _configurationManager;
     private ILocalDeviceHost _localDeviceHost;
     private SubscriptionCache _subscriptionCache;
@@ -28,7 +28,7 @@ namespace FENVINIX.Foundation
     private string _subscribeParametersNotifyNonPollKey;
     private string _subscribeParametersNotifyPollKey;
     private LocalEventLog _localEventLog;
-    internal volatile int _pollInterval = 100;
+    internal volatile int _pollInterval = DeviceDefinitions.PollInterval;
     private readonly Dictionary<string, DiscoveryCacheHandler> _devices = new Dictionary<string, DiscoveryCacheHandler>();
     private readonly Dictionary<DiscoveryCacheHandler, DiscoveryCacheHandler> _processingDevices = new Dictionary<DiscoveryCacheHandler, DiscoveryCacheHandler>();
     /// <summary>
@@ -66,7 +66,7 @@ namespace FENVINIX.Foundation
     public event Action<DiscoveryCacheHandler> Added;
     public event Action<DiscoveryCacheHandler> Changed;
 
-    public void InitializeDependencies(System.IServiceProvider serviceProvider)
+    public void InitializeDependencies(IServiceProvider serviceProvider)
     {
       lock (_syncLock) {
       _logger.Debug()?.Invoke("");
@@ -108,7 +108,7 @@ namespace FENVINIX.Foundation
       SetLazyTcpDisco(_configurationManager?.GetPersistent("Network/LazyTcpDisco").GetVariant(false) ?? false);
       // Clamped to 20..1000 with 100 as the default, the same rule
       // ConfigurationManagerChangedPersistent applies.
-      _pollInterval = Math.Clamp(_configurationManager?.GetPersistent("Application/PollInterval").GetVariant(100) ?? 100, 20, 1000);
+      _pollInterval = Math.Clamp(_configurationManager?.GetPersistent("Application/PollInterval").GetVariant(DeviceDefinitions.PollInterval) ?? DeviceDefinitions.PollInterval, 20, 1000);
 
       _localDeviceHost?.Device?.DiscoveryService?.NetworkStateChangedCallback = this.NetworkStateChangedCallback;
 
@@ -169,7 +169,7 @@ namespace FENVINIX.Foundation
       // An asset of the form "$.<id>" is matched against the device id, ignoring case. Any other
       // asset is matched against the device name, with case. Only devices in the processing set
       // can receive a parameter, so a known but unpaired device returns false.
-      var handler = (asset.StartsWith("$.") == true ? _processingDevices.FirstOrDefault(elem => string.Equals(elem.Value.DiscoveryInfo.Id, asset[2..], StringComparison.OrdinalIgnoreCase)).Value : _processingDevices.FirstOrDefault(elem => string.Equals(elem.Value.DiscoveryInfo.Name, asset, StringComparison.Ordinal)).Value);
+      var handler = asset.StartsWith("$.") == true ? _processingDevices.FirstOrDefault(elem => string.Equals(elem.Value.DiscoveryInfo.Id, asset[2..], StringComparison.OrdinalIgnoreCase)).Value : _processingDevices.FirstOrDefault(elem => string.Equals(elem.Value.DiscoveryInfo.Name, asset, StringComparison.Ordinal)).Value;
       if (handler is null) return false;
 
       return handler.SetParameter(asset, parameter);
@@ -183,7 +183,7 @@ namespace FENVINIX.Foundation
 
       // Resolution works the same way as in SetParameter: "$.<id>" matches the id ignoring case,
       // anything else matches the name exactly. Devices that are not processing are not reachable.
-      var handler = (asset.StartsWith("$.") == true ? _processingDevices.FirstOrDefault(elem => string.Equals(elem.Value.DiscoveryInfo.Id, asset[2..], StringComparison.OrdinalIgnoreCase)).Value : _processingDevices.FirstOrDefault(elem => string.Equals(elem.Value.DiscoveryInfo.Name, asset, StringComparison.Ordinal)).Value);
+      var handler = asset.StartsWith("$.") == true ? _processingDevices.FirstOrDefault(elem => string.Equals(elem.Value.DiscoveryInfo.Id, asset[2..], StringComparison.OrdinalIgnoreCase)).Value : _processingDevices.FirstOrDefault(elem => string.Equals(elem.Value.DiscoveryInfo.Name, asset, StringComparison.Ordinal)).Value;
       if (handler is null) return false;
 
       return handler.ExecuteCommand(asset, command);
@@ -809,7 +809,7 @@ namespace FENVINIX.Foundation
      else if (string.Equals(state, "Application/PollInterval", StringComparison.Ordinal)) {
      // Values are clamped to 20..1000, so 5 becomes 20 and 5000 becomes 1000. A missing value
      // falls back to 100.
-     _pollInterval = Math.Clamp(value.GetVariant(100), 20, 1000);
+     _pollInterval = Math.Clamp(value.GetVariant(DeviceDefinitions.PollInterval), 20, 1000);
      }
     }
 

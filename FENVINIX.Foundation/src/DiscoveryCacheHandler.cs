@@ -352,7 +352,7 @@ namespace FENVINIX.Foundation
 
 
                 var physicalDevice = PhysicalDevice;
-                if (physicalDevice == null || !(physicalDevice.IsConnected))
+                if (physicalDevice == null || !physicalDevice.IsConnected)
                     return true;
 
 
@@ -469,7 +469,7 @@ namespace FENVINIX.Foundation
 
 
             var physicalDevice = PhysicalDevice;
-            if (physicalDevice == null || !(physicalDevice.IsConnected))
+            if (physicalDevice == null || !physicalDevice.IsConnected)
                 return;
 
 
@@ -513,7 +513,7 @@ namespace FENVINIX.Foundation
 
 
                 var physicalDevice = PhysicalDevice;
-                if (physicalDevice == null || !(physicalDevice.IsConnected))
+                if (physicalDevice == null || !physicalDevice.IsConnected)
                     return true;
 
 
@@ -606,7 +606,7 @@ namespace FENVINIX.Foundation
 
 
             var physicalDevice = PhysicalDevice;
-            if (physicalDevice == null || !(physicalDevice.IsConnected))
+            if (physicalDevice == null || !physicalDevice.IsConnected)
                 return;
 
 
@@ -654,7 +654,7 @@ namespace FENVINIX.Foundation
 
 
             var physicalDevice = PhysicalDevice;
-            if (physicalDevice == null || !(physicalDevice.IsConnected))
+            if (physicalDevice == null || !physicalDevice.IsConnected)
                 return;
 
 
@@ -679,7 +679,7 @@ namespace FENVINIX.Foundation
 
 
             var physicalDevice = PhysicalDevice;
-            if (physicalDevice == null || !(physicalDevice.IsConnected))
+            if (physicalDevice == null || !physicalDevice.IsConnected)
                 return;
 
 
@@ -700,7 +700,7 @@ namespace FENVINIX.Foundation
 
 
             var physicalDevice = PhysicalDevice;
-            if (physicalDevice == null || !(physicalDevice.IsConnected))
+            if (physicalDevice == null || !physicalDevice.IsConnected)
                 return;
 
 
@@ -728,7 +728,7 @@ namespace FENVINIX.Foundation
 
 
             var physicalDevice = PhysicalDevice;
-            if (physicalDevice == null || !(physicalDevice.IsConnected))
+            if (physicalDevice == null || !physicalDevice.IsConnected)
                 return;
 
 
@@ -959,7 +959,7 @@ namespace FENVINIX.Foundation
 
 
             var physicalDevice = PhysicalDevice;
-            if (physicalDevice == null || !(physicalDevice.IsConnected))
+            if (physicalDevice == null || !physicalDevice.IsConnected)
                 return;
 
 
