@@ -50,12 +50,10 @@ public static class EventLogInfoJson
 	/// </summary>
 	public static EventLogPriority? Priority(JsonElement json)
 	{
-		EventLogPriority? result = null;
 		var value = json.GetOptionalPropertyNumber<uint>(PropertyPriority);
-		if (value == null || value > 4u)
-			return result;
-		result = (EventLogPriority)value.Value;
-		return result;
+		if (value == null || value > (uint)EventLogPriority.Audit)
+			return null;
+		return (EventLogPriority)value.Value;
 	}
 
 	public static string? Category(JsonElement json) => json.GetOptionalPropertyString(PropertyCategory);
@@ -91,7 +89,7 @@ public static class EventLogInfoJson
 
 	public static EventLogInfo FromJson(JsonElement json)
 	{
-		var info = new EventLogInfo
+		return new EventLogInfo
 		{
 			SeqNumber = SeqNumber(json),
 			Time = Time(json),
@@ -99,7 +97,6 @@ public static class EventLogInfoJson
 			Category = Category(json),
 			Event = Event(json)
 		};
-		return info;
 	}
 
 	/// <summary>
