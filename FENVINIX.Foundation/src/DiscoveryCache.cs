@@ -691,7 +691,7 @@ namespace FENVINIX.Foundation
     {
       _logger.Debug()?.Invoke($"infos = {infos.Count}");
 
-      var handlers = new Dictionary<DiscoveryCacheHandler, (List<SubscriptionCacheTypes.Poll>, List<string>)>();
+      var handlers = new Dictionary<DiscoveryCacheHandler, (List<SubscriptionCacheTypes.Poll> Added, List<string> Removed)>();
       for (var i = 0; i < infos.Count; i++) {
       if (infos[i].Handled || infos[i].Result.Result != SubscriptionCacheTypes.Result.SubscriberAndAsset) continue;
 
@@ -707,8 +707,8 @@ namespace FENVINIX.Foundation
       // into a single call.
       if (!handlers.TryGetValue(handler, out var p)) handlers[handler] = p = ([], []);
 
-      if (infos[i].Result.Added is not null) p.Item1.Add(infos[i].Result.Added);
-      if (infos[i].Result.Removed is not null) p.Item2.Add(infos[i].Result.Removed);
+      if (infos[i].Result.Added is not null) p.Added.Add(infos[i].Result.Added);
+      if (infos[i].Result.Removed is not null) p.Removed.Add(infos[i].Result.Removed);
       }
 
       return handlers;
