@@ -65,9 +65,9 @@ public static class ControlApiHandlerApplicationJson
     public static JsonObject CreateFileTransferProgress(ControlApiRequest request, int progress)
     {
         var result = ControlApiConnectionJson.CreateOkResponse(request, true);
-        // Writes the same text as PropertyTypeProgress, so a listener sees type "progress" beside
+        // Writes PropertyTypeProgress, so a listener sees type "progress" beside
         // a numeric "progress" key.
-        result["data"]![PropertyType] = "progress";
+        result["data"]![PropertyType] = PropertyTypeProgress;
         // The value is passed through unchecked, so callers keep it in the 0 to 100 range
         // themselves.
         result["data"]![PropertyProgress] = progress;

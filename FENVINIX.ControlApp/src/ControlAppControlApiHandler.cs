@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Logging;
 using FENVINIX.ControlApi.Server;
-using FENVINIX.ControlApp;
 using FENVINIX.Foundation;
 using System.Threading.Tasks;
 using Microsoft.Maui.Storage;
@@ -29,7 +28,7 @@ public partial class ControlAppControlApiHandler
         _logger.Debug()?.Invoke("");
     }
 
-    public string Topic => "APPLICATION";
+    public string Topic => ControlApiHandlerApplicationJson.Topic;
 
     public void InitializeDependencies(
         ILocalDeviceHost localDeviceHost)
@@ -113,7 +112,7 @@ public partial class ControlAppControlApiHandler
 
             switch (request.Command)
             {
-                case "LoadDeploymentPresets":
+                case ControlApiHandlerApplicationJson.CommandLoadDeploymentPresets:
                     {
                         // A cancelled picker yields null; the command then does nothing and sends
                         // no response.
@@ -129,7 +128,7 @@ public partial class ControlAppControlApiHandler
 
                     break;
 
-                case "LoadDeploymentFull":
+                case ControlApiHandlerApplicationJson.CommandLoadDeploymentFull:
                     {
                         var fileResult =
                             await FilePicker.Default.PickAsync(new PickOptions {});
@@ -143,7 +142,7 @@ public partial class ControlAppControlApiHandler
 
                     break;
 
-                case "LoadDeploymentFullPreloaded":
+                case ControlApiHandlerApplicationJson.CommandLoadDeploymentFullPreloaded:
                     {
                         var deploymentName =
                             request.ValueString;
@@ -156,7 +155,7 @@ public partial class ControlAppControlApiHandler
 
                     break;
 
-                case "LoadDeploymentParametersSynchronization":
+                case ControlApiHandlerApplicationJson.CommandLoadDeploymentParametersSynchronization:
                     {
                         var fileResult =
                             await FilePicker.Default.PickAsync(new PickOptions {});
@@ -170,7 +169,7 @@ public partial class ControlAppControlApiHandler
 
                     break;
 
-                case "SubscribeFileTransfer":
+                case ControlApiHandlerApplicationJson.CommandSubscribeFileTransfer:
                     {
                         // Only the most recent subscription is kept; a new one replaces the
                         // earlier request, which gets no further notifications.
@@ -179,14 +178,14 @@ public partial class ControlAppControlApiHandler
 
                     break;
 
-                case "SubscribeDeployment":
+                case ControlApiHandlerApplicationJson.CommandSubscribeDeployment:
                     {
                         _subscribeDeploymentRequest = request;
                     }
 
                     break;
 
-                case "LoadError":
+                case ControlApiHandlerApplicationJson.CommandLoadError:
                     {
                         ((IControlApiHandler)this).RespondOk(
                             request,
@@ -197,7 +196,7 @@ public partial class ControlAppControlApiHandler
 
                     break;
 
-                case "LoadPanel":
+                case ControlApiHandlerApplicationJson.CommandLoadPanel:
                     {
                         ((IControlApiHandler)this).RespondOk(
                             request,
@@ -208,7 +207,7 @@ public partial class ControlAppControlApiHandler
 
                     break;
 
-                case "LoadPresets":
+                case ControlApiHandlerApplicationJson.CommandLoadPresets:
                     {
                         ((IControlApiHandler)this).RespondOk(
                             request,
@@ -219,7 +218,7 @@ public partial class ControlAppControlApiHandler
 
                     break;
 
-                case "LoadDeploymentError":
+                case ControlApiHandlerApplicationJson.CommandLoadDeploymentError:
                     {
                         // No response is sent here; any exception is reported by the catch block
                         // below.

@@ -1,4 +1,3 @@
-using FENVINIX.ControlApp;
 using FENVINIX.ControlApi.Server;
 using FENVINIX.Foundation;
 using FENVINIX.HControl;
