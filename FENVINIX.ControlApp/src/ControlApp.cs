@@ -164,11 +164,9 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"count = {_controlApiConnections.Count}");
 
-            var connection = new ControlApiConnectionForJavaScript(javaScriptRuntime,
+            return new ControlApiConnectionForJavaScript(javaScriptRuntime,
                 CreateControlApiConnection()
                 );
-
-            return connection;
         }
     }
 
@@ -783,10 +781,10 @@ public class ControlApp :
 
     bool ExtractFullDeploymentArchive(string file)
     {
-        void HandleFile(DateTime timestamp, string p)
+        void HandleFile(DateTime timestamp, string fileName)
         {
-            _logger.Debug()?.Invoke($"{p} = {new FileInfo(Path.Combine(TemporaryPanelFolder, p)).Length}");
-            File.Copy(Path.Combine(TemporaryPanelFolder, p), Path.Combine(ActivePanelFolder, p));
+            _logger.Debug()?.Invoke($"{fileName} = {new FileInfo(Path.Combine(TemporaryPanelFolder, fileName)).Length}");
+            File.Copy(Path.Combine(TemporaryPanelFolder, fileName), Path.Combine(ActivePanelFolder, fileName));
         };
 
         lock (_syncLock)
@@ -903,9 +901,9 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke("");
 
-            var desriptorCache = new Foundation.ParameterInformationCache(_logger);
-            desriptorCache.InitializeData(Path.Combine(ActivePanelFolder, "ParameterDescriptor.json"));
-            var information = desriptorCache.GetParameterInformation("$", StoragePathControlPanelActivePage);
+            var descriptorCache = new Foundation.ParameterInformationCache(_logger);
+            descriptorCache.InitializeData(Path.Combine(ActivePanelFolder, "ParameterDescriptor.json"));
+            var information = descriptorCache.GetParameterInformation("$", StoragePathControlPanelActivePage);
             if (information.ValueKind == System.Text.Json.JsonValueKind.Object)
             {
                 var active = ControlApiExtensions.DefinitionControlApiToHControl(information);
@@ -927,7 +925,7 @@ public class ControlApp :
             var projectName = panelData.GetOptionalPropertyString("projectName") ?? string.Empty;
             _localStorage.SetString(StoragePathControlPanelProjectName, projectName);
 
-            var bindings = panelData.ExtractBindings(desriptorCache, _logger);
+            var bindings = panelData.ExtractBindings(descriptorCache, _logger);
 
             FileSystemExtensions.DeleteFile(Path.Combine(ActivePanelFolder, "panel_bindings.json"), _logger);
             JsonExtensions.SaveToFile(Path.Combine(ActivePanelFolder, "panel_bindings.json"), bindings, _logger);
@@ -1186,14 +1184,14 @@ public class ControlApp :
                         _logger);
                 }
 
-                var (updatedH, updatedV) = _localStorage.UpdateConfigurationNetworkHostName(mac, _logger);
+                var (hostNameDefinitionUpdated, hostNameValueUpdated) = _localStorage.UpdateConfigurationNetworkHostName(mac, _logger);
 
                 var hosts = interfaces.Where(elemI => !String.IsNullOrEmpty(elemI.Ip4) && !String.Equals(elemI.Ip4, "127.0.0.1") && _localDevice.Driver.Listeners.Any(elemL => String.Equals(elemL.Address.ToString(), elemI.Ip4))).ToArray();
-                var (updatedI, updatedJ) = _localStorage.UpdateConfigurationNetworkInterfaces(hosts, _logger);
+                var (interfacesDefinitionUpdated, interfacesValueUpdated) = _localStorage.UpdateConfigurationNetworkInterfaces(hosts, _logger);
 
-                _logger.Debug()?.Invoke($"hostNameDefinitionUpdated = {updatedH} hostNameValueUpdated = {updatedV} interfacesDefinitionUpdated = {updatedI} interfacesValueUpdated = {updatedJ}");
+                _logger.Debug()?.Invoke($"hostNameDefinitionUpdated = {hostNameDefinitionUpdated} hostNameValueUpdated = {hostNameValueUpdated} interfacesDefinitionUpdated = {interfacesDefinitionUpdated} interfacesValueUpdated = {interfacesValueUpdated}");
 
-                if (updatedH || updatedI)
+                if (hostNameDefinitionUpdated || interfacesDefinitionUpdated)
                 {
                     _localStorage.SetVersion(Guid.NewGuid().ToString());
                     UpdateDescriptorFile(_logger);
