@@ -80,8 +80,8 @@ public static class MauiProgram
                 {
                     // Resolves ControlApp from the running app's services because this callback
                     // runs after the host is built.
-                    var controlAppApp = Application.Current?.Handler?.MauiContext?.Services.GetService<ControlApp>();
-                    windowState.Attach(window.AppWindow, controlAppApp.ConfigurationManager);
+                    var controlApp = Application.Current?.Handler?.MauiContext?.Services.GetService<ControlApp>();
+                    windowState.Attach(window.AppWindow, controlApp.ConfigurationManager);
                 });
             });
 #endif
