@@ -447,7 +447,7 @@ public class ControlApp :
     {
         _logger.Debug()?.Invoke($"state = {state} value = {value}");
 
-        if (String.Equals(state, "Network/LockStepTimeout"))
+        if (String.Equals(state, ConfigurationExtensions.PathNetworkLockStepTimeout))
         {
             HandleResetLevelDevice();
         }
@@ -1113,9 +1113,9 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState}");
 
-            ConfigurationManager.SetPersistent("Network/Mode", System.Text.Json.Nodes.JsonValue.Create("NonRedundant"));
-            ConfigurationManager.SetPersistent("Network/Redundant/Primary", null);
-            ConfigurationManager.SetPersistent("Network/Redundant/Secondary", null);
+            ConfigurationManager.SetPersistent(ConfigurationExtensions.PathNetworkMode, System.Text.Json.Nodes.JsonValue.Create(ConfigurationExtensions.NetworkModeNonRedundant));
+            ConfigurationManager.SetPersistent(ConfigurationExtensions.PathNetworkRedundantPrimary, null);
+            ConfigurationManager.SetPersistent(ConfigurationExtensions.PathNetworkRedundantSecondary, null);
             ConfigurationManager.Save(ConfigurationExtensions.FileConfigApplication);
         }
     }
@@ -1126,9 +1126,9 @@ public class ControlApp :
         {
             _logger.Debug()?.Invoke($"state = {LifecycleState} storage = {StorageLifecycleState} device = {DeviceLifecycleState} io = {DeviceIoState} services = {ServicesLifecycleState}");
 
-            ConfigurationManager.SetPersistent("Network/Mode", System.Text.Json.Nodes.JsonValue.Create("Redundant"));
-            ConfigurationManager.SetPersistent("Network/Redundant/Primary", System.Text.Json.Nodes.JsonValue.Create(primary));
-            ConfigurationManager.SetPersistent("Network/Redundant/Secondary", System.Text.Json.Nodes.JsonValue.Create(secondary));
+            ConfigurationManager.SetPersistent(ConfigurationExtensions.PathNetworkMode, System.Text.Json.Nodes.JsonValue.Create(ConfigurationExtensions.NetworkModeRedundant));
+            ConfigurationManager.SetPersistent(ConfigurationExtensions.PathNetworkRedundantPrimary, System.Text.Json.Nodes.JsonValue.Create(primary));
+            ConfigurationManager.SetPersistent(ConfigurationExtensions.PathNetworkRedundantSecondary, System.Text.Json.Nodes.JsonValue.Create(secondary));
             ConfigurationManager.Save(ConfigurationExtensions.FileConfigApplication);
         }
     }
