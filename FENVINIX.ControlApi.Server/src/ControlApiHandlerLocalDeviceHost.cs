@@ -167,7 +167,7 @@ namespace FENVINIX.ControlApi.Server
                         // The reset runs off the request thread so the caller is not blocked, and
                         // no response is sent for it. An exception inside the task is not seen by
                         // the catch below.
-                        System.Threading.Tasks.Task.Run(() =>
+                        Task.Run(() =>
                         {
                             dependency.Reset(request.ResetLevel, true);
                         });

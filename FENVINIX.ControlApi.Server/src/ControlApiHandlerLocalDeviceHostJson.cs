@@ -52,11 +52,11 @@ namespace FENVINIX.ControlApi.Server
         {
             // Null when "level" is absent. The value is passed to Reset unchanged, so what a null
             // level means is up to the host.
-            public global::FENVINIX.Foundation.LocalDeviceHostDefinitions.ResetLevel? ResetLevel
+            public LocalDeviceHostDefinitions.ResetLevel? ResetLevel
             {
                 get
                 {
-                    return request.Data.GetOptionalPropertyEnum<global::FENVINIX.Foundation.LocalDeviceHostDefinitions.ResetLevel>("level");
+                    return request.Data.GetOptionalPropertyEnum<LocalDeviceHostDefinitions.ResetLevel>("level");
                 }
             }
 
@@ -78,7 +78,7 @@ namespace FENVINIX.ControlApi.Server
             }
         }
 
-        public static System.Text.Json.Nodes.JsonObject CreateResetNotify(ControlApiRequest request, global::FENVINIX.Foundation.LocalDeviceHostDefinitions.ResetLevel level, global::FENVINIX.Foundation.LocalDeviceHostDefinitions.ResetPhase phase)
+        public static System.Text.Json.Nodes.JsonObject CreateResetNotify(ControlApiRequest request, LocalDeviceHostDefinitions.ResetLevel level, LocalDeviceHostDefinitions.ResetPhase phase)
         {
             // The data object is created only when the OK response lacks one, so any data the
             // response already holds is kept. The level and phase keys are then added or

@@ -11,17 +11,17 @@ namespace FENVINIX.ControlApi.Server
     /// </summary>
     public class ControlApiHandlerLocalDeviceHostSupport : IControlApiHandler
     {
-        private readonly Microsoft.Extensions.Logging.ILogger _logger;
+        private readonly ILogger _logger;
 
         private ILocalDeviceHostSupport _localDeviceHostSupport;
 
-        public ControlApiHandlerLocalDeviceHostSupport(Microsoft.Extensions.Logging.ILogger logger)
+        public ControlApiHandlerLocalDeviceHostSupport(ILogger logger)
         {
             _logger = logger;
             _logger.Debug()?.Invoke();
         }
 
-        public ControlApiHandlerLocalDeviceHostSupport(Microsoft.Extensions.Logging.ILoggerFactory loggerFactory)
+        public ControlApiHandlerLocalDeviceHostSupport(ILoggerFactory loggerFactory)
             : this(loggerFactory?.CreateLogger<ControlApiHandlerLocalDeviceHostSupport>())
         {
             _logger.Debug()?.Invoke();

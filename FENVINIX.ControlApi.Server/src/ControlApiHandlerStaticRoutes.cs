@@ -17,8 +17,8 @@ namespace FENVINIX.ControlApi.Server
     public class ControlApiHandlerStaticRoutes : IControlApiHandler
     {
         private readonly ILogger _logger;
-        private FENVINIX.Foundation.ILocalDeviceHost _localDeviceHost;
-        private FENVINIX.Foundation.IStorage _localStorage;
+        private ILocalDeviceHost _localDeviceHost;
+        private IStorage _localStorage;
         private readonly object _syncLock = new object();
 
         public ControlApiHandlerStaticRoutes(ILogger logger)
@@ -36,7 +36,7 @@ namespace FENVINIX.ControlApi.Server
 
         public Action<ControlApiRequest, JsonObject> OnResponse { get; set; }
 
-        public void InitializeDependencies(FENVINIX.Foundation.ILocalDeviceHost localDeviceHost)
+        public void InitializeDependencies(ILocalDeviceHost localDeviceHost)
         {
             _logger.Debug()?.Invoke("");
             _localDeviceHost = localDeviceHost;
@@ -49,7 +49,7 @@ namespace FENVINIX.ControlApi.Server
         public void UninitializeDependencies()
         {
             _logger.Debug()?.Invoke("");
-            if (_localDeviceHost is FENVINIX.Foundation.ILocalDeviceHost deviceHost)
+            if (_localDeviceHost is ILocalDeviceHost deviceHost)
             {
                 deviceHost.StorageLifecycleStateChanged -= LocalDeviceHostStorageLifecycleStateChanged;
             }
@@ -70,7 +70,7 @@ namespace FENVINIX.ControlApi.Server
             {
                 // Until storage reports Initialized, every command is dropped without any reply to the
                 // client.
-                if (_localStorage is not FENVINIX.Foundation.IStorage localStorage)
+                if (_localStorage is not IStorage localStorage)
                 {
                     return;
                 }
@@ -109,14 +109,14 @@ namespace FENVINIX.ControlApi.Server
             }
         }
 
-        private void LocalDeviceHostStorageLifecycleStateChanged(FENVINIX.Foundation.LocalDeviceHostDefinitions.LifecycleState state)
+        private void LocalDeviceHostStorageLifecycleStateChanged(LocalDeviceHostDefinitions.LifecycleState state)
         {
             // The lock keeps the storage reference consistent when lifecycle events arrive on
             // another thread.
             lock (_syncLock)
             {
                 _logger.Debug()?.Invoke($"state = {state}");
-                if (state == FENVINIX.Foundation.LocalDeviceHostDefinitions.LifecycleState.Initialized)
+                if (state == LocalDeviceHostDefinitions.LifecycleState.Initialized)
                 {
                     // Any state other than Initialized, including later states after Initialized, clears
                     // the storage so requests stop touching it.
