@@ -55,9 +55,9 @@ namespace FENVINIX.ControlApi.Server
             {
                 get
                 {
-                    var obj = request.Data.GetMandatoryProperty(PropertyLevel);
+                    var levels = request.Data.GetMandatoryProperty(PropertyLevel);
 
-                    foreach (var property in obj.EnumerateObject())
+                    foreach (var property in levels.EnumerateObject())
                     {
                         // Enum.TryParse also accepts numeric strings and is case-sensitive here,
                         // so "debug" fails while "1" parses as Debug.

@@ -53,7 +53,7 @@ namespace FENVINIX.ControlApi.Server
                 var address = ip ?? IPAddress.Loopback;
                 // An explicit port is tried first; after a failure a free port is searched for, so
                 // the bound port can differ from the one requested.
-                ControlApiPort = port is int value ? value : address.FindAvailablePort(_logger);
+                ControlApiPort = port ?? address.FindAvailablePort(_logger);
                 // Loops until a server starts or no free port is found, in which case
                 // ControlApiPort ends null.
                 while (ControlApiPort != null)
