@@ -276,8 +276,8 @@ namespace FENVINIX.ControlApi.Server
 
             // Level and phase go inside the data object of an OK response, so this uses Respond
             // instead of RespondOk.
-            var data = ControlApiHandlerLocalDeviceHostJson.CreateResetNotify(_subscribeRequestResetChanged, level, phase);
-            ((IControlApiHandler)this).Respond(_subscribeRequestResetChanged, data, true);
+            var response = ControlApiHandlerLocalDeviceHostJson.CreateResetNotify(_subscribeRequestResetChanged, level, phase);
+            ((IControlApiHandler)this).Respond(_subscribeRequestResetChanged, response, true);
         }
     }
 }
