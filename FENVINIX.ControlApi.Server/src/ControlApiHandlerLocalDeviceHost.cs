@@ -167,7 +167,7 @@ namespace FENVINIX.ControlApi.Server
                         // The reset runs off the request thread so the caller is not blocked, and
                         // no response is sent for it. An exception inside the task is not seen by
                         // the catch below.
-                        System.Threading.Tasks.Task.Run(() =>
+                        Task.Run(() =>
                         {
                             dependency.Reset(request.ResetLevel, true);
                         });
@@ -276,8 +276,8 @@ namespace FENVINIX.ControlApi.Server
 
             // Level and phase go inside the data object of an OK response, so this uses Respond
             // instead of RespondOk.
-            var data = ControlApiHandlerLocalDeviceHostJson.CreateResetNotify(_subscribeRequestResetChanged, level, phase);
-            ((IControlApiHandler)this).Respond(_subscribeRequestResetChanged, data, true);
+            var response = ControlApiHandlerLocalDeviceHostJson.CreateResetNotify(_subscribeRequestResetChanged, level, phase);
+            ((IControlApiHandler)this).Respond(_subscribeRequestResetChanged, response, true);
         }
     }
 }
