@@ -16,7 +16,7 @@ namespace FENVINIX.HControl
     internal class DiscoveryService : IDiscoveryService
     {
         private readonly LocalDevice _host;
-        private readonly global::Microsoft.Extensions.Logging.ILogger? _logger;
+        private readonly ILogger? _logger;
         /// <summary>
         /// Cached copies of values the native side reports back. The interval setters pass these
         /// fields by ref, so after a successful set they hold what the driver actually applied,
@@ -31,35 +31,35 @@ namespace FENVINIX.HControl
         /// Keyed by the native "actual" device pointer, not by id. Lost events that arrive without
         /// pointers are resolved through FindById instead.
         /// </summary>
-        private readonly ConcurrentDictionary<global::System.IntPtr, DiscoveredDevice> _discoveredDevices = new();
+        private readonly ConcurrentDictionary<IntPtr, DiscoveredDevice> _discoveredDevices = new();
 
         /// <summary>
         /// Every delegate handed to native code is kept in a field for as long as it may be called.
         /// If the only reference were the one passed to native code, the garbage collector could
         /// reclaim the delegate while the driver still calls it.
         /// </summary>
-        private global::FENVINIX.HControl.Interop.DeviceListChangeDelegate? _networkStateChangedCallback;
+        private Interop.DeviceListChangeDelegate? _networkStateChangedCallback;
 
         /// <summary>
         /// Producer/consumer queue for device state changes. Native callbacks only enqueue work, so
         /// they return quickly and never run application code. The single reader task keeps events
         /// in the order they were received.
         /// </summary>
-        private global::System.Threading.Channels.Channel<global::System.Action>? _channelStateCallbacks;
-        private global::System.Threading.Tasks.Task? _taskStateCallbacks;
+        private Channel<Action>? _channelStateCallbacks;
+        private Task? _taskStateCallbacks;
 
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _verificationCodeReplyCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _verificationCodeRequestCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _authenticateReplyCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _authenticateRequestCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _startTlsReplyCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _startTlsRequestCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _rebootReplyCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _rebootRequestCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _locateReplyCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _locateRequestCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _identifyReplyCallback;
-        private global::FENVINIX.HControl.Interop.StringInBoolOutDelegate? _identifyRequestCallback;
+        private Interop.StringInBoolOutDelegate? _verificationCodeReplyCallback;
+        private Interop.StringInBoolOutDelegate? _verificationCodeRequestCallback;
+        private Interop.StringInBoolOutDelegate? _authenticateReplyCallback;
+        private Interop.StringInBoolOutDelegate? _authenticateRequestCallback;
+        private Interop.StringInBoolOutDelegate? _startTlsReplyCallback;
+        private Interop.StringInBoolOutDelegate? _startTlsRequestCallback;
+        private Interop.StringInBoolOutDelegate? _rebootReplyCallback;
+        private Interop.StringInBoolOutDelegate? _rebootRequestCallback;
+        private Interop.StringInBoolOutDelegate? _locateReplyCallback;
+        private Interop.StringInBoolOutDelegate? _locateRequestCallback;
+        private Interop.StringInBoolOutDelegate? _identifyReplyCallback;
+        private Interop.StringInBoolOutDelegate? _identifyRequestCallback;
 
         /// <summary>
         /// Only builds the native-facing delegates here. Nothing is registered with the driver
@@ -69,24 +69,24 @@ namespace FENVINIX.HControl
         {
             _host = host;
             _logger = _host._loggerFactory?.CreateLogger<DiscoveryService>();
-            _logger?.Debug()?.Invoke($"driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x}");
+            _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
             _networkStateChangedCallback = InternalNetworkStateChangedCallback;
             // Each message bridge follows the same rule. It returns false when the buffer is null
             // or empty, when the JSON fails to parse, when the conversion throws, or when no
             // public callback is set. The "== true" test turns a missing handler's null into
             // false. Exceptions are caught so none escapes into the native caller.
-            _verificationCodeReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"VerificationCodeReplyCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return VerificationCodeReplyCallback?.Invoke(VerificationCodeInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _verificationCodeRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"VerificationCodeRequestCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return VerificationCodeRequestCallback?.Invoke(VerificationCodeInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _authenticateReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"AuthenticateReplyCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return AuthenticateReplyCallback?.Invoke(AuthenticateInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _authenticateRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"AuthenticateRequestCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return AuthenticateRequestCallback?.Invoke(AuthenticateInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _startTlsReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"StartTlsReplyCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return StartTlsReplyCallback?.Invoke(StartTlsInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _startTlsRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"StartTlsRequestCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return StartTlsRequestCallback?.Invoke(StartTlsInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _rebootReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"RebootReplyCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return RebootReplyCallback?.Invoke(RebootInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _rebootRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"RebootRequestCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return RebootRequestCallback?.Invoke(RebootInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _locateReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"LocateReplyCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return LocateReplyCallback?.Invoke(LocateIdentifyInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _locateRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"LocateRequestCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return LocateRequestCallback?.Invoke(LocateIdentifyInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _identifyReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"IdentifyReplyCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return IdentifyReplyCallback?.Invoke(LocateIdentifyInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
-            _identifyRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"IdentifyRequestCallback >> driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var result = global::System.Text.Json.JsonElement.Parse(new global::System.ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return IdentifyRequestCallback?.Invoke(LocateIdentifyInfoJson.FromJson(result)) == true; } catch (global::System.Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _verificationCodeReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"VerificationCodeReplyCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return VerificationCodeReplyCallback?.Invoke(VerificationCodeInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _verificationCodeRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"VerificationCodeRequestCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return VerificationCodeRequestCallback?.Invoke(VerificationCodeInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _authenticateReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"AuthenticateReplyCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return AuthenticateReplyCallback?.Invoke(AuthenticateInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _authenticateRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"AuthenticateRequestCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return AuthenticateRequestCallback?.Invoke(AuthenticateInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _startTlsReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"StartTlsReplyCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return StartTlsReplyCallback?.Invoke(StartTlsInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _startTlsRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"StartTlsRequestCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return StartTlsRequestCallback?.Invoke(StartTlsInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _rebootReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"RebootReplyCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return RebootReplyCallback?.Invoke(RebootInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _rebootRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"RebootRequestCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return RebootRequestCallback?.Invoke(RebootInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _locateReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"LocateReplyCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return LocateReplyCallback?.Invoke(LocateIdentifyInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _locateRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"LocateRequestCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return LocateRequestCallback?.Invoke(LocateIdentifyInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _identifyReplyCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"IdentifyReplyCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return IdentifyReplyCallback?.Invoke(LocateIdentifyInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
+            _identifyRequestCallback = (containerJson, containerJsonLength) => { try { _logger?.Debug()?.Invoke($"IdentifyRequestCallback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}"); if (containerJson == null || containerJsonLength == 0) return false; var json = JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)); return IdentifyRequestCallback?.Invoke(LocateIdentifyInfoJson.FromJson(json)) == true; } catch (Exception ex) { _logger?.Error()?.Invoke($"exception = {ex.Message}"); return false; } };
         }
 
         /// <summary>
@@ -110,9 +110,9 @@ namespace FENVINIX.HControl
         /// </summary>
         internal void Initialize()
         {
-            _logger?.Debug()?.Invoke($"driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x}");
-            _channelStateCallbacks = global::System.Threading.Channels.Channel.CreateUnbounded<global::System.Action>();
-            _taskStateCallbacks = global::System.Threading.Tasks.Task.Run(async () =>
+            _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
+            _channelStateCallbacks = Channel.CreateUnbounded<Action>();
+            _taskStateCallbacks = Task.Run(async () =>
             {
                 // The loop ends only when the writer is completed in Uninitialize. Queued items
                 // never throw, because InternalNetworkStateChangedCallbackIn catches everything,
@@ -124,32 +124,32 @@ namespace FENVINIX.HControl
             });
             // The native logger callback is passed on every call so the driver can report errors
             // through the host's logging.
-            var result = global::FENVINIX.HControl.Interop.discovery_service_set_change_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _networkStateChangedCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_verification_code_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _verificationCodeReplyCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_verification_code_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _verificationCodeRequestCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_authenticate_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _authenticateReplyCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_authenticate_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _authenticateRequestCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_start_tls_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _startTlsReplyCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_start_tls_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _startTlsRequestCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_reboot_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _rebootReplyCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_reboot_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _rebootRequestCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_locate_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _locateReplyCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_locate_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _locateRequestCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_identify_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _identifyReplyCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
-            result = global::FENVINIX.HControl.Interop.discovery_service_identify_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _identifyRequestCallback!, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            var result = Interop.discovery_service_set_change_callback((_host.Driver as Driver)!.DangerousGetHandle(), _networkStateChangedCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_verification_code_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), _verificationCodeReplyCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_verification_code_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), _verificationCodeRequestCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_authenticate_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), _authenticateReplyCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_authenticate_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), _authenticateRequestCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_start_tls_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), _startTlsReplyCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_start_tls_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), _startTlsRequestCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_reboot_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), _rebootReplyCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_reboot_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), _rebootRequestCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_locate_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), _locateReplyCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_locate_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), _locateRequestCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_identify_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), _identifyReplyCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_identify_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), _identifyRequestCallback!, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
         }
 
         /// <summary>
@@ -160,47 +160,47 @@ namespace FENVINIX.HControl
         /// </summary>
         internal void Uninitialize()
         {
-            _logger?.Debug()?.Invoke($"driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x}");
-            var result = global::FENVINIX.HControl.Interop.discovery_service_remove_change_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
+            var result = Interop.discovery_service_remove_change_callback((_host.Driver as Driver)!.DangerousGetHandle(), _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             // Clear the managed handler before detaching the native one. A message that arrives
             // between the two steps then finds no handler and its bridge returns false.
             VerificationCodeReplyCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_verification_code_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_verification_code_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             VerificationCodeRequestCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_verification_code_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_verification_code_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             AuthenticateReplyCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_authenticate_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_authenticate_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             AuthenticateRequestCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_authenticate_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_authenticate_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             StartTlsReplyCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_start_tls_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_start_tls_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             StartTlsRequestCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_set_start_tls_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_set_start_tls_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             RebootReplyCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_reboot_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_reboot_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             RebootRequestCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_reboot_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_reboot_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             LocateReplyCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_locate_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_locate_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             LocateRequestCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_locate_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_locate_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             IdentifyReplyCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_identify_reply_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_identify_reply_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             IdentifyRequestCallback = null;
-            result = global::FENVINIX.HControl.Interop.discovery_service_identify_request_callback((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            result = Interop.discovery_service_identify_request_callback((_host.Driver as Driver)!.DangerousGetHandle(), null, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             // Completing the writer lets ReadAllAsync drain the items already buffered and then
             // finish. Wait therefore blocks until all pending state-change callbacks have run.
             _channelStateCallbacks?.Writer.Complete(null);
@@ -265,8 +265,8 @@ namespace FENVINIX.HControl
                         // the event supplied. If the allocation fails, the exception is caught
                         // below and the event is dropped. The invalid wrapper stays in the
                         // dictionary, and the next event for this pointer retries the allocation.
-                        var result = global::FENVINIX.HControl.Interop.utils_alloc_device(device, out var newDevice, _host._loggerNativeCallback);
-                        if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
+                        var result = Interop.utils_alloc_device(device, out var newDevice, _host._loggerNativeCallback);
+                        if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
                         deviceToProcess.SetDevicePointers(newDevice, deviceActual);
                         _logger?.Debug()?.Invoke($"new : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} device = {{{deviceToProcess.DangerousGetHandle():x} : {deviceToProcess._ptrNativeDeviceActual:x}}} count = {_discoveredDevices.Count} id = {deviceToProcess.DiscoveryInfo.Id} name = {deviceToProcess.DiscoveryInfo.Name} ip = {deviceToProcess.DiscoveryInfo.Ip}:{deviceToProcess.DiscoveryInfo.Port} stateNew = {stateNew}-{newState} stateOld = {stateOld}-{oldState}");
                     }
@@ -321,26 +321,26 @@ namespace FENVINIX.HControl
             set
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_set_disco_reply_port((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_set_disco_reply_port((_host.Driver as Driver)!.DangerousGetHandle(), value, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             }
         }
 
-        public global::FENVINIX.Foundation.DeviceDefinitions.Mode Mode
+        public Mode Mode
         {
             set
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value}");
                 // Any enum value not listed, including one cast from an out-of-range number, is
                 // sent as "device".
-                var result = global::FENVINIX.HControl.Interop.discovery_service_set_mode((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value switch
+                var result = Interop.discovery_service_set_mode((_host.Driver as Driver)!.DangerousGetHandle(), value switch
                 {
-                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.Device => "device",
-                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.Controller => "controller",
-                    global::FENVINIX.Foundation.DeviceDefinitions.Mode.Router => "router",
+                    Mode.Device => "device",
+                    Mode.Controller => "controller",
+                    Mode.Router => "router",
                     _ => "device"
                 }, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             }
         }
 
@@ -352,15 +352,15 @@ namespace FENVINIX.HControl
             get
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_get_send_discos((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), out var value, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_get_send_discos((_host.Driver as Driver)!.DangerousGetHandle(), out var value, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
                 return value;
             }
             set
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_set_send_discos((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_set_send_discos((_host.Driver as Driver)!.DangerousGetHandle(), value, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             }
         }
 
@@ -369,15 +369,15 @@ namespace FENVINIX.HControl
             get
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_get_reply_discos((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), out var value, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_get_reply_discos((_host.Driver as Driver)!.DangerousGetHandle(), out var value, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
                 return value;
             }
             set
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_set_reply_discos((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_set_reply_discos((_host.Driver as Driver)!.DangerousGetHandle(), value, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             }
         }
 
@@ -395,8 +395,8 @@ namespace FENVINIX.HControl
             set
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_set_interval((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value, ref _intervalUdp, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_set_interval((_host.Driver as Driver)!.DangerousGetHandle(), value, ref _intervalUdp, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value} result = {_intervalUdp}");
             }
         }
@@ -414,8 +414,8 @@ namespace FENVINIX.HControl
             set
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_set_keep_alive_interval((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value, ref _intervalTcp, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_set_keep_alive_interval((_host.Driver as Driver)!.DangerousGetHandle(), value, ref _intervalTcp, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value} result = {_intervalTcp}");
             }
         }
@@ -433,8 +433,8 @@ namespace FENVINIX.HControl
             set
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_set_reply_timeout((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value, ref _replyTimeout, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_set_reply_timeout((_host.Driver as Driver)!.DangerousGetHandle(), value, ref _replyTimeout, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle()} value = {value} result = {_replyTimeout}");
             }
         }
@@ -452,8 +452,8 @@ namespace FENVINIX.HControl
             set
             {
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} value = {value}");
-                var result = global::FENVINIX.HControl.Interop.discovery_service_set_lock_step_timeout((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), value, ref _lockStepTimeout, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_set_lock_step_timeout((_host.Driver as Driver)!.DangerousGetHandle(), value, ref _lockStepTimeout, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
                 _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle()} value = {value} result = {_lockStepTimeout}");
             }
         }
@@ -461,15 +461,15 @@ namespace FENVINIX.HControl
         public void Pause()
         {
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
-            var result = global::FENVINIX.HControl.Interop.discovery_service_pause((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            var result = Interop.discovery_service_pause((_host.Driver as Driver)!.DangerousGetHandle(), _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
         }
 
         public void Resume()
         {
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
-            var result = global::FENVINIX.HControl.Interop.discovery_service_resume((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            var result = Interop.discovery_service_resume((_host.Driver as Driver)!.DangerousGetHandle(), _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
         }
 
         /// <summary>
@@ -479,8 +479,8 @@ namespace FENVINIX.HControl
         public void Reset()
         {
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
-            var result = global::FENVINIX.HControl.Interop.discovery_service_reset((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            var result = Interop.discovery_service_reset((_host.Driver as Driver)!.DangerousGetHandle(), _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
         }
 
         /// <summary>
@@ -490,15 +490,15 @@ namespace FENVINIX.HControl
         public void EnableTcpDisco()
         {
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
-            var result = global::FENVINIX.HControl.Interop.discovery_service_keep_alive_all((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), true, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            var result = Interop.discovery_service_keep_alive_all((_host.Driver as Driver)!.DangerousGetHandle(), true, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
         }
 
         public void DisableTcpDisco()
         {
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x}");
-            var result = global::FENVINIX.HControl.Interop.discovery_service_keep_alive_all((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), false, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            var result = Interop.discovery_service_keep_alive_all((_host.Driver as Driver)!.DangerousGetHandle(), false, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
         }
 
         /// <summary>
@@ -509,8 +509,8 @@ namespace FENVINIX.HControl
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} devices = {string.Join(", ", devices)}");
             foreach (var device in devices)
             {
-                var result = global::FENVINIX.HControl.Interop.discovery_service_keep_alive((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), device, true, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_keep_alive((_host.Driver as Driver)!.DangerousGetHandle(), device, true, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             }
         }
 
@@ -519,8 +519,8 @@ namespace FENVINIX.HControl
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} devices = {string.Join(", ", devices)}");
             foreach (var device in devices)
             {
-                var result = global::FENVINIX.HControl.Interop.discovery_service_keep_alive((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), device, false, _host._loggerNativeCallback);
-                if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+                var result = Interop.discovery_service_keep_alive((_host.Driver as Driver)!.DangerousGetHandle(), device, false, _host._loggerNativeCallback);
+                if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             }
         }
 
@@ -531,8 +531,8 @@ namespace FENVINIX.HControl
         public bool IsTcpDiscoDisabled(string device)
         {
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} device = {device}");
-            var result = global::FENVINIX.HControl.Interop.discovery_service_keep_alive_disabled((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), device, out var value, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            var result = Interop.discovery_service_keep_alive_disabled((_host.Driver as Driver)!.DangerousGetHandle(), device, out var value, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
             return value;
         }
 
@@ -555,8 +555,8 @@ namespace FENVINIX.HControl
         public void SendRebootRequest(string mac)
         {
             _logger?.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} mac = {mac}");
-            var result = global::FENVINIX.HControl.Interop.discovery_service_send_reboot_request((_host.Driver as global::FENVINIX.HControl.Driver)!.DangerousGetHandle(), mac, _host._loggerNativeCallback);
-            if (result != 0) throw new global::System.Exception($"HControl interoperability error : driver = {(_host.Driver as global::FENVINIX.HControl.Driver)?.DangerousGetHandle():x} code = {result}");
+            var result = Interop.discovery_service_send_reboot_request((_host.Driver as Driver)!.DangerousGetHandle(), mac, _host._loggerNativeCallback);
+            if (result != 0) throw new Exception($"HControl interoperability error : driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} code = {result}");
         }
 
         public Func<RebootInfo, bool>? RebootReplyCallback { get; set; }
