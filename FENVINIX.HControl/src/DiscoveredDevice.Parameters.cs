@@ -108,7 +108,7 @@ internal partial class DiscoveredDevice
             return;
         }
 
-        Interop.StringInStringInDelegate callback2 = (byte* errorData, nuint errorLength, byte* pathsData, nuint pathsLength) =>
+        Interop.StringInStringInDelegate nativeCallback = (byte* errorData, nuint errorLength, byte* pathsData, nuint pathsLength) =>
         {
             try
             {
@@ -116,9 +116,9 @@ internal partial class DiscoveredDevice
 
                 _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} errorLength = {errorLength} pathsLength = {pathsLength}");
 
-                var error = errorData == (void*)0 ? string.Empty : Encoding.UTF8.GetString(errorData, (int)errorLength);
+                var error = errorData == null ? string.Empty : Encoding.UTF8.GetString(errorData, (int)errorLength);
 
-                var paths = pathsData == (void*)0 || pathsLength == 0 ? Array.Empty<string>() : InternalPathsFromJson(JsonElement.Parse(new ReadOnlySpan<byte>(pathsData, (int)pathsLength)));
+                var paths = pathsData == null || pathsLength == 0 ? Array.Empty<string>() : InternalPathsFromJson(JsonElement.Parse(new ReadOnlySpan<byte>(pathsData, (int)pathsLength)));
 
                 Task.Run(() => {
                     callback(poll, error.Length == 0, error, paths);
@@ -130,11 +130,11 @@ internal partial class DiscoveredDevice
             }
         };
 
-        _managedCallbacks[callbackId] = callback2;
+        _managedCallbacks[callbackId] = nativeCallback;
 
         var json = new JsonArray(parameters.Select(elem => (JsonNode)elem).ToArray()).ToJsonString();
 
-        var code = Interop.discovered_device_subscribe_poll(handle, poll, format, json, callback2, _host._loggerNativeCallback);
+        var code = Interop.discovered_device_subscribe_poll(handle, poll, format, json, nativeCallback, _host._loggerNativeCallback);
         if (code != 0)
         {
             throw new System.Exception($"HControl interoperability error : Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} handle = {handle:x} code = {code}");
@@ -156,7 +156,7 @@ internal partial class DiscoveredDevice
             return;
         }
 
-        Interop.StringInDelegate callback2 = (byte* errorData, nuint errorLength) =>
+        Interop.StringInDelegate nativeCallback = (byte* errorData, nuint errorLength) =>
         {
             try
             {
@@ -164,7 +164,7 @@ internal partial class DiscoveredDevice
 
                 _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} errorLength = {errorLength}");
 
-                var error = errorData == (void*)0 ? string.Empty : Encoding.UTF8.GetString(errorData, (int)errorLength);
+                var error = errorData == null ? string.Empty : Encoding.UTF8.GetString(errorData, (int)errorLength);
 
                 Task.Run(() => {
                     callback(error.Length == 0, error);
@@ -176,9 +176,9 @@ internal partial class DiscoveredDevice
             }
         };
 
-        _managedCallbacks[callbackId] = callback2;
+        _managedCallbacks[callbackId] = nativeCallback;
 
-        var code = Interop.discovered_device_unsubscribe_poll(handle, poll, callback2, _host._loggerNativeCallback);
+        var code = Interop.discovered_device_unsubscribe_poll(handle, poll, nativeCallback, _host._loggerNativeCallback);
         if (code != 0)
         {
             throw new System.Exception($"HControl interoperability error : Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} handle = {handle:x} code = {code}");

@@ -53,7 +53,7 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
 
         // The method group is converted to a delegate once, here. Registration then passes this
         // same instance instead of a new temporary one.
-        _callbackPublishParameters = Publish_parameters_received;
+        _callbackPublishParameters = PublishParametersReceived;
     }
 
     public override bool IsInvalid
@@ -62,7 +62,7 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
         {
             _logger.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} Ip = {_discoveryInfo.Ip}:{_discoveryInfo.Port}");
 
-            return handle == (nint)0;
+            return handle == 0;
         }
     }
 
@@ -341,15 +341,15 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
 
         // This callback is one-shot. It drops its own registry entry on the first invocation, even
         // when the payload turns out to be empty or is not an array.
-        Interop.StringInDelegate callback2 = (byte* containerJson, nuint containerJsonLength) =>
+        Interop.StringInDelegate nativeCallback = (byte* containerJson, nuint containerJsonLength) =>
         {
             try
             {
                 var removed = _managedCallbacks.TryRemove(callbackId, out var _);
 
-                _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} containerJson = {containerJson != (void*)0} containerJsonLength = {containerJsonLength}");
+                _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}");
 
-                if (containerJson == (void*)0 || containerJsonLength == 0)
+                if (containerJson == null || containerJsonLength == 0)
                 {
                     return;
                 }
@@ -379,9 +379,9 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
             }
         };
 
-        _managedCallbacks[callbackId] = callback2;
+        _managedCallbacks[callbackId] = nativeCallback;
 
-        return callback2;
+        return nativeCallback;
     }
 
     /// <summary>
@@ -410,11 +410,11 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
         {
             try
             {
-                _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} pollData = {pollData != (void*)0} pollLength = {pollLength} valuesData = {valuesData != (void*)0} valuesLength = {valuesLength}");
+                _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} pollData = {pollData != null} pollLength = {pollLength} valuesData = {valuesData != null} valuesLength = {valuesLength}");
 
                 // A poll is dropped when either buffer is missing or empty. A name alone, or
                 // values alone, never reach PollCallback.
-                if (pollData == (void*)0 || pollLength == 0 || valuesData == (void*)0 || valuesLength == 0)
+                if (pollData == null || pollLength == 0 || valuesData == null || valuesLength == 0)
                 {
                     return;
                 }
@@ -423,7 +423,7 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
                 // The task works only on the managed string and the parsed element.
                 var poll = Encoding.UTF8.GetString(pollData, (int)pollLength);
 
-                var values = System.Text.Json.JsonElement.Parse(new ReadOnlySpan<byte>(valuesData, (int)valuesLength));
+                var values = JsonElement.Parse(new ReadOnlySpan<byte>(valuesData, (int)valuesLength));
 
                 // GetArrayLength throws when the values are not a JSON array. That exception is
                 // caught below and the poll is dropped.
@@ -456,15 +456,15 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
 
         _logger.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} Ip = {_discoveryInfo.Ip}:{_discoveryInfo.Port} callbackId = {callbackId} count = {_managedCallbacks.Count}");
 
-        Interop.StringInDelegate callback2 = (byte* containerJson, nuint containerJsonLength) =>
+        Interop.StringInDelegate nativeCallback = (byte* containerJson, nuint containerJsonLength) =>
         {
             try
             {
                 var removed = _managedCallbacks.TryRemove(callbackId, out var _);
 
-                _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} containerJson = {containerJson != (void*)0} containerJsonLength = {containerJsonLength}");
+                _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}");
 
-                if (containerJson == (void*)0 || containerJsonLength == 0)
+                if (containerJson == null || containerJsonLength == 0)
                 {
                     return;
                 }
@@ -485,9 +485,9 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
             }
         };
 
-        _managedCallbacks[callbackId] = callback2;
+        _managedCallbacks[callbackId] = nativeCallback;
 
-        return callback2;
+        return nativeCallback;
     }
 
     unsafe
@@ -497,15 +497,15 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
 
         _logger.Debug()?.Invoke($"driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} Ip = {_discoveryInfo.Ip}:{_discoveryInfo.Port} callbackId = {callbackId} count = {_managedCallbacks.Count}");
 
-        Interop.StringInDelegate callback2 = (byte* data, nuint dataLength) =>
+        Interop.StringInDelegate nativeCallback = (byte* data, nuint dataLength) =>
         {
             try
             {
                 var removed = _managedCallbacks.TryRemove(callbackId, out var _);
 
-                _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} containerJson = {data != (void*)0} containerJsonLength = {dataLength}");
+                _logger.Debug()?.Invoke($"callback >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} callbackId = {callbackId} count = {_managedCallbacks.Count} removed = {removed} containerJson = {data != null} containerJsonLength = {dataLength}");
 
-                if (data == (void*)0 || dataLength == 0)
+                if (data == null || dataLength == 0)
                 {
                     return;
                 }
@@ -523,9 +523,9 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
             }
         };
 
-        _managedCallbacks[callbackId] = callback2;
+        _managedCallbacks[callbackId] = nativeCallback;
 
-        return callback2;
+        return nativeCallback;
     }
 
     public void SendFile(string local, string remote, uint blockSize, Action<bool /* code */, string /* error */> callback)
@@ -548,13 +548,13 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
     /// for the lifetime of the object.
     /// </summary>
     unsafe
-    private void Publish_parameters_received(byte* containerJson, nuint containerJsonLength)
+    private void PublishParametersReceived(byte* containerJson, nuint containerJsonLength)
     {
         try
         {
-            _logger.Debug()?.Invoke($"publish parameters >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} Ip = {_discoveryInfo.Ip}:{_discoveryInfo.Port} containerJson = {containerJson != (void*)0} containerJsonLength = {containerJsonLength}");
+            _logger.Debug()?.Invoke($"publish parameters >> driver = {(_host.Driver as Driver)?.DangerousGetHandle():x} handle = {{{handle:x} : {_ptrNativeDeviceActual:x}}} Id = {_discoveryInfo.Id} Name = {_discoveryInfo.Name} Ip = {_discoveryInfo.Ip}:{_discoveryInfo.Port} containerJson = {containerJson != null} containerJsonLength = {containerJsonLength}");
 
-            if (containerJson == (void*)0 || containerJsonLength == 0)
+            if (containerJson == null || containerJsonLength == 0)
             {
                 return;
             }
@@ -593,12 +593,10 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
     {
         // In a mixed array, an element whose shape differs from the first can throw in GetString
         // or GetOptionalPropertyString, depending on that helper.
-        var paths = json.ValueKind != JsonValueKind.Array || json.GetArrayLength() == 0
+        return json.ValueKind != JsonValueKind.Array || json.GetArrayLength() == 0
             ? Array.Empty<string>()
             : json[0].ValueKind == JsonValueKind.Object
               ? json.EnumerateArray().Select(elem => elem.GetOptionalPropertyString("path") ?? string.Empty).ToArray()
               : json.EnumerateArray().Select(elem => elem.GetString() ?? string.Empty).ToArray();
-
-        return paths;
     }
 }
