@@ -22,8 +22,8 @@ namespace FENVINIX.HControl
         /// fields by ref, so after a successful set they hold what the driver actually applied,
         /// which may differ from the value requested.
         /// </summary>
-        private uint _intervalUdp = 20000;
-        private uint _intervalTcp = 10000;
+        private uint _intervalUdp = Discovery.IntervalUdpDefault;
+        private uint _intervalTcp = Discovery.IntervalTcpDefault;
         private uint _replyTimeout;
         private uint _lockStepTimeout;
 
