@@ -310,8 +310,6 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
         var json = ParameterInfoJson.ToJsonArray(parameters).ToJsonString();
 
         SubscribeParameters(json, callback);
-
-        return;
     }
 
     public void UnsubscribeParameters(IEnumerable<ParameterInfo> parameters, Action<ParameterInfo[]> callback)
@@ -326,8 +324,6 @@ internal partial class DiscoveredDevice : SafeHandle, IDiscoveredDevice
         var json = ParameterInfoJson.ToJsonArray(parameters).ToJsonString();
 
         UnsubscribeParameters(json, callback);
-
-        return;
     }
 
     public Action<ParameterInfo[]>? PublishParametersCallback { get; set; }

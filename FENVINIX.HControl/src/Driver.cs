@@ -37,8 +37,7 @@ internal class Driver : SafeHandle, IDriver
 		_host = host;
 		_logger = _host._loggerFactory?.CreateLogger<Driver>();
 		_logger.Debug()?.Invoke($"handle = {handle:x}");
-		int nativeError;
-		nativeError =
+		int nativeError =
 			Interop.driver_create(ptrNativeStorage, ptrNativeLocalState, out IntPtr ptrNativeHandle,
 				host._loggerNativeCallback);
 		if (nativeError != 0)
@@ -231,7 +230,7 @@ internal class Driver : SafeHandle, IDriver
 		}
 	}
 
-	public FENVINIX.Foundation.DeviceDefinitions.TlsLevel TlsLevel
+	public DeviceDefinitions.TlsLevel TlsLevel
 	{
 		get
 		{
@@ -245,7 +244,7 @@ internal class Driver : SafeHandle, IDriver
 
 			// Cast without a range check, so a level the enum does not define comes back as an
 			// unnamed enum value.
-			return (FENVINIX.Foundation.DeviceDefinitions.TlsLevel)level;
+			return (DeviceDefinitions.TlsLevel)level;
 		}
 		set
 		{

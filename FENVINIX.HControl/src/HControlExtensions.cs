@@ -73,7 +73,7 @@ public static class HControlExtensions
         // The span points into native memory, so it is parsed within the callback rather than
         // kept.
         int code = Interop.utils_version_info(
-            (data, length) => info = (VersionInfoJson.FromJson(JsonNode.Parse(new ReadOnlySpan<byte>(data, (int)length))!.AsObject())),
+            (data, length) => info = VersionInfoJson.FromJson(JsonNode.Parse(new ReadOnlySpan<byte>(data, (int)length))!.AsObject()),
             null);
         if (code != 0)
         {

@@ -202,7 +202,7 @@ namespace FENVINIX.HControl;
 
                 var cmdInfo = CommandInfoJson.FromJson(JsonElement.Parse(new ReadOnlySpan<byte>(containerJson, (int)containerJsonLength)));
 
-                (bool isOk, string dataOut) result = (ExecuteCommandCallback?.Invoke(cmdInfo)) ?? (false, "Unexpected");
+                (bool isOk, string dataOut) result = ExecuteCommandCallback?.Invoke(cmdInfo) ?? (false, "Unexpected");
 
                 dataOut = result.dataOut;
 
