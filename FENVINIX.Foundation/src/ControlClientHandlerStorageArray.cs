@@ -261,9 +261,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
         _logger.Debug()?.Invoke($"subscriber = {subscriber}");
 
         // Non-poll subscriptions are held in SubscriptionCache, so nothing is collected here.
-        List<SubscriptionCacheTypes.SubscriptionResult> results = [];
-        
-        return results;          
+        return [];
     }
     
     public List<SubscriptionCacheTypes.SubscriptionResult> SubscribeParameterNonPoll(string subscriber, string asset, string path, 
@@ -287,7 +285,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
         // create subscriber
             
-        SubscribeParameterNonPoll1(assetStorage, subscriber, asset, path, format, publishNotify, attributeNotify);
+        SubscribeArrayNotify(assetStorage, subscriber, asset, path, format, publishNotify, attributeNotify);
         
         // Returns null even after a successful subscribe. Results are delivered through the notify
         // callbacks instead.
@@ -312,7 +310,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
         // remove subscriber
 
-        UnsubscribeParameterNonPoll1(subscriber, asset, path, format);
+        UnsubscribeArrayNotify(subscriber, asset, path, format);
         
         return null;       
     }
@@ -326,9 +324,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
         _logger.Debug()?.Invoke($"subscriber = {subscriber}");
 
         // Polling is not supported by this handler, so there is never anything to remove.
-        List<SubscriptionCacheTypes.SubscriptionResultPoll> results = [];
-        
-        return results;       
+        return [];
     }
 
     public List<SubscriptionCacheTypes.SubscriptionResultPoll> SubscribeParameterPoll(string subscriber, string asset, string path, 
@@ -351,7 +347,7 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
     // privates for interface ISupportSubscribeParameters
     //--------------------------------------------------------------------------------------------//
 
-    private void SubscribeParameterNonPoll1(IAssetStorage provider, string subscriber, string asset, string path, string format,
+    private void SubscribeArrayNotify(IAssetStorage provider, string subscriber, string asset, string path, string format,
         Action<JsonElement> publishNotify, Action<string,JsonElement> attributeNotify)
     {
         _logger.Debug()?.Invoke($"subscriber = {subscriber} asset = {asset} path = {path} format = {format}");
@@ -398,20 +394,20 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
         {
             // get current array size information
             
-            var pathR = path.Replace("/.elemNotify", "");
+            var arrayPath = path.Replace("/.elemNotify", "");
 
             // Strips "/.elemNotify" to get the array path, then reads its ".size". For a size of
             // 3, the notification carries .size = 3 and .impacted = "1|2|3": entries are numbered
             // from 1 and every entry counts as changed. If the size is missing or not a number,
             // nothing is published.
-            if (provider.Storage.GetParameter(pathR + "/.size", "number", out var sizeElement) != StorageDefinitions.Result.PathOk || sizeElement.ValueKind != JsonValueKind.Number)
+            if (provider.Storage.GetParameter(arrayPath + "/.size", "number", out var sizeElement) != StorageDefinitions.Result.PathOk || sizeElement.ValueKind != JsonValueKind.Number)
             {
                 return;
             }
 
             // publish update to new asset subscribers to move to actual values - move on first prime
 
-            var jsonV = new JsonObject()
+            var jsonNotify = new JsonObject()
             {
                 [".size"] = sizeElement.GetInt32(), 
                 [".impacted"] = string.Join("|",Enumerable.Range(1,sizeElement.GetInt32()).Select(elem => elem.ToString()))
@@ -419,12 +415,12 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
             // serialize json object to string to make protocol agnostic
                     
-            subscriptionCache.Publish(asset, path, format, JsonSerializer.SerializeToElement(jsonV.ToJsonString()));
+            subscriptionCache.Publish(asset, path, format, JsonSerializer.SerializeToElement(jsonNotify.ToJsonString()));
         }
 
     }
     
-    private void UnsubscribeParameterNonPoll1(string subscriber, string asset, string path, string format)
+    private void UnsubscribeArrayNotify(string subscriber, string asset, string path, string format)
     {
         _logger.Debug()?.Invoke($"subscriber = {subscriber} asset = {asset} path = {path} format = {format}");
 
@@ -493,18 +489,18 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
         // prepare notify JSON and publish to subscribers
 
-        var jsonVa = ParseParameter(parameter) ?? new JsonObject();
+        var jsonNotify = ParseParameter(parameter) ?? new JsonObject();
 
         // The incoming command object is echoed to subscribers. These keys overwrite any
         // properties of the same name that the sender supplied.
-        jsonVa[".operation"] = ".elemClear";
-        jsonVa[".size"] = arraySize;
+        jsonNotify[".operation"] = ".elemClear";
+        jsonNotify[".size"] = arraySize;
         // Indices are joined with "|", e.g. [2,3] becomes "2|3". An empty index list gives "".
-        jsonVa[".impacted"] = string.Join("|",arrayIndicies.Select(elem => elem.ToString()));
+        jsonNotify[".impacted"] = string.Join("|",arrayIndicies.Select(elem => elem.ToString()));
 
         // The whole object is published as a JSON string value in "string" format, so receivers
         // must parse the text themselves. Subscribers listen on "<arrayPath>/.elemNotify".
-        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonVa.ToJsonString()));
+        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonNotify.ToJsonString()));
     }
     
     ///////////////////////////////////////////////////////////////////////////////////////////////
@@ -537,19 +533,19 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
 
         // do work
         
-        var jsonV = ParseParameter(parameter) ?? new JsonObject();
+        var jsonNotify = ParseParameter(parameter) ?? new JsonObject();
         
         // A missing ".element" property means index 0. How the index is interpreted and checked
         // against the array bounds is left to the storage.
-        var (arraySize, arrayIndicies) = provider.Storage.ArrayInsert(arrayPath, jsonV.GetOptionalPropertyNumber<int>(".element") ?? 0, insertElement);
+        var (arraySize, arrayIndicies) = provider.Storage.ArrayInsert(arrayPath, jsonNotify.GetOptionalPropertyNumber<int>(".element") ?? 0, insertElement);
 
         // prepare notify JSON and publish to subscribers
 
-        jsonV[".operation"] = ".elemInsert";
-        jsonV[".size"] = arraySize;
-        jsonV[".impacted"] = string.Join("|",arrayIndicies.Select(elem => elem.ToString()));
+        jsonNotify[".operation"] = ".elemInsert";
+        jsonNotify[".size"] = arraySize;
+        jsonNotify[".impacted"] = string.Join("|",arrayIndicies.Select(elem => elem.ToString()));
 
-        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonV.ToJsonString()));
+        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonNotify.ToJsonString()));
     }
     
     ///////////////////////////////////////////////////////////////////////////////////////////////
@@ -571,20 +567,20 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
         
         var arrayPath = parameter.Path.Replace("/.elemRemove", "");
         
-        var jsonVa = ParseParameter(parameter) ?? new JsonObject();
+        var jsonNotify = ParseParameter(parameter) ?? new JsonObject();
         
         // Without ".element", index 0 is removed. The storage reports which indices shifted.
-        var (arraySize, arrayIndicies) = provider.Storage.ArrayRemove(arrayPath, jsonVa.GetOptionalPropertyNumber<int>(".element") ?? 0);
+        var (arraySize, arrayIndicies) = provider.Storage.ArrayRemove(arrayPath, jsonNotify.GetOptionalPropertyNumber<int>(".element") ?? 0);
 
         // prepare notify JSON and publish to subscribers
 
-        jsonVa[".operation"] = ".elemRemove";
-        jsonVa[".size"] = arraySize;
+        jsonNotify[".operation"] = ".elemRemove";
+        jsonNotify[".size"] = arraySize;
         // Stores the same "|"-joined text as the other handlers, wrapped explicitly as a JSON
         // string value.
-        jsonVa[".impacted"] = JsonValue.Create(string.Join("|",arrayIndicies.Select(elem => elem.ToString())).ToString());
+        jsonNotify[".impacted"] = JsonValue.Create(string.Join("|",arrayIndicies.Select(elem => elem.ToString())));
 
-        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonVa.ToJsonString()));    
+        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonNotify.ToJsonString()));    
     }
 
     ///////////////////////////////////////////////////////////////////////////////////////////////
@@ -606,19 +602,19 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
         
         var arrayPath = parameter.Path.Replace("/.elemMoveUp", "");
         
-        var jsonVa = ParseParameter(parameter) ?? new JsonObject();
+        var jsonNotify = ParseParameter(parameter) ?? new JsonObject();
         
         // The index defaults to 0 when ".element" is absent. The storage returns the swapped
         // positions as impacted indices.
-        var (arraySize, arrayIndicies) = provider.Storage.ArrayMoveUp(arrayPath, jsonVa.GetOptionalPropertyNumber<int>(".element") ?? 0);
+        var (arraySize, arrayIndicies) = provider.Storage.ArrayMoveUp(arrayPath, jsonNotify.GetOptionalPropertyNumber<int>(".element") ?? 0);
 
         // prepare notify JSON and publish to subscribers
 
-        jsonVa[".operation"] = ".elemMoveUp";
-        jsonVa[".size"] = arraySize;
-        jsonVa[".impacted"] = string.Join("|",arrayIndicies.Select(elem => elem.ToString()));
+        jsonNotify[".operation"] = ".elemMoveUp";
+        jsonNotify[".size"] = arraySize;
+        jsonNotify[".impacted"] = string.Join("|",arrayIndicies.Select(elem => elem.ToString()));
 
-        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonVa.ToJsonString())); 
+        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonNotify.ToJsonString())); 
     }
 
     ///////////////////////////////////////////////////////////////////////////////////////////////
@@ -640,17 +636,17 @@ public class ControlClientHandlerStorageArray : ISupportParameterInformation, IS
         
         var arrayPath = parameter.Path.Replace("/.elemMoveDown", "");
         
-        var jsonVa = ParseParameter(parameter) ?? new JsonObject();
+        var jsonNotify = ParseParameter(parameter) ?? new JsonObject();
         
         // Same defaulting as move up, with the element moved toward the end.
-        var (arraySize, arrayIndicies) = provider.Storage.ArrayMoveDown(arrayPath, jsonVa.GetOptionalPropertyNumber<int>(".element") ?? 0);
+        var (arraySize, arrayIndicies) = provider.Storage.ArrayMoveDown(arrayPath, jsonNotify.GetOptionalPropertyNumber<int>(".element") ?? 0);
 
         // prepare notify JSON and publish to subscribers
 
-        jsonVa[".operation"] = ".elemMoveDown";
-        jsonVa[".size"] = arraySize;
-        jsonVa[".impacted"] = string.Join("|",arrayIndicies.Select(elem => elem.ToString()));
+        jsonNotify[".operation"] = ".elemMoveDown";
+        jsonNotify[".size"] = arraySize;
+        jsonNotify[".impacted"] = string.Join("|",arrayIndicies.Select(elem => elem.ToString()));
 
-        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonVa.ToJsonString()));     
+        _subscriptionCache?.Publish(provider.Asset, $"{arrayPath}/.elemNotify", "string", JsonSerializer.SerializeToElement(jsonNotify.ToJsonString()));     
     }
 }
