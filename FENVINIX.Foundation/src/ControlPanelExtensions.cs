@@ -31,11 +31,11 @@ public static class ControlPanelExtensions
 			};
 		}
 
-		JsonElement jsonPages2 = jsonPanel.GetOptionalProperty("pages");
+		JsonElement jsonPanelPages = jsonPanel.GetOptionalProperty("pages");
 
 		// A "pages" value that is missing or not an array is treated the same as a panel with no
 		// pages.
-		if (jsonPages2.ValueKind != JsonValueKind.Array)
+		if (jsonPanelPages.ValueKind != JsonValueKind.Array)
 		{
 			return new JsonObject()
 			{
@@ -43,7 +43,7 @@ public static class ControlPanelExtensions
 			};
 		}
 
-		foreach (JsonElement jsonPage in jsonPages2.EnumerateArray())
+		foreach (JsonElement jsonPage in jsonPanelPages.EnumerateArray())
 		{
 			// The dictionary is created per page, so the same parameter on two pages is listed on
 			// both, while duplicates within one page collapse into one entry.
@@ -54,31 +54,29 @@ public static class ControlPanelExtensions
 			ExtractBindingsSections(jsonPage, parameterInformation, bindings);
 			ExtractBindingsComponents(jsonPage, parameterInformation, bindings);
 
-			JsonObject? jsonPage2 = ConvertPage(jsonPage, bindings, parameterInformation);
+			JsonObject? jsonPageBindings = ConvertPage(jsonPage, bindings, parameterInformation);
 
 			// Pages without properties.name are dropped from the output entirely, together with
 			// any bindings they had.
-			if (jsonPage2 == null)
+			if (jsonPageBindings == null)
 			{
 				continue;
 			}
 
-			jsonPages.Add(jsonPage2);
+			jsonPages.Add(jsonPageBindings);
 
 			logger.Debug()?.Invoke(
-				$"page = {jsonPage2.GetOptionalPropertyString("name")}   " +
-				$"non-poll = {CountBindings(jsonPage2.GetOptionalPropertyAsArray("bindings"), false)}   " +
-				$"poll = {CountBindings(jsonPage2.GetOptionalPropertyAsArray("bindings"), true)}   " +
-				$"total = {jsonPage2.GetOptionalPropertyAsArray("bindings")?.Count}"
+				$"page = {jsonPageBindings.GetOptionalPropertyString("name")}   " +
+				$"non-poll = {CountBindings(jsonPageBindings.GetOptionalPropertyAsArray("bindings"), false)}   " +
+				$"poll = {CountBindings(jsonPageBindings.GetOptionalPropertyAsArray("bindings"), true)}   " +
+				$"total = {jsonPageBindings.GetOptionalPropertyAsArray("bindings")?.Count}"
 				);
 		}
 
-		JsonObject jsonPanel2 = new()
+		return new JsonObject()
 		{
 			["pages"] = jsonPages
 		};
-
-		return jsonPanel2;
 	}
 
 	static void ExtractBindingsSections(JsonElement jsonParent, ParameterInformationCache parameterInformation, Dictionary<string, SubscriptionCacheTypes.AssetPathFormat> bindings)
@@ -366,13 +364,11 @@ public static class ControlPanelExtensions
 			});
 		}
 
-		JsonObject jsonPage2 = new()
+		return new JsonObject()
 		{
 			["name"] = pageName,
 			["bindings"] = jsonBindings
 		};
-
-		return jsonPage2;
 	}
 
 	public static bool HasPropertyString(JsonObject? json, string property, string value)
@@ -448,11 +444,11 @@ public static class ControlPanelExtensions
 						return section.AsObject();
 					}
 
-					JsonObject? section2 = FindByName(section.AsObject(), name);
+					JsonObject? found = FindByName(section.AsObject(), name);
 
-					if (section2 != null)
+					if (found != null)
 					{
-						return section2;
+						return found;
 					}
 				}
 			}
@@ -467,7 +463,7 @@ public static class ControlPanelExtensions
 	/// </summary>
 	public static void ApplyOverride(JsonObject json, JsonObject jsonOverride)
 	{
-		ApplyOverride2(json, jsonOverride);
+		ApplyNamedOverride(json, jsonOverride);
 
 		JsonArray? controls = json.GetOptionalPropertyAsArray("controls");
 
@@ -477,7 +473,7 @@ public static class ControlPanelExtensions
 			{
 				if (control != null && control.GetValueKind() == JsonValueKind.Object)
 				{
-					ApplyOverride2(control.AsObject(), jsonOverride);
+					ApplyNamedOverride(control.AsObject(), jsonOverride);
 				}
 			}
 		}
@@ -496,7 +492,7 @@ public static class ControlPanelExtensions
 		}
 	}
 
-	internal static void ApplyOverride2(JsonObject json, JsonObject jsonOverride)
+	internal static void ApplyNamedOverride(JsonObject json, JsonObject jsonOverride)
 	{
 		string? name = GetPropertyString(json, "name");
 
@@ -507,14 +503,14 @@ public static class ControlPanelExtensions
 
 		// The override object is keyed by element name. Elements whose name has no entry are left
 		// unchanged.
-		JsonObject? override2 = jsonOverride?.GetOptionalPropertyAsObject(name);
+		JsonObject? jsonNamedOverride = jsonOverride?.GetOptionalPropertyAsObject(name);
 
-		if (override2 == null)
+		if (jsonNamedOverride == null)
 		{
 			return;
 		}
 
-		ApplyOverride3(json, override2);
+		MergeOverride(json, jsonNamedOverride);
 	}
 
 	/// <summary>
@@ -522,7 +518,7 @@ public static class ControlPanelExtensions
 	/// arrays replace the target outright. Clones are taken so the override tree can be reused
 	/// across many nodes.
 	/// </summary>
-	internal static void ApplyOverride3(JsonObject json, JsonObject jsonOverride)
+	internal static void MergeOverride(JsonObject json, JsonObject jsonOverride)
 	{
 		foreach (KeyValuePair<string, JsonNode?> jsonOverrideNode in jsonOverride)
 		{
@@ -538,7 +534,7 @@ public static class ControlPanelExtensions
 				{
 					// This assumes the existing value is an object. AsObject throws if it is a
 					// value or an array.
-					ApplyOverride3(jsonNode.AsObject(), jsonOverrideNode.Value.AsObject());
+					MergeOverride(jsonNode.AsObject(), jsonOverrideNode.Value.AsObject());
 				}
 			}
 			else if (jsonOverrideNode.Value is JsonValue || jsonOverrideNode.Value is JsonArray)
@@ -599,13 +595,13 @@ public static class ControlPanelExtensions
 		{
 			string cardImpl = card.Replace(indexer + "#", $"{indexer}{i}");
 
-			JsonObject? json2 = JsonExtensions.LoadNodeFromText(cardImpl, false) as JsonObject;
+			JsonObject? jsonCopy = JsonExtensions.LoadNodeFromText(cardImpl, false) as JsonObject;
 
 			// The copy's name is set after the text replacement, so any "indexer#" in the template
 			// name is overwritten anyway.
-			SetPropertyString(json2, "name", $"{id}-{i}");
+			SetPropertyString(jsonCopy, "name", $"{id}-{i}");
 
-			jsonSections.Add(json2);
+			jsonSections.Add(jsonCopy);
 		}
 	}
 
@@ -621,14 +617,14 @@ public static class ControlPanelExtensions
 			{
 				if (jsonNode.Value is JsonArray value)
 				{
-					foreach (JsonNode? jsonNode2 in value)
+					foreach (JsonNode? jsonItem in value)
 					{
-						if (jsonNode2 != null && jsonNode2.GetValueKind() == JsonValueKind.Object)
+						if (jsonItem != null && jsonItem.GetValueKind() == JsonValueKind.Object)
 						{
 							// The assetId is set on the binding objects themselves, not by
 							// replacing the dictionary entry, so the enumeration of json is not
 							// disturbed.
-							jsonNode2.AsObject()["assetId"] = asset;
+							jsonItem.AsObject()["assetId"] = asset;
 						}
 					}
 				}
@@ -639,11 +635,11 @@ public static class ControlPanelExtensions
 			}
 			else if (jsonNode.Value is JsonArray jsonArray)
 			{
-				foreach (JsonNode? jsonNode2 in jsonArray)
+				foreach (JsonNode? jsonItem in jsonArray)
 				{
-					if (jsonNode2 != null && jsonNode2.GetValueKind() == JsonValueKind.Object)
+					if (jsonItem != null && jsonItem.GetValueKind() == JsonValueKind.Object)
 					{
-						ApplyParameterBindingAssetOverride(jsonNode2.AsObject(), asset);
+						ApplyParameterBindingAssetOverride(jsonItem.AsObject(), asset);
 					}
 				}
 			}
