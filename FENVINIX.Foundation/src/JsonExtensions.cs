@@ -192,9 +192,7 @@ namespace FENVINIX.Foundation
                 logger?.Debug()?.Invoke($"file = {file}");
                 if (!File.Exists(file))
                 {
-                    JsonElement element;
-                    element = new JsonElement();
-                    result = element;
+                    result = new JsonElement();
                 }
                 else
                 {
@@ -205,9 +203,7 @@ namespace FENVINIX.Foundation
             catch (Exception ex)
             {
                 logger?.Error()?.Invoke($"file = {file} exception = {ex.Message}");
-                JsonElement element2;
-                element2 = new JsonElement();
-                result = element2;
+                result = new JsonElement();
             }
             return result;
         }
