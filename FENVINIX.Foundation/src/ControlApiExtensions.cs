@@ -209,15 +209,15 @@ namespace FENVINIX.Foundation
                 
                 foreach (var component in pathComponents)
                 {
-                    if (!jsonParent.TryGetPropertyValue(component, out var jsonParent2))
+                    if (!jsonParent.TryGetPropertyValue(component, out var jsonChild))
                     {
-                        jsonParent2   = (jsonParent[component] = new JsonObject() {
+                        jsonChild   = (jsonParent[component] = new JsonObject() {
                             [".kind"] = "obj"
                         });
                     }
 
                     // AsObject throws if an existing node at this name is not an object.
-                    jsonParent = jsonParent2.AsObject();
+                    jsonParent = jsonChild.AsObject();
                 }
 
                 // The path nodes are created even when hcontrolInfo is absent, so such an entry
@@ -397,8 +397,7 @@ namespace FENVINIX.Foundation
                     continue;
                 }
 
-                const string value              = "value";
-                var jsonValue                   = jsonArgument.GetOptionalProperty(value);
+                var jsonValue                   = jsonArgument.GetOptionalProperty("value");
 
                 // Add throws on a repeated key, so duplicate argument keys fail the whole
                 // extraction.
@@ -424,16 +423,16 @@ namespace FENVINIX.Foundation
                 return jsonArguments;
             }
 
-            var jsonMultNode                    = jsonArguments.GetOptionalPropertyString("mult");
+            var mult                            = jsonArguments.GetOptionalPropertyString("mult");
 
-            if (string.IsNullOrEmpty(jsonMultNode))
+            if (string.IsNullOrEmpty(mult))
             {
                 return jsonArguments;
             }
 
             // Parsing uses the invariant culture, so "1.5" is read the same under any system
             // settings.
-            if (!float.TryParse(jsonMultNode, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var floatMult))
+            if (!float.TryParse(mult, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var floatMult))
             {
                 return jsonArguments;
             }
