@@ -173,8 +173,8 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
                     // SubscriberAndAsset on the virtual "$" path means the last subscriber of this
                     // format left, so the cached source values of this format are dropped, and its
                     // next subscription starts from empty. Other formats keep theirs.
-                    foreach (var elem2 in _assetPath)
-                        _assetPathFormatValue.Remove(elem2.Asset + "|" + elem2.Path + "|" + elem.Subscription.Format);
+                    foreach (var assetPath in _assetPath)
+                        _assetPathFormatValue.Remove(assetPath.Asset + "|" + assetPath.Path + "|" + elem.Subscription.Format);
                 }
             }
 
@@ -231,10 +231,10 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
                 _formatSubscriber[format] = id;
                 foreach (var elem in _assetPath)
                 {
-                    var format2 = elem.Asset + "|" + elem.Path + "|" + format;
+                    var key = elem.Asset + "|" + elem.Path + "|" + format;
                     // Any stale value from an earlier subscription is cleared, so the first
                     // callback is never skipped by the equality check in PublishAsset.
-                    _assetPathFormatValue.Remove(format2);
+                    _assetPathFormatValue.Remove(key);
 
                     var assetResult = _supportSubscribeParameters!.SubscribeParameterNonPoll(
                         id, elem.Asset, elem.Path, format,
@@ -285,8 +285,8 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
                 {
                     var assetResult = _supportSubscribeParameters!.UnsubscribeParameterNonPoll(sourceSubscriber, elem.Asset, elem.Path, format);
 
-                    var format2 = elem.Asset + "|" + elem.Path + "|" + format;
-                    _assetPathFormatValue.Remove(format2);
+                    var key = elem.Asset + "|" + elem.Path + "|" + format;
+                    _assetPathFormatValue.Remove(key);
 
                     _logger.Debug()?.Invoke($"{_id} | {Path} subscriber = {id} asset = {elem.Asset} path = {elem.Path} format = {format} assetResult = {assetResult?.Count} : {string.Join(", ", assetResult ?? [])}");
                     if (assetResult is not null)
@@ -334,13 +334,13 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
             if (value.ValueKind == JsonValueKind.Undefined)
                 return;
 
-            var format2 = asset + "|" + path + "|" + format;
+            var key = asset + "|" + path + "|" + format;
             // Unchanged values are not republished; this suppresses duplicate notifications when a
             // source repeats itself.
-            if (_assetPathFormatValue.TryGetValue(format2, out JsonElement elem) && JsonElement.DeepEquals(elem, value))
+            if (_assetPathFormatValue.TryGetValue(key, out JsonElement stored) && JsonElement.DeepEquals(stored, value))
                 return;
 
-            _assetPathFormatValue[format2] = value;
+            _assetPathFormatValue[key] = value;
 
             PublishFormat(format);
             return;
@@ -360,8 +360,8 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
             // because the next value update stores and publishes it.
             if (value.ValueKind == JsonValueKind.True)
             {
-                var format2 = asset + "|" + path + "|" + format;
-                _assetPathFormatValue.Remove(format2);
+                var key = asset + "|" + path + "|" + format;
+                _assetPathFormatValue.Remove(key);
 
                 PublishFormat(format);
                 return;
@@ -380,9 +380,9 @@ public class ActionGroupRuleAggregate : IActionGroupRule, ISupportSetParameters,
         List<JsonElement> list = [];
         foreach (var elem in _assetPath)
         {
-            var format2 = elem.Asset + "|" + elem.Path + "|" + format;
-            if (_assetPathFormatValue.TryGetValue(format2, out JsonElement elem2))
-                list.Add(elem2);
+            var key = elem.Asset + "|" + elem.Path + "|" + format;
+            if (_assetPathFormatValue.TryGetValue(key, out JsonElement value))
+                list.Add(value);
         }
 
         // The first collected value's JSON kind picks the branch, so all sources are expected to

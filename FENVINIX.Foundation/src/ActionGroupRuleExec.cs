@@ -249,8 +249,8 @@ public class ActionGroupRuleExec : IActionGroupRule, ISupportSetParameters, ISup
 
       // Repeated values for the same asset are ignored; the first report for an unknown asset
       // always goes on to the aggregate check.
-      if (_assetDisconnectedValue.TryGetValue(asset, out bool wasAnyAssetDisconnected))
-        if (wasAnyAssetDisconnected == value.GetBoolean())
+      if (_assetDisconnectedValue.TryGetValue(asset, out bool wasDisconnected))
+        if (wasDisconnected == value.GetBoolean())
           return;
 
       // The group counts as connected while any asset is connected, so it reports Disconnected
