@@ -69,8 +69,7 @@ public class AssetStorage : IAssetStorage, ISupportParameterInformation, ISuppor
     if (definition == null) {
       return default;
     }
-    JsonElement parameterInformation = JsonSerializer.SerializeToElement(definition);
-    return parameterInformation;
+    return JsonSerializer.SerializeToElement(definition);
   }
 
   /// <summary>
@@ -161,17 +160,17 @@ public class AssetStorage : IAssetStorage, ISupportParameterInformation, ISuppor
     PublishFormat("variant");
     return;
 
-    void PublishFormat(string pf) {
+    void PublishFormat(string publishFormat) {
       // Only formats that have a subscription entity for this asset and path are read from storage
       // and published.
-      string subscriptionEntityName = Asset + "|" + path + "|" + pf;
+      string subscriptionEntityName = Asset + "|" + path + "|" + publishFormat;
       if (!subscriptionCache.HasEntity(subscriptionEntityName))
         return;
 
-      if (Storage!.GetParameter(path!, pf, out JsonElement value) != StorageDefinitions.Result.PathOk)
+      if (Storage!.GetParameter(path!, publishFormat, out JsonElement value) != StorageDefinitions.Result.PathOk)
         return;
 
-      subscriptionCache.Publish(Asset!, path!, pf, value);
+      subscriptionCache.Publish(Asset!, path!, publishFormat, value);
     }
   }
 }

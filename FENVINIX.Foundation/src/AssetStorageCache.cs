@@ -32,9 +32,7 @@ public class AssetStorageCache : ISupportParameterInformation, ISupportSetParame
       return false;
     }
 
-    // IAssetStorage is cast to ISupportParameterInformation; the cast throws if the stored item
-    // does not implement it.
-    return ((ISupportParameterInformation)assetStorage).HasFlag(asset, path, flag);
+    return assetStorage.HasFlag(asset, path, flag);
   }
 
   public bool SetParameter(string asset, ParameterInfo parameter) {
