@@ -7,12 +7,12 @@ public partial class ResourceMonitor
     public ResourceMonitor(ILogger logger)
     {
         _logger = logger;
-        _logger.Debug()?.Invoke("ResourceMonitor..ctor", Array.Empty<object>());        
+        _logger.Debug()?.Invoke("ResourceMonitor..ctor");        
     }
         
     public void Initialize()
     {
-        _logger.Debug()?.Invoke("ResourceMonitor.Initialize", Array.Empty<object>());
+        _logger.Debug()?.Invoke("ResourceMonitor.Initialize");
 
         // Initializing again first disposes any running timer, so only one timer exists.
         Uninitialize();
@@ -29,7 +29,7 @@ public partial class ResourceMonitor
         }
         catch (Exception e)
         {
-            _logger.Error()?.Invoke($"ResourceMonitor.Initialize >> exception = {e.Message}", Array.Empty<object>());
+            _logger.Error()?.Invoke($"ResourceMonitor.Initialize >> exception = {e.Message}");
             // On failure any partly created timer is released.
             Uninitialize();
         }
@@ -37,7 +37,7 @@ public partial class ResourceMonitor
 
     public void Uninitialize()
     {
-        _logger.Debug()?.Invoke("ResourceMonitor.Uninitialize", Array.Empty<object>());
+        _logger.Debug()?.Invoke("ResourceMonitor.Uninitialize");
 
         try
         {
@@ -46,7 +46,7 @@ public partial class ResourceMonitor
         }
         catch (Exception e)
         {
-            _logger.Error()?.Invoke($"ResourceMonitor.Uninitialize >> exception = {e.Message}", Array.Empty<object>());
+            _logger.Error()?.Invoke($"ResourceMonitor.Uninitialize >> exception = {e.Message}");
         }
     }
 
@@ -58,11 +58,11 @@ public partial class ResourceMonitor
         try
         {
             using var process = System.Diagnostics.Process.GetCurrentProcess();
-            _logger.Debug()?.Invoke($"ResourceMonitor >> working set = {process.WorkingSet64} private = {process.PrivateMemorySize64} managed = {GC.GetTotalMemory(false)} processor time = {process.TotalProcessorTime} threads = {process.Threads.Count} handles = {process.HandleCount}", Array.Empty<object>());
+            _logger.Debug()?.Invoke($"ResourceMonitor >> working set = {process.WorkingSet64} private = {process.PrivateMemorySize64} managed = {GC.GetTotalMemory(false)} processor time = {process.TotalProcessorTime} threads = {process.Threads.Count} handles = {process.HandleCount}");
         }
         catch (Exception e)
         {
-            _logger.Error()?.Invoke($"ResourceMonitor.Log >> exception = {e.Message}", Array.Empty<object>());
+            _logger.Error()?.Invoke($"ResourceMonitor.Log >> exception = {e.Message}");
         }
     }
 
