@@ -71,9 +71,7 @@ namespace FENVINIX.Foundation
             // on disk are only picked up by an explicit Reload.
             builder.AddJsonFile(path, false, false);
 
-            var root                        = builder.Build();
-
-            return root;
+            return builder.Build();
         }
 
         /// <summary>

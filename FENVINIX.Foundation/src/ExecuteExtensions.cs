@@ -50,7 +50,7 @@ public static class ExecuteExtensions
     #region Raw (Command Arguments)
     public static bool IsValidRawCommand(this string raw, out string? path, out string? command, out JsonNode? arguments)
     {
-        string? result = path = command = null;
+        path = command = null;
         arguments = null;
 
         // The prefix check is case-sensitive, unlike the checksum command name, which matches
@@ -62,25 +62,24 @@ public static class ExecuteExtensions
         if (pos <= 0)
             return false;
 
-        result = raw;
         // The JSON object starts at the first '{'; a command with no prefix before it (pos 0) or
         // no brace at all is rejected.
-        string jsonstring = result.Substring(pos, result.Length - pos);
-        JsonObject? obj = JsonExtensions.LoadNodeFromText(jsonstring, false, null) as JsonObject;
-        if (obj == null || obj.GetValueKind() != System.Text.Json.JsonValueKind.Object)
+        string jsonText = raw.Substring(pos, raw.Length - pos);
+        JsonObject? json = JsonExtensions.LoadNodeFromText(jsonText, false, null) as JsonObject;
+        if (json == null || json.GetValueKind() != System.Text.Json.JsonValueKind.Object)
             return false;
 
         // The raw form reuses the checksum "path" argument name for the target path; "arguments"
         // stays optional and may be null.
-        path = JsonExtensions.GetOptionalPropertyString(obj, ArgumentChecksumPath);
+        path = JsonExtensions.GetOptionalPropertyString(json, ArgumentChecksumPath);
         if (path == null)
             return false;
 
-        command = JsonExtensions.GetOptionalPropertyString(obj, "command");
+        command = JsonExtensions.GetOptionalPropertyString(json, "command");
         if (command == null)
             return false;
 
-        arguments = JsonExtensions.GetOptionalPropertyAsNode(obj, "arguments");
+        arguments = JsonExtensions.GetOptionalPropertyAsNode(json, "arguments");
         return true;
     }
     #endregion
