@@ -281,7 +281,7 @@ public static partial class LoggingExtensions
 
             // Builds a separate service provider only to bind the "Logging" section into
             // LoggerFilterOptions. The actual output still goes through the wrapped factory.
-            var serviceProvider = new Microsoft.Extensions.DependencyInjection.ServiceCollection()
+            var serviceProvider = new ServiceCollection()
                 .AddLogging(builder => { builder.AddConfiguration(configuration.GetSection("Logging")); })
                 .BuildServiceProvider();
 

@@ -209,9 +209,9 @@ namespace FENVINIX.Foundation
             List<(string path, string value)> parameters = [];
             // The enumeration goes into "obj" nodes only. Parameters under arrays or other kinds
             // are never reached, so they never affect the checksum.
-            foreach ((string path, JsonObject jsonSurrogateChild) in EnumerateParametersForChecksum(string.Empty, jsonRoot))
+            foreach ((string path, JsonObject jsonParameter) in EnumerateParametersForChecksum(string.Empty, jsonRoot))
             {
-                JsonArray? flags = jsonSurrogateChild.GetOptionalPropertyAsArray(".flags");
+                JsonArray? flags = jsonParameter.GetOptionalPropertyAsArray(".flags");
                 if (flags != null)
                 {
                     // An "nsyn" flag keeps a parameter out of the checksum, so changing it does
@@ -222,7 +222,7 @@ namespace FENVINIX.Foundation
 
                 // ".value" takes priority over ".default", so a parameter set at runtime counts as
                 // its current value.
-                JsonValue? value = GetOptionalValue(jsonSurrogateChild);
+                JsonValue? value = GetOptionalValue(jsonParameter);
                 if (value != null)
                     parameters.Add((path, $"{value}"));
             }
@@ -902,7 +902,7 @@ namespace FENVINIX.Foundation
         {
             // Input that parses to no endpoints, including empty or whitespace input, removes the
             // routes node instead of storing an empty array.
-            System.Net.IPEndPoint[] endPoints = ParseStaticRoutes(routes);
+            IPEndPoint[] endPoints = ParseStaticRoutes(routes);
             if (endPoints.Length == 0)
             {
                 storage.ClearStaticRoutes();
@@ -1071,7 +1071,7 @@ namespace FENVINIX.Foundation
         {
             if (storage.Exists(PathAuxiliary))
                 return;
-            storage.SetJson($"/", PropertyAuxiliary, StorageExtensions.CreateAuxiliaryNode());
+            storage.SetJson("/", PropertyAuxiliary, StorageExtensions.CreateAuxiliaryNode());
         }
 
         public const string PropertyPresets = "Presets";
