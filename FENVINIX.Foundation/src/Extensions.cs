@@ -24,25 +24,25 @@ public static class LocalDeviceExtensions
     {
         logger.Debug()?.Invoke($"Start : primary = {primary} secondary = {secondary} interfaces = {interfaces.Length} listeners = {string.Join(", ", localDevice.Driver.Listeners)}");
 
-        var resultPrimary = interfaces.FirstOrDefault(elem => string.Equals(elem.Ip4, primary));
+        var primaryInterface = interfaces.FirstOrDefault(elem => string.Equals(elem.Ip4, primary));
 
         int? portPrimary = null;
-        if (IPAddress.TryParse(resultPrimary?.Ip4, out IPAddress? ip))
+        if (IPAddress.TryParse(primaryInterface?.Ip4, out IPAddress? ip))
         {
             portPrimary = localDevice.TryAddListener(ip, [ 4197, 4198 ], true, logger);
         }
 
-        logger.Debug()?.Invoke($"Primary : primary = {primary} interface = {resultPrimary?.Ip4} port = {portPrimary} listeners = {string.Join(", ", localDevice.Driver.Listeners)}");
+        logger.Debug()?.Invoke($"Primary : primary = {primary} interface = {primaryInterface?.Ip4} port = {portPrimary} listeners = {string.Join(", ", localDevice.Driver.Listeners)}");
 
-        var resultSecondary = interfaces.FirstOrDefault(elem => string.Equals(elem.Ip4, secondary));
+        var secondaryInterface = interfaces.FirstOrDefault(elem => string.Equals(elem.Ip4, secondary));
 
         int? portSecondary = null;
-        if (IPAddress.TryParse(resultSecondary?.Ip4, out ip))
+        if (IPAddress.TryParse(secondaryInterface?.Ip4, out ip))
         {
             portSecondary = localDevice.TryAddListener(ip, [ 4197, 4198 ], true, logger);
         }
 
-        logger.Debug()?.Invoke($"Secondary : secondary = {secondary} interface = {resultSecondary?.Ip4} port = {portSecondary} listeners = {string.Join(", ", localDevice.Driver.Listeners)}");
+        logger.Debug()?.Invoke($"Secondary : secondary = {secondary} interface = {secondaryInterface?.Ip4} port = {portSecondary} listeners = {string.Join(", ", localDevice.Driver.Listeners)}");
 
         // A side with no listener is passed as an empty address with port 0. When both sides fail,
         // every listener is removed instead.
