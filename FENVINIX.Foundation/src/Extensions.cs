@@ -29,7 +29,7 @@ public static class LocalDeviceExtensions
         int? portPrimary = null;
         if (IPAddress.TryParse(primaryInterface?.Ip4, out IPAddress? ip))
         {
-            portPrimary = localDevice.TryAddListener(ip, [ 4197, 4198 ], true, logger);
+            portPrimary = localDevice.TryAddListener(ip, [ DeviceDefinitions.HControlPort, DeviceDefinitions.HControlPortAlt ], true, logger);
         }
 
         logger.Debug()?.Invoke($"Primary : primary = {primary} interface = {primaryInterface?.Ip4} port = {portPrimary} listeners = {string.Join(", ", localDevice.Driver.Listeners)}");
@@ -39,7 +39,7 @@ public static class LocalDeviceExtensions
         int? portSecondary = null;
         if (IPAddress.TryParse(secondaryInterface?.Ip4, out ip))
         {
-            portSecondary = localDevice.TryAddListener(ip, [ 4197, 4198 ], true, logger);
+            portSecondary = localDevice.TryAddListener(ip, [ DeviceDefinitions.HControlPort, DeviceDefinitions.HControlPortAlt ], true, logger);
         }
 
         logger.Debug()?.Invoke($"Secondary : secondary = {secondary} interface = {secondaryInterface?.Ip4} port = {portSecondary} listeners = {string.Join(", ", localDevice.Driver.Listeners)}");
@@ -71,7 +71,7 @@ public static class LocalDeviceExtensions
         logger.Debug()?.Invoke($"Start");
 
         // A null ip listens on all interfaces.
-        var port = localDevice.TryAddListener(null, [ 4197, 4198 ], true, logger);
+        var port = localDevice.TryAddListener(null, [ DeviceDefinitions.HControlPort, DeviceDefinitions.HControlPortAlt ], true, logger);
 
         if (port.HasValue)
         {
@@ -84,7 +84,7 @@ public static class LocalDeviceExtensions
 
         // The discovery service is changed only when the port differs from 4197. The port is cast
         // to ushort, which holds any valid TCP port (0 to 65535).
-        if (port.HasValue && port != 4197)
+        if (port.HasValue && port != DeviceDefinitions.HControlPort)
         {
             localDevice.DiscoveryService.ReplyPort = (ushort) port.Value;
         }

@@ -886,7 +886,7 @@ namespace FENVINIX.Foundation
                 if (ipAddress == null)
                     continue;
                 bool hasPort = int.TryParse(GetOptionalParameterValue<string>(elementObject, "port"), out int port);
-                routes.Add(hasPort && (port != 4197) ? $"{ipAddress}:{port}" : $"{ipAddress}");
+                routes.Add(hasPort && (port != DeviceDefinitions.HControlPort) ? $"{ipAddress}:{port}" : $"{ipAddress}");
             }
 
             // Check routes
@@ -998,7 +998,7 @@ namespace FENVINIX.Foundation
             {
                 if (!IPEndPoint.TryParse(elem, out var endpoint))
                     continue;
-                endpoint.Port = endpoint.Port != 0 ? endpoint.Port : 4197;
+                endpoint.Port = endpoint.Port != 0 ? endpoint.Port : DeviceDefinitions.HControlPort;
                 endpoints.Add(endpoint);
             }
             return [.. endpoints.Distinct()];
